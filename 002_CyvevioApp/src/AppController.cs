@@ -50,6 +50,10 @@ internal sealed class AppController
     /// <summary>What the settings window shows from the catalog.</summary>
     public CatalogView Catalog => _catalog;
 
+    /// <summary>Whether a catalog list has come in (fetched or from the snapshot) or a catalog
+    /// fetch has ended without one, so the pages stop showing placeholders.</summary>
+    public bool CatalogLoaded { get; private set; }
+
     /// <summary>Where the last fetched catalog is kept between sessions.</summary>
     private static string SnapshotPath =>
         Path.Combine(Settings.Folder, "Cache", "catalog.json");
@@ -62,6 +66,7 @@ internal sealed class AppController
         var snapshot = CatalogSnapshot.Read(SnapshotPath);
         if (snapshot is null) { return; }
         _catalogFetchedAt = snapshot.At;
+        CatalogLoaded = true;
         _catalog = _catalog with { Items = snapshot.Items };
     }
 
@@ -199,13 +204,14 @@ internal sealed class AppController
         SetCatalog(_catalog with { Loading = true, Error = null });
         RunCatalog(async () =>
         {
-            var items = await _premium.Catalog.FetchAsync("", CatalogSort.Popular);
+            var items = await _premium.Catalog.FetchAsync("", CatalogSort.Popular, force: force);
             var snapshot = new CatalogSnapshot(DateTimeOffset.UtcNow, items);
             // A snapshot that fails to write is only logged: the fresh items are still shown, and
             // the next session simply starts from the older snapshot or none.
             try { snapshot.Write(SnapshotPath); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { _log($"catalog snapshot: {e.Message}"); }
             _catalogFetchedAt = snapshot.At;
+            CatalogLoaded = true;
             // Installing and Message are carried over so a fetch that finishes during an install
             // does not wipe its spinner or banner.
             SetCatalog(new CatalogView(items, false, null, _catalog.Installing, _catalog.Message));
@@ -461,6 +467,7 @@ internal sealed class AppController
         catch (Exception ex)
         {
             _log($"catalog: {ex}");
+            CatalogLoaded = true;
             SetCatalog(_catalog with { Loading = false, Installing = null });
         }
     }
@@ -1468,7 +1475,7 @@ internal sealed class AppController
             && Images.PathOf(id) is { } imgPath)
         {
             return new WallpaperEntry(id, img.Title, Core.Package.WallpaperType.Image,
-                imgPath, BuiltIn: false, IsFolder: false);
+                imgPath, BuiltIn: false, Featured: false);
         }
         if (Core.Stills.Playlist.PlaylistId(id) is { } pid && FindPlaylist(pid) is { } playlist)
         {
@@ -1477,7 +1484,7 @@ internal sealed class AppController
             // The count shown is of items playable now, not of all items in the playlist.
             return new WallpaperEntry(id, L.F(allImages ? "rotation.status" : "rotation.status.mixed",
                                                LiveItems(playlist).Items.Count),
-                Core.Package.WallpaperType.Image, "", BuiltIn: false, IsFolder: false);
+                Core.Package.WallpaperType.Image, "", BuiltIn: false, Featured: false);
         }
         return null;
     }

@@ -55,9 +55,9 @@ internal abstract class Content : IDisposable
         var content = (Content)(w.Manifest.Type switch
         {
             WallpaperType.Video => new VideoContent(gpu, w, log, services),
-            WallpaperType.WebPage => new WebContentHost(gpu, w, log, services),
-            WallpaperType.Shader => new ShaderContent(gpu, w, log, services),
-            WallpaperType.ImageRotation => (Content)(w.Stills is IRotationSource
+            WallpaperType.Web => new WebContentHost(gpu, w, log, services),
+            WallpaperType.Hlsl => new ShaderContent(gpu, w, log, services),
+            WallpaperType.Image => (Content)(w.Stills is IRotationSource
                 ? new RotationContent(gpu, w, log, services, (IRotationSource)w.Stills!)
                 : new ImageContent(gpu, w, log, services)),
             _ => throw PackageException.MadeForMac(),

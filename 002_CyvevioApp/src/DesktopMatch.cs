@@ -7,6 +7,7 @@ using Cyvevio.Core.Config;
 using Cyvevio.Core.Power;
 using Cyvevio.Platform;
 using Cyvevio.Platform.Desktop;
+using static Cyvevio.Platform.Desktop.DesktopScreens;
 using Cyvevio.Render;
 
 namespace Cyvevio.App;

@@ -242,8 +242,7 @@ sealed class Engine : IDisposable {
         _services.Audio.Tick();
         var directive = _governor.Directive;
         if (Hold) {
-            directive.Paused = true;
-            directive.Frozen = true;
+            directive = directive with { Paused = true, Frozen = true };
         }
 
         bool drew = false;
@@ -375,7 +374,7 @@ sealed class Engine : IDisposable {
         return why.Count == 0 ? L.S("status.running")
             : L.F("status.throttled", string.Join(", ", why.Select(t => L.S(t switch {
                 ThrottleReason.Battery => "status.throttled.battery",
-                ThrottleReason.SaverMode => "win.status.throttled.lowPower",
+                ThrottleReason.LowPower => "win.status.throttled.lowPower",
                 _ => "status.throttled.warm",
             }))));
     }

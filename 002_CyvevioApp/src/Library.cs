@@ -157,7 +157,7 @@ internal sealed class Library
 			var manifest = new Manifest
 			{
 				SchemaVersion = 1, Id = entry.Id, Version = "1.0.0", Title = entry.Title,
-				Type = WallpaperType.Still, Entry = name,
+				Type = WallpaperType.Image, Entry = name,
 			};
 			// A missing file is a PackageException, not an empty still.
 			if (!File.Exists(entry.Source))
@@ -256,7 +256,7 @@ internal sealed class Library
 			var pkg = WallpaperPackage.Load(source);
 			var m = pkg.Manifest;
 
-			if (m.Type == WallpaperType.Shader)
+			if (m.Type == WallpaperType.Hlsl)
 			{
 				var hlsl = File.ReadAllText(pkg.ResolveInside(m.Entry)!);
 				Cyvevio.Render.HlslCompiler.Compile(hlsl, m.Capabilities?.AudioReactive == true, "shader.hlsl");
@@ -268,7 +268,7 @@ internal sealed class Library
 				foreach (var note in WebValidator.Scan(source))
 					Log?.Invoke($"import {m.Id}: note: {note}");
 			}
-			if (m.Type == WallpaperType.Still)
+			if (m.Type == WallpaperType.Image)
 				ProbeStill(pkg.ResolveInside(m.Entry)!);
 
 			var dest = Path.Combine(_userDir, SafeName(m.Id));
@@ -352,7 +352,7 @@ internal sealed class Library
 
 			// A shader that fails to compile throws here, and the finally block rolls the
 			// staging folder back.
-			if (pkg.Manifest.Type == WallpaperType.Shader)
+			if (pkg.Manifest.Type == WallpaperType.Hlsl)
 			{
 				var hlsl = File.ReadAllText(pkg.ResolveInside(pkg.Manifest.Entry)!);
 				Cyvevio.Render.HlslCompiler.Compile(
@@ -364,7 +364,7 @@ internal sealed class Library
 				foreach (var note in WebValidator.Scan(source))
 					Log?.Invoke($"catalog {pkg.Manifest.Id}: note: {note}");
 			}
-			if (pkg.Manifest.Type == WallpaperType.Still)
+			if (pkg.Manifest.Type == WallpaperType.Image)
 				ProbeStill(pkg.ResolveInside(pkg.Manifest.Entry)!);
 
 			// Seal every downloaded wallpaper while still staged: the verified content is

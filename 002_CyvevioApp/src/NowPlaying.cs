@@ -18,7 +18,7 @@ namespace Cyvevio.App;
 internal sealed class NowPlaying(Action<string> log)
 {
 	readonly Action<string> _log = log;
-	GlobalSystemMediaTransportControlsName? _manager;
+	WinRTGlobalSystemMediaTransportControlsName? _manager;
 	Task? _pending;
 	DateTime _next;
 	string? _lastTrack;     // the track last reported

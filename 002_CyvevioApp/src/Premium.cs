@@ -1,6 +1,7 @@
 using Cyvevio.Core.Catalog;
 using Cyvevio.Core.Licensing;
 using Cyvevio.Core.Package;
+using Cyvevio.Core.Stills;
 using Cyvevio.Platform.Security;
 
 namespace Cyvevio.App;
@@ -72,7 +73,7 @@ internal sealed class Premium : IDisposable
     /// anything not bundled is free.
     /// </summary>
     public static bool IsPremiumWallpaper(WallpaperEntry e, IReadOnlySet<string> bundledIds) =>
-        e.Type == WallpaperType.Rotation || (bundledIds.Contains(e.Id) && !FreeBuiltIns.Contains(e.Id));
+        Playlist.IsPlaylist(e.Id) || (bundledIds.Contains(e.Id) && !FreeBuiltIns.Contains(e.Id));
 
     private void Recompute()
     {
@@ -163,7 +164,7 @@ internal sealed class Premium : IDisposable
                 LogsError = result.Error switch
                 {
                     null => null,
-                    LogSendError.NothingToSend => L.S("win.settings.logs.none"),
+                    LogSendError.NoLogs => L.S("win.settings.logs.none"),
                     LogSendError.Offline => L.S("win.settings.logs.offline"),
                     LogSendError.TooMany => L.S("win.settings.logs.tooMany"),
                     _ => L.F("win.settings.logs.failed", result.Status.ToString()),
@@ -286,8 +287,8 @@ internal sealed class Premium : IDisposable
             {
                 _log($"checkout: {e.Kind} {e.Status}");
                 // A rejected coupon is cleared so the next purchase attempt goes out without it.
-                if (e.Kind == ActivationError.CouponInvalid) Coupon = null;
-                Say(e.Kind == ActivationError.CouponInvalid
+                if (e.Kind == ActivationError.Coupon) Coupon = null;
+                Say(e.Kind == ActivationError.Coupon
                     ? e.Detail ?? L.S("win.paywall.coupon.offline")
                     : L.S("win.paywall.checkoutFailed"));
             }
@@ -363,10 +364,10 @@ internal sealed class Premium : IDisposable
 
     private string ActivationText(ActivationException e) => e.Kind switch
     {
-        ActivationError.NotFound => L.S("win.activation.notFound"),
-        ActivationError.NotActive => L.S("win.activation.inactive"),
+        ActivationError.OrderNotFound => L.S("win.activation.notFound"),
+        ActivationError.OrderInactive => L.S("win.activation.inactive"),
         ActivationError.CapReached => L.S("win.activation.capReached"),
-        ActivationError.Offline => L.S("win.activation.offline"),
+        ActivationError.BackendUnavailable => L.S("win.activation.offline"),
         ActivationError.Unusable => L.S("win.activation.unusable"),
         _ => L.F("win.activation.http", e.Status),
     };

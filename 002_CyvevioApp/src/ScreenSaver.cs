@@ -4,7 +4,7 @@ using Cyvevio.Core.Config;
 using Cyvevio.Core.Power;
 using Cyvevio.Platform;
 using Cyvevio.Platform.Desktop;
-using Cyvevio.Platform.Desktop.DesktopScreens;
+using static Cyvevio.Platform.Desktop.DesktopScreens;
 using Cyvevio.Platform.Shell;
 using Cyvevio.Render;
 using Windows.Win32;
@@ -53,10 +53,10 @@ internal static class ScreenSaver
         if (mode == 'c')
         {
             // Configuring the saver reuses an open app instance if one answers; otherwise the
-            // ".exe" beside this file is started, since the ".scr" is a second name for the same
-            // program.
-            if (!TrayIcon.SendToRunningInstance("show", "TallaRia"))
-                Process.Start(new ProcessStartInfo(Path.ChangeExtension(Environment.ProcessPath!, ".exe")!,
+            // program is started from the app's own folder, since the ".scr" is a second name for
+            // it placed in the data folder.
+            if (!TrayIcon.SendToRunningInstance("show", "CyvevioEngine"))
+                Process.Start(new ProcessStartInfo(Path.Combine(Settings.AppFolder, typeof(ScreenSaver).Assembly.GetName().Name + ".exe"),
                     "--open") { UseShellExecute = false });
             return 0;
         }

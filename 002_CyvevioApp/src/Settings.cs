@@ -27,7 +27,7 @@ internal sealed class Settings
     internal const string ScrAppFolderFile = "TallaRia.scr.app";
 
     public string CurrentId { get; set; }
-    public Cyvevio.Core.Power.BatteryBehavior Battery { get; set; } = Cyvevio.Core.Power.BatteryBehavior.PauseOnBatterySaver;
+    public Cyvevio.Core.Power.BatteryBehavior Battery { get; set; } = Cyvevio.Core.Power.BatteryBehavior.Pause;
     public bool ReactToMusic { get; set; } = true;
     public bool Frozen { get; set; }
 

@@ -117,7 +117,7 @@ sealed class Thumbnails
             : ConfigStore.Merge(w.Schema, r.Saved);
         switch (e.Type)
         {
-            case WallpaperType.Shader:
+            case WallpaperType.Hlsl:
             {
                 // A shader renders and saves within this tick, so it never becomes a job.
                 using var program = ShaderProgram.Create(_gpu(), w.EntrySource, w.Manifest.Capabilities?.AudioReactive == true, w.Manifest.Entry);
@@ -167,7 +167,7 @@ sealed class Thumbnails
                     return;
                 }
                 goto default;
-            case WallpaperType.Slideshow:
+            case WallpaperType.Image:
             {
                 var b = new SingleStill(w).Pick(0);
                 // Bytes are read on this thread; only the decode runs in the background.

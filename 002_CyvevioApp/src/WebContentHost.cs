@@ -2,11 +2,11 @@ using System.IO;
 using System.Runtime.InteropServices;
 using Cyvevio.Core;
 using Cyvevio.Core.Config;
-using Cyvevio.Core.Json;
 using Cyvevio.Core.Package;
 using Cyvevio.Core.Power;
 using Cyvevio.Core.Web;
 using Cyvevio.Platform;
+using static Cyvevio.Platform.Desktop.DesktopScreens;
 using Cyvevio.Render;
 using Stopwatch = System.Diagnostics.Stopwatch;
 
@@ -75,9 +75,9 @@ internal sealed class WebContentHost : Content
 		_pointerWanted = pointer is not null && defaults.GetValueOrDefault(pointer) is ConfigValue.Bool b && b.Value;
 		_content = new WebContent
 		(
-			Entry: entry,
-			GetFile: rel => PathSafety.IsSafe(root + rel) ? w.Read(root + rel) : null,
-			NetworkHosts: w.Manifest.Capabilities?.Network ?? [],
+			EntryName: entry,
+			Read: rel => PathSafety.IsSafe(root + rel) ? w.Read(root + rel) : null,
+			Allowlist: w.Manifest.Capabilities?.Network ?? [],
 			ConfigJson: WebPolicy.ConfigJson(defaults),
 			PointerKey: pointer
 		);
@@ -194,9 +194,9 @@ internal sealed class WebContentHost : Content
 				(int)s.Monitor.Bounds.Height,
 				content,
 				RenderDirective.FrameRate(t.Fps, WallpaperType.Web),
-				keepPainting: !t.Live,
+				paused: !t.Live,
 				// Where every page's cache lives.
-				profileFolder: Path.Combine(Settings.Folder, DataFolderName),
+				dataFolder: Path.Combine(Settings.Folder, DataFolderName),
 				Log,
 				// Everything goes to the chip WE render on, or WebView2's own pick when unknown.
 				adapterLuid: adapter?.Luid
