@@ -27,12 +27,3 @@ public enum CatalogSort
     Newest = 0,
     Popular = 1
 }
-
-public enum MediumFilter
-{
-    All = 0,
-    Video = 1,
-    Shader = 2,
-    Web = 3,
-    Image = 4
-}

@@ -5,11 +5,11 @@ namespace Cyvevio.Core.Catalog;
 /// <summary>Browse "Medium" filter.</summary>
 public enum MediumFilter
 {
-    All,
-    Video,
-    Shader,
-    Web,
-    Image,
+    All = 0,
+    Video = 1,
+    Shader = 2,
+    Web = 3,
+    Image = 4
 }
 
 /// <summary>

@@ -1,6 +1,10 @@
 namespace Cyvevio.Core.Licensing;
 
 /// <summary>Status de um checkout.</summary>
+/// <remarks>
+/// Checkout payment state. Unknown (network failure, non-200, unrecognized answer) is kept
+/// distinct from Pending / Inactive so the caller knows to keep polling.
+/// </remarks>
 public enum CheckoutStatus
 {
     /// <summary>

@@ -338,12 +338,6 @@ public sealed class LicenseClient
     }
 
     /// <summary>
-    /// Checkout payment state. Unknown (network failure, non-200, unrecognized answer) is kept
-    /// distinct from Pending / Inactive so the caller knows to keep polling.
-    /// </summary>
-    public enum CheckoutStatus { Pending, Paid, Inactive, Unknown }
-
-    /// <summary>
     /// Asks the backend (POST /checkout/status) whether <paramref name="orderCode"/> has been paid,
     /// mapping "paid" / "pending" / "inactive" onto <see cref="CheckoutStatus"/>.
     /// </summary>
@@ -461,18 +455,6 @@ public sealed class LicenseClient
             return false; // offline — don't stamp, retry later
         }
     }
-
-    /// <summary>
-    /// Why a log upload failed.
-    /// </summary>
-    public enum LogSendError { NoLogs, TooMany, Offline, Http }
-
-    /// <summary>
-    /// Result of <see cref="SendLogsAsync"/>. On success <c>Ref</c> is the short report id the
-    /// backend returned; otherwise <c>Kind</c> carries why and <c>HttpStatus</c> is the status for
-    /// an unexpected Http answer.
-    /// </summary>
-    public sealed record LogSendResult(string? Ref, LogSendError? Kind, int HttpStatus);
 
     /// <summary>
     /// Signed POST /logs with the given diagnostic files. An empty file map is refused without a

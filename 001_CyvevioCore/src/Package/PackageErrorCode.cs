@@ -50,6 +50,9 @@ public enum PackageErrorCode
     /// <summary>The package is sealed.</summary>
     Sealed,
 
+    /// <summary>Sealed to another device, so it doesn't open here.</summary>
+    SealedElsewhere,
+
     /// <summary>A wallpaper type the manifest understands but this build cannot load.</summary>
     UnsupportedType,
 

@@ -17,6 +17,19 @@ public readonly record struct RenderDirective(bool Paused, int Fps, bool Frozen 
 
 public static class GovernorLogic
 {
+    /// <summary>The frame rate with nothing holding it back.</summary>
+    public const int FullFps = 60;
+
+    /// <summary>The frame rate while any <see cref="Throttles"/> reason holds.</summary>
+    public const int ThrottledFps = 30;
+
+    /// <summary>
+    /// The directive for these signals: paused when <see cref="Pause"/> finds a reason, otherwise
+    /// running at <see cref="FullFps"/>, or <see cref="ThrottledFps"/> when throttled.
+    /// </summary>
+    public static RenderDirective Decide(PowerSignals s, BatteryBehavior battery) =>
+        new(Pause(s, battery) is not null, Throttles(s, battery).Count > 0 ? ThrottledFps : FullFps, s.Frozen);
+
     /// <summary>
     /// First match wins, so the order fixes which single reason is reported when several signals
     /// hold at once; null means keep rendering.
@@ -29,7 +42,7 @@ public static class GovernorLogic
         if (s.ScreensAsleep) return PauseReason.Asleep;
         if (s.Locked) return PauseReason.Locked;
         if (s.Thermal == ThermalState.Critical) return PauseReason.Hot;
-        if (s.OnBattery && battery == BatteryBehavior.PauseOnBattery) return PauseReason.Battery;
+        if (s.OnBattery && battery == BatteryBehavior.Pause) return PauseReason.Battery;
         return null;
     }
 

@@ -43,13 +43,14 @@ public static class PlaylistLogic
             {
                 // Remembers the item on screen so the new order does not open with it again.
                 var current = state.Order.Count == count ? state.Order[((state.Position % count) + count) % count] : (int?)null;
-                order = (random ?? Shuffled)(count);
+                var fresh = (random ?? Shuffled)(count);
                 // Swapping the first two keeps a reshuffle from repeating the same still twice in
                 // a row; with one item there is nothing to swap.
-                if (count > 1 && current is { } c && order[0] == c)
+                if (count > 1 && current is { } c && fresh[0] == c)
                 {
-                    (order[0], order[1]) = (order[1], order[0]);
+                    (fresh[0], fresh[1]) = (fresh[1], fresh[0]);
                 }
+                order = fresh;
                 next = 0;
             }
         }

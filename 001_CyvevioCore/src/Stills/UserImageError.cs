@@ -14,4 +14,7 @@ public enum UserImageError
     /// WITH the file; this says the OS wouldn't hand the bytes over.
     /// </summary>
     Unreadable,
+
+    /// <summary>The image folder can't be written to.</summary>
+    ReadOnlyStorage,
 }

@@ -16,14 +16,6 @@ public sealed record UserImage
     [JsonPropertyName("height")] public int Height { get; init; }
 }
 
-public enum UserImageError
-{
-    Unsupported,
-    TooLarge,
-    Unreadable,
-    ReadOnlyStorage,
-}
-
 public sealed class UserImageException(UserImageError kind, string name, string? detail) : Exception
 {
     public UserImageError Kind { get; } = kind;
