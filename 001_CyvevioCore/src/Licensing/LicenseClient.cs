@@ -29,7 +29,7 @@ public sealed class LicenseClient
     private readonly HttpClient _http;
     private readonly string _base;
     private readonly string _deviceId;
-    private readonly IDeviceSigner _signer;
+    private readonly IDeviceSigner? _signer;
     private readonly ILicenseStore _store;
     private readonly Func<DateTimeOffset> _now;
     private byte[]? _publicKey;
@@ -38,7 +38,7 @@ public sealed class LicenseClient
     /// <c>clock</c> defaults to the wall clock; <c>publicKey</c> is passed on to token
     /// verification (null leaves the default key in place).
     /// </summary>
-    public LicenseClient(HttpClient http, string backendBase, string deviceId, IDeviceSigner signer,
+    public LicenseClient(HttpClient http, string backendBase, string deviceId, IDeviceSigner? signer,
         ILicenseStore store, Func<DateTimeOffset>? clock = null, byte[]? publicKey = null)
     {
         _http = http;
