@@ -78,6 +78,7 @@ public class PackageValidationTests
         { "empty title", () => Package(With(ManifestJson(), "title", "")), PackageErrorCode.EmptyField },
         { "wrong checksum", () => Package(ManifestJson(checksum: "sha256-" + new string('0', 64))), PackageErrorCode.ChecksumMismatch },
         { "entry absent", () => Package(ManifestJson(entry: "content/Index.html")), PackageErrorCode.MissingEntry },
+        { "entry unfit for type", () => Package(ManifestJson(type: "hlsl")), PackageErrorCode.ManifestBadFormat },
     };
 
     static JsonObject Without(JsonObject o, string key) { o.Remove(key); return o; }
@@ -90,6 +91,60 @@ public class PackageValidationTests
         var e = Assert.Throws<PackageException>(() => ArchiveCheck.Verify(zip()));
         Assert.True(code == e.Code, $"{why}: {e.Code}");
     }
+
+    static string Folder(TempDir dir, JsonObject manifest)
+    {
+        foreach (var (name, data) in Content) dir.Write("content/" + name, data);
+        dir.Write("manifest.json", manifest.ToJsonString());
+        return dir.Path;
+    }
+
+    [Fact]
+    public void InstalledFolderLoadsAndResolvesOnlyInsideItself()
+    {
+        using var dir = new TempDir();
+        var package = WallpaperPackage.Load(Folder(dir, ManifestJson(checksum: Checksum.Of(Content))));
+
+        Assert.Equal("Rain", package.Manifest.Title);
+        Assert.Equal(Content["app.js"], File.ReadAllBytes(package.ResolveInside("content/app.js")!));
+        Assert.Null(package.ResolveInside("content/../../outside.js"));
+        Assert.Null(package.ResolveInside("/etc/passwd"));
+    }
+
+    public static TheoryData<string, Action<TempDir>, PackageErrorCode> FolderRefusals() => new()
+    {
+        { "no manifest", d => File.Delete(Path.Combine(d.Path, "manifest.json")), PackageErrorCode.MissingManifest },
+        { "content changed", d => d.Write("content/app.js", "evil()"), PackageErrorCode.ChecksumMismatch },
+        { "made for the Mac", d => d.Write("manifest.json", ManifestJson(type: "metal", entry: "content/app.metal").ToJsonString()), PackageErrorCode.MadeForMac },
+        { "entry absent", d => d.Write("manifest.json", ManifestJson(entry: "content/gone.html").ToJsonString()), PackageErrorCode.MissingEntry },
+        { "entry outside", d => d.Write("manifest.json", ManifestJson(entry: "../index.html").ToJsonString()), PackageErrorCode.UnsafePath },
+        { "entry unfit for type", d => d.Write("manifest.json", ManifestJson(type: "video").ToJsonString()), PackageErrorCode.ManifestBadFormat },
+    };
+
+    [Theory]
+    [MemberData(nameof(FolderRefusals))]
+    public void FolderRefused(string why, Action<TempDir> spoil, PackageErrorCode code)
+    {
+        using var dir = new TempDir();
+        Folder(dir, ManifestJson(checksum: Checksum.Of(Content)));
+        spoil(dir);
+        var e = Assert.Throws<PackageException>(() => WallpaperPackage.Load(dir.Path));
+        Assert.True(code == e.Code, $"{why}: {e.Code}");
+    }
+
+    [Theory]
+    [InlineData("content/a b.png", true)]
+    [InlineData("content/ünïcode/app.js", true)]
+    [InlineData("", false)]
+    [InlineData("/etc/passwd", false)]
+    [InlineData("C:/Windows/x", false)]
+    [InlineData("content\\x.js", false)]
+    [InlineData("content/../../x", false)]
+    [InlineData("content/./x", false)]
+    [InlineData("content//x", false)]
+    [InlineData("content/x\u0000.js", false)]
+    [InlineData("content/\uFF0E\uFF0E/x", false)]
+    public void PathSafetyRule(string path, bool safe) => Assert.Equal(safe, PathSafety.IsSafe(path));
 
     [Fact]
     public void WebScanWarnsPerFileAndSkipsNonSource()

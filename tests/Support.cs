@@ -28,7 +28,7 @@ sealed class FakeServer(Func<HttpRequestMessage, string, HttpResponseMessage> an
 }
 
 /// <summary>A folder under the system temp folder, deleted with the test.</summary>
-sealed class TempDir : IDisposable
+public sealed class TempDir : IDisposable
 {
     public string Path { get; } = Directory.CreateTempSubdirectory("cyvevio-test-").FullName;
 
