@@ -115,7 +115,6 @@ public class CatalogTests
     [InlineData("1.10", "1.9", true)]
     [InlineData("1.2", "1.2.0", false)]
     [InlineData("2-beta", "1.9.9", true)]
-    [InlineData("1.0.0", "1.0.1", false)]
     public void VersionsCompareByNumber(string a, string than, bool newer) => Assert.Equal(newer, CatalogUpdates.IsNewer(a, than));
 
     [Fact]

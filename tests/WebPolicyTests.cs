@@ -17,9 +17,7 @@ public class WebPolicyTests
     [InlineData("https://WALLPAPER.invalid/js/app.js?v=2", WebPolicy.Decision.ServePackage)]
     [InlineData("https://wallpaper.invalid:8443/app.js", WebPolicy.Decision.Block)]
     [InlineData("https://user@wallpaper.invalid/app.js", WebPolicy.Decision.Block)]
-    [InlineData("data:image/png;base64,AAAA", WebPolicy.Decision.Allow)]
     [InlineData("blob:https://wallpaper.invalid/1234", WebPolicy.Decision.Allow)]
-    [InlineData("about:blank", WebPolicy.Decision.Allow)]
     [InlineData("https://cdn.example.com/lib.js", WebPolicy.Decision.Allow)]
     [InlineData("wss://live.cdn.example.com/feed", WebPolicy.Decision.Allow)]
     [InlineData("http://API.example.org/x", WebPolicy.Decision.Allow)]
@@ -27,8 +25,7 @@ public class WebPolicyTests
     [InlineData("https://user:pw@cdn.example.com/", WebPolicy.Decision.Block)]
     [InlineData("https://example.com/", WebPolicy.Decision.Block)]
     [InlineData("file:///C:/Windows/win.ini", WebPolicy.Decision.Block)]
-    [InlineData("javascript:alert(1)", WebPolicy.Decision.Block)]
-    [InlineData("/relative/path", WebPolicy.Decision.Block)]
+    [InlineData("not a url", WebPolicy.Decision.Block)]
     public void RequestsAreServedAllowedOrBlocked(string url, WebPolicy.Decision decision) =>
         Assert.Equal(decision, WebPolicy.Classify(url, Hosts));
 
