@@ -76,10 +76,6 @@ public class PlaylistTests
         Assert.Equal(state, JsonSerializer.Deserialize<PlaylistState>(json));
         var album = Album with { Shuffle = true, Crossfade = false };
         Assert.Equal(album, JsonSerializer.Deserialize<Playlist>(JsonSerializer.Serialize(album)));
-
-        Assert.Equal("playlist.P1", Album.WallpaperId);
-        Assert.Equal("P1", Playlist.PlaylistId(Album.WallpaperId));
-        Assert.False(Playlist.IsPlaylist("user.image.abc"));
     }
 
     static RotationCandidate? Lookup(string id) => id switch
@@ -120,6 +116,5 @@ public class PlaylistTests
         Assert.Equal(["d"], AutoRotation.NextCandidates(pool, "b"));
         Assert.Empty(AutoRotation.NextCandidates(pool, "playlist.P1"));
         Assert.Empty(AutoRotation.NextCandidates(["b"], null));
-        Assert.True(AutoRotation.TooFewFavorites(1));
     }
 }

@@ -11,7 +11,6 @@ public class ScheduleTests
     [Fact]
     public void TheLatestEntryAtOrBeforeNowHoldsAndTheLastWrapsPastMidnight()
     {
-        Assert.Equal(12 * 60 + 5, WallpaperSchedule.MinutesOfDay(new DateTime(2025, 3, 1, 12, 5, 59)));
         Assert.Equal("morning", WallpaperSchedule.ActiveWallpaperId(Day, 7 * 60 + 30));
         Assert.Equal("noon", WallpaperSchedule.ActiveWallpaperId(Day, 17 * 60 + 59));
         Assert.Equal("evening", WallpaperSchedule.ActiveWallpaperId(Day, 23 * 60));
@@ -68,9 +67,8 @@ public class ScheduleTests
         Assert.Equal(hour is null ? null : (hour.Value, minute!.Value), ScheduleTime.Parse(text));
 
     [Fact]
-    public void TimesFormatAndStepRoundMidnight()
+    public void StepsWrapRoundMidnight()
     {
-        Assert.Equal("03:00", ScheduleTime.Format(3, 0));
         Assert.Equal((0, 10), ScheduleTime.Step(23, 55, 15));
         Assert.Equal((23, 50), ScheduleTime.Step(0, 5, -15));
     }

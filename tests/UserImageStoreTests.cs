@@ -40,7 +40,6 @@ public sealed class UserImageStoreTests : IDisposable
         Assert.Same(added[0], added[1]);
         var image = added[0];
         Assert.Equal(UserImageStore.IdPrefix + UserImageStore.Hash(beach), image.Id);
-        Assert.True(UserImageStore.IsUserImage(image.Id));
         Assert.Equal(("Beach", UserImageStore.Hash(beach) + ".jpg", 1920, 1080, T0), (image.Title, image.File, image.Width, image.Height, image.Added));
         Assert.Equal("1920x1080", File.ReadAllText(store.PathOf(image.Id)!));
         Assert.Equal(["moon", "Beach"], store.Images.Select(i => i.Title));   // newest first

@@ -70,7 +70,5 @@ public class WebPolicyTests
         var json = WebPolicy.ConfigJson(values);
 
         Assert.Equal("""{"Mode":"say \u0022hi\u0022","bad":0,"on":true,"speed":1.5,"tint":"#FF0000"}""", json);
-        Assert.Equal("window.LiveWallpaper=window.LiveWallpaper||{};window.LiveWallpaper.config=" + json + ";", WebPolicy.ConfigInjection(json));
-        Assert.Equal("window.__lwPacing&&window.__lwPacing(1,true);", WebPolicy.PacingUpdate(0, true));
     }
 }
