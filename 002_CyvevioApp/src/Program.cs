@@ -216,7 +216,6 @@ static class Program
         {
             if (!settings.WelcomeShown)
                 tray.Notify(L.S("win.firstRun.title"), L.S("win.firstRun.text"));
-            ui.OnboardingStarted();
             ui.OpenWelcome();
         }
         else if (args.Contains("--open")) ui.Open();
