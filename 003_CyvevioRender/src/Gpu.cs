@@ -1,6 +1,8 @@
 using System.Linq;
 using System.Runtime.InteropServices;
 using Cyvevio.Core.Shader;
+using Vortice.D3DCompiler;
+using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
@@ -70,6 +72,83 @@ public sealed class Gpu : IDisposable
             return float4((0.5 + 0.5 * cos(v * 1.4 + float3(0, 2.1, 4.2))) * 0.85 * u.tint.rgb, 1);
         }
         """;
+
+    /// <summary>
+    /// One device and everything the draws bind: both shaders, the uniform (b0) and audio (b1)
+    /// buffers at the widths the uniforms' ToBytes() write, the two 32×64 audio histories and the
+    /// sampler.
+    /// </summary>
+    /// <param name="initial">Take the initial adapter, the one DXGI lists first, rather than the
+    /// one <paramref name="choice"/> names.</param>
+    /// <param name="choice">The adapter to draw on; one without a LUID, or whose adapter has
+    /// gone, also takes the initial adapter.</param>
+    public Gpu(bool initial = true, AdapterChoice? choice = null)
+    {
+        Factory = DXGI.CreateDXGIFactory2<IDXGIFactory2>(false);
+        using var adapter = Adapter(Factory, initial ? null : choice?.Luid);
+        AdapterName = adapter.Description1.Description;
+        Luid = LuidOf(adapter);
+
+        // BGRA for swap chains and stills; video support so Media Foundation decodes on this same
+        // device. An adapter that refuses video support still draws, only without video.
+        FeatureLevel[] levels = [FeatureLevel.Level_11_1, FeatureLevel.Level_11_0];
+        var video = D3D11.D3D11CreateDevice(adapter, DriverType.Unknown,
+            DeviceCreationFlags.BgraSupport | DeviceCreationFlags.VideoSupport, levels, out Device!, out Context!).Success;
+        if (!video)
+        {
+            D3D11.D3D11CreateDevice(adapter, DriverType.Unknown, DeviceCreationFlags.BgraSupport, levels,
+                out Device!, out Context!).CheckError();
+        }
+
+        VideoCapable = video && DecodeProbe(Device);
+        // The media engine uses the device from its own threads while the presenter draws.
+        using (var mt = Context.QueryInterface<ID3D11Multithread>()) mt.SetMultithreadProtected(true);
+
+        _vs = Device.CreateVertexShader(Compiler.Compile(VertexShader, "v_main", "vertex.hlsl", "vs_5_0").Span);
+        _blend = Device.CreatePixelShader(Compiler.Compile(BlendShader, "b_main", "blend.hlsl", HlslCompiler.Profile).Span);
+        _uniforms = Device.CreateBuffer(new ShaderUniforms().ToBytes(), BindFlags.ConstantBuffer);
+        _audio = Device.CreateBuffer(new AudioUniforms().ToBytes(), BindFlags.ConstantBuffer);
+        _liveAudio = Device.CreateBuffer(new AudioUniforms().ToBytes(), BindFlags.ConstantBuffer);
+        _blendMix = Device.CreateBuffer(new float[4], BindFlags.ConstantBuffer);
+        // Row 0 is the newest of 64 rows of 32 bins; both start silent.
+        _history = Device.CreateTexture2D(new float[32 * 64], Format.R32_Float, 32, 64);
+        _liveHistory = Device.CreateTexture2D(new float[32 * 64], Format.R32_Float, 32, 64);
+        _historyView = Device.CreateShaderResourceView(_history);
+        _liveHistoryView = Device.CreateShaderResourceView(_liveHistory);
+        _sampler = Device.CreateSamplerState(SamplerDescription.LinearClamp);
+    }
+
+    /// <summary>The adapter with <paramref name="luid"/>, else the first one the factory lists.</summary>
+    private static IDXGIAdapter1 Adapter(IDXGIFactory2 factory, long? luid)
+    {
+        for (uint a = 0; luid is not null && factory.EnumAdapters1(a, out var adapter).Success; a++)
+        {
+            if (LuidOf(adapter) == luid) return adapter;
+            adapter.Dispose();
+        }
+
+        factory.EnumAdapters1(0, out var first).CheckError();
+        return first;
+    }
+
+    /// <summary>Whether the device creates, and lets go of, a decoder for one of its profiles.</summary>
+    private static bool DecodeProbe(ID3D11Device device)
+    {
+        using var video = device.QueryInterfaceOrNull<ID3D11VideoDevice>();
+        if (video is null) return false;
+        for (uint i = 0; i < video.VideoDecoderProfileCount; i++)
+        {
+            var desc = new VideoDecoderDescription { Guid = video.GetVideoDecoderProfile(i), SampleWidth = 1280, SampleHeight = 720, OutputFormat = Format.NV12 };
+            if (!video.CheckVideoDecoderFormat(desc.Guid, Format.NV12) || video.GetVideoDecoderConfigCount(desc) == 0) continue;
+            if (video.CreateVideoDecoder(desc, video.GetVideoDecoderConfig(desc, 0), out var decoder).Success)
+            {
+                decoder.Dispose();
+                return true;
+            }
+        }
+
+        return false;
+    }
 
     /// <summary>Device-removed reasons (REMOVED, HUNG, RESET) must rebuild the presenter.</summary>
     public bool Lost => Device.DeviceRemovedReason.Failure;

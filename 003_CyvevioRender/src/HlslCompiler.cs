@@ -57,7 +57,7 @@ public static class HlslCompiler
         }
 
         // The blob is copied out before disposing it, since its pointer dies with it.
-        var bytecode = new byte[(int)blob.BufferSize];
+        var bytecode = new byte[(int)(nuint)blob.BufferSize];
         Marshal.Copy(blob.BufferPointer, bytecode, 0, bytecode.Length);
         blob.Dispose();
 
@@ -130,7 +130,7 @@ public static class HlslCompiler
     }
 
     private static string Text(Blob? blob) =>
-        blob == null ? "" : Marshal.PtrToStringAnsi(blob.BufferPointer, (int)blob.BufferSize).TrimEnd('\0');
+        blob == null ? "" : Marshal.PtrToStringAnsi(blob.BufferPointer, (int)(nuint)blob.BufferSize).TrimEnd('\0');
 
     private static string FirstErrors(string log)
     {

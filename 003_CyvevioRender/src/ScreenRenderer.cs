@@ -85,7 +85,7 @@ public sealed class ScreenRenderer : IDisposable
         var r = _swap.Present(syncInterval, 0);
         // The GPU gave the device away (driver reset, remote session) — the owner gets a rebuild,
         // not a drawing loop that carries on with nothing on screen.
-        if (r == ResultCode.DeviceRemoved || r == ResultCode.DeviceReset)
+        if (r == Vortice.DXGI.ResultCode.DeviceRemoved || r == Vortice.DXGI.ResultCode.DeviceReset)
         {
             // The removed-reason code is read before throwing, while the device still reports it.
             throw new DeviceLostException($"device lost: 0x{_gpu.Device.DeviceRemovedReason.Code:X8}");

@@ -130,7 +130,7 @@ public sealed class WebWallpaper : IDisposable
 
     // Only the browser and GPU processes are reported.
     static bool IsBrowserProcess(CoreWebView2ProcessKind k) =>
-        k is CoreWebView2ProcessKind.BrowserProcess or CoreWebView2ProcessKind.GpuProcess;
+        k is CoreWebView2ProcessKind.Browser or CoreWebView2ProcessKind.Gpu;
 
     /// <summary>
     /// Create a web wallpaper parented to a desktop window.
@@ -203,7 +203,7 @@ public sealed class WebWallpaper : IDisposable
         {
             // The empty host list means a frame can load only package files or blobs, even from
             // hosts that resource requests allow.
-            if (WebPolicy.Classify(e.Uri, []) is not (WebPolicy.Decision.Package or WebPolicy.Decision.Blob))
+            if (WebPolicy.Classify(e.Uri, []) is not (WebPolicy.Decision.ServePackage or WebPolicy.Decision.Allow))
             {
                 e.Cancel = true;
                 _log("web: blocked frame " + Short(e.Uri));
@@ -276,7 +276,7 @@ public sealed class WebWallpaper : IDisposable
         var uri = e.Request.Uri;
         switch (WebPolicy.Classify(uri, _hosts))
         {
-            case WebPolicy.Decision.Package:
+            case WebPolicy.Decision.ServePackage:
                 var path = WebPolicy.PackagePath(uri, _content.EntryName);
                 // A path the policy rejects is handled the same way as a missing file: a 404 with
                 // the policy headers.
@@ -302,7 +302,7 @@ public sealed class WebWallpaper : IDisposable
                 break;
 
             // No response is set, so the browser serves blob requests itself.
-            case WebPolicy.Decision.Blob:
+            case WebPolicy.Decision.Allow:
                 // Left to the browser.
                 break;
 
