@@ -1,4 +1,3 @@
-using Cyvevio.Core.Display;
 using Cyvevio.Core.Package;
 using Cyvevio.Core.Stills;
 using System;

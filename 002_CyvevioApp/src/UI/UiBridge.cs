@@ -1,15 +1,12 @@
 using Windows.Graphics;
-using Cyvevio.App.Windows;
 using Cyvevio.Core.Catalog;
 using Cyvevio.Core.Config;
-using Cyvevio.Core.Languages;
 using Cyvevio.Core.Licensing;
 using Cyvevio.Core.Package;
 using Cyvevio.Core.Power;
 using Cyvevio.Core.Schedule;
 using Cyvevio.Core.Stills;
 using Cyvevio.Platform.Desktop;
-using Cyvevio.Render.Wallpaper;
 
 namespace Cyvevio.App.UI;
 

@@ -116,7 +116,7 @@ internal sealed class UiHost
         {
             // COM wrappers must be set up on this thread before any WinRT object is created.
             ComWrappersSupport.InitializeComWrappers();
-            Application.Start(_ =>
+            Application.Start(p =>
             {
                 _dispatcher = DispatcherQueue.GetForCurrentThread();
                 // Lets awaits in UI code resume on this dispatcher thread.

@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Cyvevio.App.UI.Settings;
 using Cyvevio.Core.Catalog;
 using Cyvevio.Core.Package;
 

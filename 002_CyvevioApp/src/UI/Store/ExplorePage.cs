@@ -14,7 +14,7 @@ namespace Cyvevio.App.UI.Store;
 /// </summary>
 internal sealed class ExplorePage : StorePageBase
 {
-    private enum Kind { All, Live, Still, Music }
+    internal enum Kind { All, Live, Still, Music }
 
     private readonly ScrollViewer _scroll;
     private readonly Grid _headerArt;

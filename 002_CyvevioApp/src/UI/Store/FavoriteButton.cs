@@ -3,7 +3,6 @@ using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Shapes;
-using Cyvevio.App.UI.Librarian;
 using Windows.UI;
 
 namespace Cyvevio.App.UI.Store;

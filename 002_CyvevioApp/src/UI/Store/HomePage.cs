@@ -335,7 +335,7 @@ namespace Cyvevio.App.UI.Store
                 if (!string.IsNullOrEmpty(blurb) && !blurb.StartsWith("featured.blurb", StringComparison.Ordinal))
                 {
                     var line = StoreFonts.Label(blurb, 15, StoreFonts.Regular, StoreTheme.Rgb(207, 211, 218),
-                        maxLines: 4, alignment: Microsoft.UI.Xaml.TextAlignment.Left);
+                        maxLines: 4, align: Microsoft.UI.Xaml.TextAlignment.Left);
                     // The line height is the 15 pt base with 8.25 added and 3 taken off, so it
                     // comes to 5.25 above the base.
                     line.LineHeight = StoreFonts.LineHeight(15) + 8.25 - 3;
@@ -365,7 +365,7 @@ namespace Cyvevio.App.UI.Store
         {
             Padding = new(10, 5, 10, 5),
             Background = StoreTheme.Brush(StoreTheme.White(.12)),
-            Child = StoreFonts.Label(text, 12, StoreFonts.Regular, StoreTheme.Rgb(214, 217, 223), maxLines: 1, alignment: Microsoft.UI.Xaml.TextAlignment.Left),
+            Child = StoreFonts.Label(text, 12, StoreFonts.Regular, StoreTheme.Rgb(214, 217, 223), maxLines: 1, align: Microsoft.UI.Xaml.TextAlignment.Left),
         });
 
         /// <summary>
@@ -373,7 +373,7 @@ namespace Cyvevio.App.UI.Store
         /// </summary>
         private static PlainButton GlassCapsule(string title, System.Action click)
         {
-            var label = StoreFonts.Label(title, 15, StoreFonts.Regular, StoreTheme.Text, maxLines: 1, alignment: Microsoft.UI.Xaml.TextAlignment.Left);
+            var label = StoreFonts.Label(title, 15, StoreFonts.Regular, StoreTheme.Text, maxLines: 1, align: Microsoft.UI.Xaml.TextAlignment.Left);
             label.VerticalAlignment = VerticalAlignment.Center;
             var plate = Capsule.Round(new Border
             {
@@ -564,7 +564,7 @@ namespace Cyvevio.App.UI.Store
             // overflow the 96 tall box downward.
             Grid Glyph(Windows.UI.Color color, double dx, double dy)
             {
-                var number = StoreFonts.Label(n.ToString(System.Globalization.CultureInfo.InvariantCulture), size, StoreFonts.Black, color, tracking: -6, maxLines: 1, alignment: Microsoft.UI.Xaml.TextAlignment.Left);
+                var number = StoreFonts.Label(n.ToString(System.Globalization.CultureInfo.InvariantCulture), size, StoreFonts.Black, color, tracking: -6, maxLines: 1, align: Microsoft.UI.Xaml.TextAlignment.Left);
                 number.VerticalAlignment = VerticalAlignment.Bottom;
                 var grid = new Grid { RenderTransform = new TranslateTransform { X = dx, Y = dy }, VerticalAlignment = VerticalAlignment.Bottom };
                 grid.Children.Add(number);
@@ -594,7 +594,7 @@ namespace Cyvevio.App.UI.Store
         {
             _onScreenHost.Children.Clear();
             var stack = new StackPanel { Spacing = 14 };
-            var link = StoreFonts.Label(L.S("store.home.manageScreens"), 13, StoreFonts.Regular, StoreTheme.Rgb(174, 179, 188), maxLines: 1, alignment: Microsoft.UI.Xaml.TextAlignment.Left);
+            var link = StoreFonts.Label(L.S("store.home.manageScreens"), 13, StoreFonts.Regular, StoreTheme.Rgb(174, 179, 188), maxLines: 1, align: Microsoft.UI.Xaml.TextAlignment.Left);
             link.TextDecorations = Windows.UI.Text.TextDecorations.Underline;
             stack.Children.Add(ShelfHeader.Make(L.S("store.home.onScreen"), null, new PlainButton(link, () => Ctx.Router.Go(StoreRoute.Screens))));
 
@@ -617,9 +617,9 @@ namespace Cyvevio.App.UI.Store
             var c = ScreenContent.Of(s, s.Screens[index], Ctx.Thumbnails);
             var thumb = new ArtCard(CatalogStore.LocalPicture(c.Picture), null, null, null, false, 12) { View = { Width = 120, Height = 68 } };
             var text = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
-            text.Children.Add(StoreFonts.Label(CatalogStore.ScreenName(s, index), 12, StoreFonts.Regular, StoreTheme.Muted, maxLines: 1, alignment: Microsoft.UI.Xaml.TextAlignment.Left));
-            text.Children.Add(StoreFonts.Label(c.Title, 15, StoreFonts.Semibold, StoreTheme.Text, maxLines: 1, alignment: Microsoft.UI.Xaml.TextAlignment.Left));
-            text.Children.Add(StoreFonts.Label(c.Detail, 12, StoreFonts.Regular, c.IsStill ? StoreTheme.Still : StoreTheme.Live, maxLines: 1, alignment: Microsoft.UI.Xaml.TextAlignment.Left));
+            text.Children.Add(StoreFonts.Label(CatalogStore.ScreenName(s, index), 12, StoreFonts.Regular, StoreTheme.Muted, maxLines: 1, align: Microsoft.UI.Xaml.TextAlignment.Left));
+            text.Children.Add(StoreFonts.Label(c.Title, 15, StoreFonts.Semibold, StoreTheme.Text, maxLines: 1, align: Microsoft.UI.Xaml.TextAlignment.Left));
+            text.Children.Add(StoreFonts.Label(c.Detail, 12, StoreFonts.Regular, c.IsStill ? StoreTheme.Still : StoreTheme.Live, maxLines: 1, align: Microsoft.UI.Xaml.TextAlignment.Left));
 
             var grid = new Grid { ColumnSpacing = 14 };
             grid.ColumnDefinitions.Add(new() { Width = GridLength.Auto });

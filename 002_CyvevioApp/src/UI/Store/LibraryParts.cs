@@ -27,7 +27,7 @@ static class LibraryParts
     {
         Background = StoreTheme.Gold(), Padding = new Thickness(8, 3, 8, 3),
         VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left,
-        Child = StoreFonts.Label(L.S("badge.premium"), 10, StoreFonts.Bold, color: StoreTheme.GoldInk, charSpacing: 0.6, align: TextAlignment.Center),
+        Child = StoreFonts.Label(L.S("badge.premium"), 10, StoreFonts.Bold, color: StoreTheme.GoldInk, tracking: 0.6, align: TextAlignment.Center),
     });
 
     /// <summary>
@@ -38,7 +38,7 @@ static class LibraryParts
     {
         Background = StoreTheme.Brush(StoreTheme.WithAlpha(StoreTheme.Still, 0.15)), Padding = new Thickness(8, 3, 8, 3),
         VerticalAlignment = VerticalAlignment.Center,
-        Child = StoreFonts.Label(L.S("badge.free"), 10, StoreFonts.Bold, color: StoreTheme.Still, charSpacing: 0.6, align: TextAlignment.Center),
+        Child = StoreFonts.Label(L.S("badge.free"), 10, StoreFonts.Bold, color: StoreTheme.Still, tracking: 0.6, align: TextAlignment.Center),
     });
 
     /// <summary>Rounds the plate and the rim laid over it into capsules.</summary>

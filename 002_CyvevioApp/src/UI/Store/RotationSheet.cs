@@ -38,7 +38,7 @@ internal sealed class RotationSheet : Grid
    private readonly StoreContext _ctx;
 
    /// <summary>The playlist being edited.</summary>
-   private Stills.Playlist _p;
+   private Playlist _p;
 
    /// <summary>The screens it plays on, null for all of them.</summary>
    private IReadOnlyList<string>? _screens;
@@ -181,7 +181,7 @@ internal sealed class RotationSheet : Grid
       heading.Children.Add (RowLabel.Make (L.S (_editing ? "rotation.edit" : "rotation.new")));
       heading.Children.Add (StoreFonts.Label (
          Heading (entries), 32, StoreFonts.Heavy, StoreTheme.Text,
-         letterSpacingPct: -0.8,
+         tracking: -0.8,
          align: TextAlignment.Left
       ));
       _left.Children.Add (heading);
@@ -404,7 +404,7 @@ internal sealed class RotationSheet : Grid
          prefs.Children.Add (Group (L.S ("rotation.where"), where));
       }
 
-      prefs.Children.Add (Group (L.S ("rotation.every"), Stills.Playlist.IntervalChoices.Select (m =>
+      prefs.Children.Add (Group (L.S ("rotation.every"), Playlist.IntervalChoices.Select (m =>
          (UIElement) Chip (ImagesKit.IntervalLabel (m), _p.Minutes == m, () => _p = _p with { Minutes = m })
       ).ToList ()));
 

@@ -73,7 +73,7 @@ internal static class SettingsKit
         Padding = new Thickness(8, 3, 8, 3),
         Background = StoreTheme.Gold(),
         VerticalAlignment = VerticalAlignment.Center,
-        Child = StoreFonts.Label(L.S("badge.premium"), 10, StoreFonts.Bold, StoreTheme.GoldInk, letterSpacing: 0.6),
+        Child = StoreFonts.Label(L.S("badge.premium"), 10, StoreFonts.Bold, StoreTheme.GoldInk, tracking: 0.6),
     });
 
     public static PlainButton Switch(bool on, Action<bool> toggle, bool enabled = true)

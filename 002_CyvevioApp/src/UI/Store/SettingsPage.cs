@@ -52,7 +52,7 @@ sealed class SettingsPage : StorePageBase
 
         // The sidebar scrolls on its own: at 150% a long list runs off the bottom.
         var title = StoreFonts.Label(L.S("settings.title"), 30, StoreFonts.Heavy,
-            StoreTheme.Text, kerning: -0.6, align: TextAlignment.Left);
+            StoreTheme.Text, tracking: -0.6, align: TextAlignment.Left);
         title.Margin = new Thickness(10, 0, 0, 14);
         _sidebar.Children.Add(title);
 
@@ -390,7 +390,7 @@ sealed class SettingsPage : StorePageBase
         if (title is not null)
         {
             var heading = StoreFonts.Label(title.ToUpper(System.Globalization.CultureInfo.CurrentCulture), 12, StoreFonts.Bold,
-                StoreTheme.Muted, kerning: 1, align: TextAlignment.Left);
+                StoreTheme.Muted, tracking: 1, align: TextAlignment.Left);
             heading.Margin = new Thickness(4, 0, 0, 0);
             section.Children.Add(heading);
         }

@@ -3,6 +3,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using WColor = Windows.UI.Color;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Cyvevio.App.UI.Store;
 

@@ -209,7 +209,7 @@ internal sealed class StoreShell : UserControl
 		var label = StoreFonts.Label(text, 13, StoreFonts.Regular, StoreTheme.Text, maxLines: 2, align: TextAlignment.Left);
 		label.VerticalAlignment = VerticalAlignment.Center;
 		row.Children.Add(label);
-		var close = new PlainButton(StoreIcons.View(StoreIcon.Close, 11, muted: StoreTheme.Muted), () => _bannerHost.Children.Clear())
+		var close = new PlainButton(StoreIcons.View(StoreIcon.Close, 11, color: StoreTheme.Muted), () => _bannerHost.Children.Clear())
 		{
 			VerticalAlignment = VerticalAlignment.Center
 		};

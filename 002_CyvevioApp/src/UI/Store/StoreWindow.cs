@@ -332,7 +332,7 @@ internal sealed class StoreWindow : Window, IAppWindow
                     var grab_h = Math.Min(area.Height, height - y);
                     var grab = Grab(area.X, area.Y, grab_w, grab_h);
                     for (int gy = 0; gy < grab_h; gy++)
-                        Buffer.BlockCopy(grab, gy * grab_w * 4, pixels, ((y + gy) * width + x) * 4, grab_w * 4);
+                        System.Buffer.BlockCopy(grab, gy * grab_w * 4, pixels, ((y + gy) * width + x) * 4, grab_w * 4);
                 }
             // Screen grabs leave the alpha byte undefined, so every pixel is made opaque before
             // encoding.

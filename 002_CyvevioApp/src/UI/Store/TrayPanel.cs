@@ -292,7 +292,7 @@ internal sealed class TrayPanel : Grid, IUiSatellite
         run = () => { _ctx.Log($"tray panel: {title}"); inner(); };
         var column = new StackPanel { Spacing = 4, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         column.Children.Add(new FontIcon { Glyph = glyph, FontSize = 15, Foreground = StoreTheme.Brush(StoreTheme.Text)!, HorizontalAlignment = HorizontalAlignment.Center });
-        var label = StoreFonts.Label(title, 11, StoreFonts.Regular, StoreTheme.Text, textAlignment: TextAlignment.Center);
+        var label = StoreFonts.Label(title, 11, StoreFonts.Regular, StoreTheme.Text, align: TextAlignment.Center);
         label.HorizontalAlignment = HorizontalAlignment.Center;
         column.Children.Add(label);
         var plate = new Border

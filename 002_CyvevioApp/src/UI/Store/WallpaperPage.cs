@@ -378,7 +378,7 @@ internal sealed partial class WallpaperPage : StorePageBase
                 double v0 = current is Cyvevio.Core.Config.ConfigValue.Float f ? f.Value : fl.Default;
                 var head = new Grid();
                 head.Children.Add(label);
-                var shown = StoreFonts.Label(Format(v0, p.Step), 13, muted: LibraryParts.Secondary);
+                var shown = StoreFonts.Label(Format(v0, p.Step), 13, color: LibraryParts.Secondary);
                 shown.HorizontalAlignment = HorizontalAlignment.Right;
                 head.Children.Add(shown);
                 var slider = new ThinSlider(fl.Min, fl.Max, v0) { Margin = new Thickness(0, -6, 0, -6) };
@@ -663,7 +663,7 @@ internal sealed partial class WallpaperPage : StorePageBase
         var label = current != null ? LibraryParts.ScreenName(s, current) : L.S("rotation.where.all");
         var text = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
         text.Children.Add(LibraryParts.Centered(StoreIcons.View(StoreIcon.Screens, 15, 1.8, StoreTheme.Text)));
-        text.Children.Add(StoreFonts.Label(label, 13, muted: StoreTheme.Text));
+        text.Children.Add(StoreFonts.Label(label, 13, color: StoreTheme.Text));
         var pill = new PlainButton(new Border
         {
             Height = 40, Padding = new Thickness(14, 0, 14, 0), CornerRadius = new CornerRadius(20),
@@ -758,7 +758,7 @@ internal sealed partial class WallpaperPage : StorePageBase
         {
             var cell = new StackPanel { Spacing = 2 };
             cell.Children.Add(StoreFonts.Label(items[i].Item1, 11, StoreFonts.Regular, StoreTheme.Muted));
-            cell.Children.Add(StoreFonts.Label(items[i].Item2, 13, muted: StoreTheme.Text));
+            cell.Children.Add(StoreFonts.Label(items[i].Item2, 13, color: StoreTheme.Text));
             // Four items fill a two by two grid: index / 2 is the row and index % 2 the column.
             Grid.SetRow(cell, i / 2);
             Grid.SetColumn(cell, i % 2);

@@ -105,7 +105,7 @@ sealed class WallpaperPicker : Grid
         // width when single.
         for (int i = 0; i < 3; i++) head.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
 
-        var heading = Label(title, 20, Heavy, Text, letterSpacing: -0.4);
+        var heading = Label(title, 20, Heavy, StoreTheme.Text, tracking: -0.4);
         heading.VerticalAlignment = VerticalAlignment.Center;
         head.Children.Add(heading);
 
@@ -213,7 +213,7 @@ sealed class WallpaperPicker : Grid
             Margin = new(8), HorizontalAlignment = HorizontalAlignment.Right,
             VerticalAlignment = VerticalAlignment.Top,
             IsHitTestVisible = false,
-            Children = { new Ellipse { Fill = Brush(Text) }, check },
+            Children = { new Ellipse { Fill = Brush(StoreTheme.Text) }, check },
         };
         thumb.Children.Add(tick);
 
@@ -259,7 +259,7 @@ sealed class WallpaperPicker : Grid
         foreach (var (id, (ring, tick)) in _tiles)
         {
             bool on = _chosen.Contains(id);
-            ring.Stroke = Brush(on ? Text : White(0.08));
+            ring.Stroke = Brush(on ? StoreTheme.Text : White(0.08));
             ring.StrokeThickness = on ? 3 : 1;
             tick.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
         }

@@ -13,7 +13,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
-using Cyvevio.App.Premium;
+using static Cyvevio.App.Premium;
 using Cyvevio.Core.Package;
 
 namespace Cyvevio.App.UI.Store.Onboarding;
@@ -55,7 +55,7 @@ internal sealed class OnboardingFlow : Grid, IUiSatellite
     bool? _wasPremium;
     readonly Dictionary<string, string> _stills;
     readonly HashSet<string> _stillsAsked = [];
-    DispatcherQueueTimer _settleTimer;
+    Microsoft.UI.Dispatching.DispatcherQueueTimer _settleTimer;
     /// <summary>What is currently on the backdrop, kept across redraws so the picture fades.</summary>
     Grid _media;
     string _mediaKey;           // style|pick: redraw only when one of them changes
