@@ -77,7 +77,7 @@ internal static class CatalogStore
         {
             return (BadgeKind.Premium, null, null);
         }
-        return (item.Premium ? BadgeKind.Premium : BadgeKind.New, null, null);
+        return (item.Premium ? BadgeKind.Premium : BadgeKind.Free, null, null);
     }
 
     /// <summary>A dictionary word title-cased for a heading.</summary>

@@ -175,7 +175,7 @@ static class ImagesKit
     /// A filter chip rather than a segment of a joined control, so they look right
     /// on their own and wrap on a narrow window.
     public static PlainButton Chip(string title, bool on, Action click, double height = 36, double padding = 15,
-        double fontSize = 13, bool enabled = true)
+        double fontSize = 13, bool enabled = true, double? radius = null)
     {
         var label = StoreFonts.Label(title, fontSize, on ? StoreFonts.Bold : StoreFonts.Regular,
             on ? StoreTheme.Ink : StoreTheme.Rgb(227, 230, 235));
@@ -184,7 +184,7 @@ static class ImagesKit
         {
             Height = height,
             Padding = new Thickness(padding, 0, padding, 0),
-            CornerRadius = new CornerRadius(height / 2),
+            CornerRadius = new CornerRadius(radius ?? height / 2),
             Background = StoreTheme.Brush(on ? StoreTheme.Text : StoreTheme.White(0.08)),
             Child = label,
         };

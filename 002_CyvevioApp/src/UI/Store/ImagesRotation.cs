@@ -58,7 +58,7 @@ internal static class RotationCards
             row.Children.Add(stop);
 
             cards.Add(Rim.Over(new Border { Padding = new Thickness(12), CornerRadius = new CornerRadius(18), Background = StoreTheme.Brush(StoreTheme.Card), Child = row },
-                StoreTheme.White(0.06)));
+                StoreTheme.White(0.06), 18));
         }
         return cards;
     }

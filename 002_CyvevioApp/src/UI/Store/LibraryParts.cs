@@ -46,7 +46,7 @@ static class LibraryParts
     {
         // Rounds the plate before the rim is laid over it.
         Capsule.Round(plate);
-        var grow = Rim.Over(plate, rim);
+        var grow = Rim.Over(plate, rim, 0);
         // The rim is taken as the second child of the returned grid and needs its own rounding to
         // match the plate.
         Capsule.Round((Border)grow.Children[1]);

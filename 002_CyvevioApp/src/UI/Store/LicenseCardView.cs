@@ -59,7 +59,7 @@ internal sealed class LicenseCardView : Grid
 
         var (codeField, code) = SettingsKit.GlassField(L.S("settings.premium.licenseCode"));
         _code = code;
-        _activate = SettingsKit.Panel(L.S("settings.premium.activate"), Activate, affirm: true, height: 38);
+        _activate = SettingsKit.Panel(L.S("settings.premium.activate"), Activate, primary: true, height: 38);
         _code.TextChanged += (_, _) => Enable();
         SettingsKit.OnSubmit(_code, Activate);
         var codeRow = new Grid { ColumnSpacing = 8 };
@@ -163,7 +163,7 @@ internal sealed class LicenseCardView : Grid
                 var deactivate = SettingsKit.Panel(L.S("win.premium.deactivate"),
                     () => SettingsKit.Confirm(_ctx, L.S("store.license.deactivate.title"),
                         L.S("store.license.deactivate.body"), L.S("win.premium.deactivate"),
-                        () => _ctx.Actions.Deactivate(), danger: true),
+                        () => _ctx.Actions.Deactivate(), destructive: true),
                     height: 38);
                 deactivate.IsEnabled = !p.Busy;
                 ToolTipService.SetToolTip(deactivate, L.S("win.premium.deactivate.help"));

@@ -150,12 +150,12 @@ internal sealed class MyImagesPage : StorePageBase
                 _selection.AddRange((Ctx.State?.Images ?? Array.Empty<UiImage>()).Select(i => i.Id));
                 Repaint();
             }));
-            buttons.Children.Add(ImagesKit.BarButton(L.S("images.done"), () => SetSelecting(false), accent: true));
+            buttons.Children.Add(ImagesKit.BarButton(L.S("images.done"), () => SetSelecting(false), primary: true));
         }
         else
         {
-            buttons.Children.Add(ImagesKit.BarButton(ImagesKit.IconText(StoreIcon.Plus, L.S("images.add")), PickImages, accessibility: L.S("images.add")));
-            buttons.Children.Add(ImagesKit.BarButton(L.S("images.select"), () => SetSelecting(true), accent: true));
+            buttons.Children.Add(ImagesKit.BarButton(ImagesKit.IconText(StoreIcon.Plus, L.S("images.add"), 13, 2.4), PickImages, name: L.S("images.add")));
+            buttons.Children.Add(ImagesKit.BarButton(L.S("images.select"), () => SetSelecting(true), primary: true));
         }
         _headerButtons.Children.Add(buttons);
     }
@@ -398,7 +398,7 @@ internal sealed class MyImagesPage : StorePageBase
         if (_selection.Count > 1)
         {
             row.Children.Add(ImagesKit.BarButton(ImagesKit.IconText(StoreIcon.Rotate, L.S("images.action.rotate"), 15, 2.2, 13, true, StoreTheme.Ink),
-                OpenRotation, accent: true, accessibility: L.S("images.action.rotate")));
+                OpenRotation, primary: true, name: L.S("images.action.rotate")));
             if (s.Screens.Count > 1)
             {
                 row.Children.Add(ImagesKit.BarButton(L.S("images.action.spread"), () =>
@@ -413,7 +413,7 @@ internal sealed class MyImagesPage : StorePageBase
         }
         else
         {
-            row.Children.Add(ImagesKit.BarButton(L.S("images.action.use"), UseFirst, accent: true));
+            row.Children.Add(ImagesKit.BarButton(L.S("images.action.use"), UseFirst, primary: true));
         }
 
         var trash = new Grid { Width = 40, Height = 40 };

@@ -160,14 +160,14 @@ internal sealed class PremiumPage : StorePageBase
             // Codes are shown and sent in upper case, at no more than 40 characters.
             _coupon.CharacterCasing = CharacterCasing.Upper;
             _coupon.MaxLength = 40;
-            _applyCoupon = SettingsKit.Panel(L.S("win.paywall.coupon.apply"), ApplyCoupon, prominent: false, height: 38);
+            _applyCoupon = SettingsKit.Panel(L.S("win.paywall.coupon.apply"), ApplyCoupon, primary: false, height: 38);
             _coupon.TextChanged += (_, _) => Enable();
             SettingsKit.OnSubmit(_coupon, ApplyCoupon);
             _couponRow = FieldRow(couponField, _applyCoupon);
 
             var (codeField, code) = SettingsKit.GlassField(L.S("settings.premium.licenseCode"));
             _code = code;
-            _activate = SettingsKit.Panel(L.S("settings.premium.activate"), Activate, prominent: true, height: 38);
+            _activate = SettingsKit.Panel(L.S("settings.premium.activate"), Activate, primary: true, height: 38);
             _code.TextChanged += (_, _) => Enable();
             SettingsKit.OnSubmit(_code, Activate);
             _codeRow = FieldRow(codeField, _activate);
@@ -401,7 +401,7 @@ internal sealed class PremiumPage : StorePageBase
             _showCoupon = !_showCoupon;
             Render(_last);
             if (_showCoupon) _coupon.Focus(FocusState.Programmatic);
-        }, fontSize: 13));
+        }, size: 13));
         var haveCode = SettingsKit.Link(L.S("store.premium.haveCode"), () =>
         {
             _showCode = !_showCode;

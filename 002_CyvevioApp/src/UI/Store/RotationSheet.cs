@@ -89,11 +89,11 @@ internal sealed class RotationSheet : Grid
          CornerRadius = new (30)
       };
       panel.Children.Add (body);
-      Grid card = Rim.Over (panel, StoreTheme.White (0.12), radius: 30);
+      Grid card = Rim.Over (panel, StoreTheme.White (0.12), cornerRadius: 30);
       card.HorizontalAlignment = HorizontalAlignment.Stretch;
       card.VerticalAlignment = VerticalAlignment.Stretch;
 
-      Grid sheet = StoreShadow.Wrap (card, StoreTheme.Black (0.6), blur: 50, y: 40, radius: 30);
+      Grid sheet = StoreShadow.Wrap (card, StoreTheme.Black (0.6), radius: 50, y: 40, cornerRadius: 30);
       sheet.Margin = new (72, 64, 72, 64);
       Children.Add (sheet);
 
@@ -137,7 +137,7 @@ internal sealed class RotationSheet : Grid
       // stays empty and the sheet keeps its plain background.
       if (entries.FirstOrDefault () is { Picture: { } primary } && System.IO.File.Exists (primary))
       {
-         Image backdrop = ImagesKit.Photo (primary, blurPx: 24);
+         Image backdrop = ImagesKit.Photo (primary, decodeWidth: 24);
          backdrop.Opacity = 0.9;
          // Scaled up from the centre so the blurred, soft edges of the image fall outside the
          // sheet.
@@ -248,11 +248,11 @@ internal sealed class RotationSheet : Grid
       for (int i = front.Count - 1; i >= 0; i--)
       {
          (double X, double Y, double W, double H, double Angle, double Opacity) slot = slots [i];
-         Grid inner = ImagesKit.Clipped (ImagesKit.Picture (front [i], px: 760), 16, StoreTheme.White (0.1), stroke: 1);
+         Grid inner = ImagesKit.Clipped (ImagesKit.Picture (front [i], decodeWidth: 760), 16, StoreTheme.White (0.1), rimWidth: 1);
          inner.Width = slot.W;
          inner.Height = slot.H;
 
-         Grid thumb = StoreShadow.Wrap (inner, StoreTheme.Black (0.5), blur: 30, y: 24, radius: 16);
+         Grid thumb = StoreShadow.Wrap (inner, StoreTheme.Black (0.5), radius: 30, y: 24, cornerRadius: 16);
          thumb.Width = slot.W;
          thumb.Height = slot.H;
          thumb.Opacity = slot.Opacity;
@@ -275,8 +275,8 @@ internal sealed class RotationSheet : Grid
    /// </summary>
    private FrameworkElement Thumb (StoreEntry e, bool first)
    {
-      Grid inner = ImagesKit.Clipped (ImagesKit.Picture (e, px: 168), 10,
-                                           first ? StoreTheme.Text : Microsoft.UI.Colors.Transparent, stroke: 2);
+      Grid inner = ImagesKit.Clipped (ImagesKit.Picture (e, decodeWidth: 168), 10,
+                                           first ? StoreTheme.Text : Microsoft.UI.Colors.Transparent, rimWidth: 2);
       inner.Width = 84;
       inner.Height = 52;
       ToolTipService.SetToolTip (inner, e.Title);
@@ -372,10 +372,10 @@ internal sealed class RotationSheet : Grid
       WallpaperPicker.Show (
          _ctx, L.S ("rotation.add"),
          WallpaperPicker.RotationSections (State, _ctx),
-         multi: true,
-         initial: _p.Items,
-         locked: e => !premium && (!e.IsStill || e.Locked),
-         done: ids => { _p = _p with { Items = ids.ToList () }; Build (); }
+         multiple: true,
+         chosen: _p.Items,
+         premium: e => !premium && (!e.IsStill || e.Locked),
+         onDone: ids => { _p = _p with { Items = ids.ToList () }; Build (); }
       );
    }
 
@@ -458,12 +458,12 @@ internal sealed class RotationSheet : Grid
       { spacer.VerticalAlignment = VerticalAlignment.Center; }
 
       PlainButton cancel = ImagesKit.Chip (L.S ("rotation.cancel"), on: false, Close,
-                                            height: 48, radius: 22, pad: 13, clickable: true);
+                                            height: 48, radius: 22, padding: 13, enabled: true);
       Grid.SetColumn (cancel, 1);
       actions.Children.Add (cancel);
 
       PlainButton go = ImagesKit.Chip (L.S (_editing ? "rotation.save" : "rotation.start"), on: true, Start,
-                                        height: 48, radius: 24, pad: 14, clickable: _p.Items.Count >= 2);
+                                        height: 48, radius: 24, padding: 14, enabled: _p.Items.Count >= 2);
       Grid.SetColumn (go, 2);
       actions.Children.Add (go);
 
@@ -482,7 +482,7 @@ internal sealed class RotationSheet : Grid
    /// </summary>
    private PlainButton Chip (string title, bool on, Action set)
       => ImagesKit.Chip (title, on, () => { set (); BuildRight (); },
-                          height: 36, radius: 15, pad: 13);
+                          height: 36, radius: 15, padding: 13);
 
    private static StackPanel Group (string title, IReadOnlyList<UIElement> chips)
    {

@@ -129,9 +129,9 @@ internal sealed class ScheduleEditor : StackPanel
         // entries.
         bool premium = s.Premium.IsPremium;
         var id = entry.Id;
-        WallpaperPicker.Show(_ctx, L.S("picker.schedule"), WallpaperPicker.ScheduleSections(s, _ctx), multi: false,
-            selected: [entry.WallpaperId], locked: e => e.Locked && !premium,
-            commit: ids =>
+        WallpaperPicker.Show(_ctx, L.S("picker.schedule"), WallpaperPicker.ScheduleSections(s, _ctx), multiple: false,
+            chosen: [entry.WallpaperId], premium: e => e.Locked && !premium,
+            onDone: ids =>
             {
                 // Single-select; an empty result leaves the entry as it was.
                 var w = ids.FirstOrDefault();

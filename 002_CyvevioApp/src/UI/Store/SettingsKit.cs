@@ -186,7 +186,7 @@ internal static class SettingsKit
         // An empty placeholder would give the box an empty accessible name, so none is set.
         if (placeholder.Length > 0) AutomationProperties.SetName(box, placeholder);
         box.SelectionHighlightColor = StoreTheme.Brush(StoreTheme.Rgb(58, 110, 216));
-        StoreFonts.Style(box, size);
+        StoreFonts.Style(box, size, StoreFonts.Regular);
         return box;
     }
 
@@ -207,7 +207,7 @@ internal static class SettingsKit
         var track = new Border { Height = 4, CornerRadius = new CornerRadius(2), Background = StoreTheme.Brush(StoreTheme.White(0.15)), VerticalAlignment = VerticalAlignment.Center };
         var fill = new Border { Height = 4, CornerRadius = new CornerRadius(2), Background = StoreTheme.Brush(StoreTheme.Text), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center };
         var knob = new Ellipse { Width = 16, Height = 16, Fill = StoreTheme.Brush(Colors.White), HorizontalAlignment = HorizontalAlignment.Left };
-        var knobHost = StoreShadow.Wrap(knob, StoreTheme.Black(0.4), blur: 4, offsetY: 2, spread: 8);
+        var knobHost = StoreShadow.Wrap(knob, StoreTheme.Black(0.4), radius: 4, y: 2, cornerRadius: 8);
         knobHost.HorizontalAlignment = HorizontalAlignment.Left;
         g.Children.Add(track);
         g.Children.Add(fill);
@@ -320,7 +320,7 @@ internal static class SettingsKit
         }, StoreTheme.White(0.10), 20);
         card.HorizontalAlignment = HorizontalAlignment.Center;
         card.VerticalAlignment = VerticalAlignment.Center;
-        scrim.Children.Add(StoreShadow.Wrap(card, StoreTheme.Black(0.5), blur: 30, offsetY: 20, spread: 20));
+        scrim.Children.Add(StoreShadow.Wrap(card, StoreTheme.Black(0.5), radius: 30, y: 20, cornerRadius: 20));
         (scrim.Children[0] as FrameworkElement).HorizontalAlignment = HorizontalAlignment.Center;
         (scrim.Children[0] as FrameworkElement).VerticalAlignment = VerticalAlignment.Center;
         // Escape is caught only once focus is inside the scrim, because KeyDown bubbles up from

@@ -983,7 +983,7 @@ sealed class SettingsPage : StorePageBase
                 StoreFonts.Label(count == 1 ? L.S("images.count.one") : L.F("images.count.many", count), 12, StoreFonts.Regular, StoreTheme.Soft, align: TextAlignment.Left)),
             Row(L.S("settings.storage.wipe"), L.S("settings.storage.wipe.help"),
                 SettingsKit.Panel(L.S("settings.storage.wipe"), () =>
-                    SettingsKit.Confirm(Ctx, L.S("settings.storage.wipe.confirm"), L.S("settings.storage.wipe.help"), L.S("settings.storage.wipe"), () => Ctx.Actions.RemoveDownloaded(), danger: true), height: 38))));
+                    SettingsKit.Confirm(Ctx, L.S("settings.storage.wipe.confirm"), L.S("settings.storage.wipe.help"), L.S("settings.storage.wipe"), () => Ctx.Actions.RemoveDownloaded(), destructive: true), height: 38))));
     }
 
     void About(UiState s)

@@ -7,5 +7,5 @@ internal enum StoreIcon
     /// <summary>
     /// Each member names one glyph the window draws.
     /// </summary>
-    Rotate, Sliders, Upload, CloudOff, Copy, Grid, Video, Devices
+    Rotate, Sliders, Upload, CloudOff, Copy, Grid, Video, Devices, Star, GemStroke, PlanCircle
 }

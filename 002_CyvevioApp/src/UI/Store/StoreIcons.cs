@@ -39,6 +39,9 @@ internal static class StoreIcons
             StoreIcon.Close => "M6 6l12 12M18 6L6 18",
             StoreIcon.Rotate => "M4 12a8 8 0 0 1 14-5.3L20 9M20 4v5h-5M20 12a8 8 0 0 1-14 5.3L4 15M4 20v-5h5",
             StoreIcon.Sliders => "M4 7h10M18 7h2M4 17h4M12 17h8M16 5v4M10 15v4",
+            StoreIcon.Star => "M12 3.1L14.41 9.28L21.04 9.66L15.9 13.87L17.58 20.29L12 16.7L6.42 20.29L8.1 13.87L2.96 9.66L9.59 9.28z",
+            StoreIcon.GemStroke => "M7 4h10l4 5-9 11L3 9zM3 9h18M10 4L8 9l4 11 4-11-2-5",
+            StoreIcon.PlanCircle => "M12 3a9 9 0 1 0 0.01 0z",
             _ => "",
         };
 

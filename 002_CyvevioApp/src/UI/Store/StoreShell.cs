@@ -107,7 +107,7 @@ internal sealed class StoreShell : UserControl
 	/// one page.
 	/// </summary>
 	private static string Key(StoreRoute r) =>
-		r.Section is StoreSection.Editor or StoreSection.Share ? $"{r.Section}:{r.Arg}" : r.Section.ToString();
+		r.Section is StoreSection.Wallpaper or StoreSection.Record ? $"{r.Section}:{r.Arg}" : r.Section.ToString();
 
 	private void Show(StoreRoute route)
 	{

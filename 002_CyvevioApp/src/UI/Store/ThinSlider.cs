@@ -32,7 +32,7 @@ internal sealed class ThinSlider : Grid
             Width = 16, Height = 16,
             Fill = StoreTheme.Brush(StoreTheme.White(1)),
         };
-        _knob = StoreShadow.Wrap(thumb, StoreTheme.Black(0.4), 4, offsetY: 2);
+        _knob = StoreShadow.Wrap(thumb, StoreTheme.Black(0.4), 4, y: 2, cornerRadius: 8);
         _knob.HorizontalAlignment = HorizontalAlignment.Left;
         _knob.VerticalAlignment = VerticalAlignment.Center;
         _knob.RenderTransform = _knobMove; // translate, not left-margin arithmetic

@@ -111,7 +111,7 @@ internal sealed class TopBar : Grid
         // The shadow wraps the whole glass stack and uses the same 21 corner radius as the fill
         // and the ring, so the three layers line up.
         _capsuleHost = StoreShadow.Wrap(_capsuleGlass, StoreTheme.Black(CapsuleShadow),
-            radius: 15, offsetY: 8, corner: 21);
+            radius: 15, y: 8, cornerRadius: 21);
         _capsuleHost.HorizontalAlignment = HorizontalAlignment.Center;
         _capsuleHost.VerticalAlignment = VerticalAlignment.Top;
         // A 43 offset from the top of the 106-high bar places the capsule inside the 84-high row
@@ -183,7 +183,7 @@ internal sealed class TopBar : Grid
         // The shadow fades to zero alpha once the bar is solid, since the opaque fade behind it
         // takes over separating the capsule from the content.
         StoreShadow.Set(_capsuleHost, StoreTheme.Black(solid ? 0 : CapsuleShadow),
-            radius: 15, offsetY: 8);
+            radius: 15, y: 8);
         Rebuild();
     }
 
@@ -271,7 +271,7 @@ internal sealed class TopBar : Grid
         if (_route.Section == StoreSection.Home)
             _right.Children.Add(StoreButtons.RoundGlass(StoreIcon.Search, L.S("store.search"),
                 () => { _ctx.Router.PendingSearch = ""; _ctx.Router.Go(StoreRoute.Explore); }, 42,
-                strokeWidth: 2, materialTint: materialTint));
+                stroke: 2, fill: materialTint));
 
         // On the screens page the screens button becomes a solid pill with
         // an icon and the screen count.
@@ -294,13 +294,13 @@ internal sealed class TopBar : Grid
         }
         else
             _right.Children.Add(StoreButtons.RoundGlass(StoreIcon.Screens, L.S("store.screens.title"),
-                () => _ctx.Router.Go(StoreRoute.Screens), 42, strokeWidth: 1.8, materialTint: materialTint));
+                () => _ctx.Router.Go(StoreRoute.Screens), 42, stroke: 1.8, fill: materialTint));
         _right.Children.Add(StoreButtons.Gold(StoreRoute.Title(StoreSection.Premium),
             () => _ctx.Router.Go(StoreRoute.Premium), 42));
         _right.Children.Add(StoreButtons.RoundGlass(StoreIcon.Gear, L.S("settings.title"),
             () => _ctx.Router.Go(StoreRoute.Settings(SettingsSection.General)), 42,
-            strokeWidth: _route.IsSettings ? 1.9 : 1.8, materialTint: materialTint,
-            selected: _route.IsSettings));
+            stroke: _route.IsSettings ? 1.9 : 1.8, fill: materialTint,
+            active: _route.IsSettings));
 
         foreach (FrameworkElement now in _right.Children.OfType<FrameworkElement>())
             Interactive.Add(now);

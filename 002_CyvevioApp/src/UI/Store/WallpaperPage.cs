@@ -348,7 +348,7 @@ internal sealed partial class WallpaperPage : StorePageBase
             Background = material, Child = content
         };
         return StoreShadow.Wrap(Rim.Over(frame, StoreTheme.White(0.12), 24), StoreTheme.Black(0.35),
-            blur: 25, dx: 20, dy: 24);
+            radius: 25, x: 20, y: 24, cornerRadius: 24);
     }
 
     FrameworkElement Control(string id, Cyvevio.Core.Config.ConfigParameter p, System.Action changed)
@@ -625,7 +625,7 @@ internal sealed partial class WallpaperPage : StorePageBase
         bool starred = installed && entry.Starred;
         // At most five starred wallpapers; an already starred one can always be unstarred.
         bool full = !starred && s.Wallpapers.Count(w => w.Starred) >= 5;
-        var glyph = StoreIcons.View(starred ? StoreIcon.Liked : StoreIcon.Like, 19, 2,
+        var glyph = StoreIcons.View(starred ? StoreIcon.HeartFill : StoreIcon.Heart, 19, 2,
             starred ? StoreTheme.Rgb(255, 107, 128) : StoreTheme.Text);
         var core = LibraryParts.Centered(glyph);
         var circle = new Grid { Width = 42, Height = 42 };
