@@ -58,8 +58,8 @@ internal static class CatalogStore
     {
         WallpaperType.Video => MediumFilter.Video,
         WallpaperType.Web => MediumFilter.Web,
-        WallpaperType.Scene => MediumFilter.Scene,
-        _ => MediumFilter.Picture,
+        WallpaperType.Hlsl or WallpaperType.Metal => MediumFilter.Shader,
+        _ => MediumFilter.Image,
     };
 
     /// <summary>The one status label a card shows, at a glance: on the screen, a
@@ -137,7 +137,7 @@ internal static class CatalogStore
         var byRecency = items.Select((item, i) => (item, i))
             .OrderByDescending(x => x.item.Created ?? DateTimeOffset.MinValue).ThenBy(x => x.i)
             .Select(x => x.item).ToList();
-        return order == CatalogSort.Popularity
+        return order == CatalogSort.Popular
             ? byRecency.Select((item, i) => (item, i)).OrderByDescending(x => x.item.Installs).ThenBy(x => x.i)
                 .Select(x => x.item).ToList()
             : byRecency;

@@ -535,9 +535,9 @@ internal sealed class ExplorePage : StorePageBase
                     return false;
                 case Kind.Still when !i.IsStill:
                     return false;
-                // Music here means items in the Anime or Gaming category; any other category, or
-                // none, is left out.
-                case Kind.Music when i.Category is not (CatalogCategory.Anime or CatalogCategory.Gaming):
+                // Music here means items in the Music or AudioReactor category; any other category,
+                // or none, is left out.
+                case Kind.Music when i.Category is not (CatalogCategory.Music or CatalogCategory.AudioReactor):
                     return false;
             }
 

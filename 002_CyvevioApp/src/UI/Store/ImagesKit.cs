@@ -33,7 +33,7 @@ static class ImagesKit
     /// </summary>
     public static List<StoreEntry> Installed(UiState s, StoreContext ctx)
         => s.Wallpapers.Where(w => !UserImageStore.IsUserImage(w.Id))
-            .Select(w => new StoreEntry(w.Id, w.Title, false, w.Type == WallpaperType.Gif,
+            .Select(w => new StoreEntry(w.Id, w.Title, false, w.Type == WallpaperType.Image,
                 w.Locked, w.Thumbnail ?? ctx.Thumbnails.GetValueOrDefault(w.Id), 0, 0))
             .ToList();
 

@@ -489,8 +489,8 @@ internal sealed class LibraryPage : StorePageBase
 
         var filtered = all.Where(w => _filter switch
         {
-            Filter.Live => w.Type != Cyvevio.Core.Package.WallpaperType.Still,
-            Filter.Still => w.Type == Cyvevio.Core.Package.WallpaperType.Still,
+            Filter.Live => w.Type != Cyvevio.Core.Package.WallpaperType.Image,
+            Filter.Still => w.Type == Cyvevio.Core.Package.WallpaperType.Image,
             _ => true
         }).ToList();
 

@@ -463,7 +463,7 @@ internal sealed class MyImagesPage : StorePageBase
 
     private void RenderEmpty(UiState s)
     {
-        var photos = s.Catalog.Items.Where(i => i.Type == Cyvevio.Core.Package.WallpaperType.Still && i.ThumbUrl is not null).ToList();
+        var photos = s.Catalog.Items.Where(i => i.Type == Cyvevio.Core.Package.WallpaperType.Image && i.ThumbUrl is not null).ToList();
         // Still images with thumbnails are preferred. If there are fewer than three, any catalog
         // items with thumbnails are used, capped at three.
         var picks = (photos.Count >= 3 ? photos : s.Catalog.Items.Where(i => i.ThumbUrl is not null).ToList()).Take(3).ToList();
@@ -637,7 +637,7 @@ internal sealed class MyImagesPage : StorePageBase
         await Press(L.S("rotation.editAction"), 1200);
         await Press(L.S("rotation.add"), 1200);
         Report($"picker open: {Overlays().OfType<WallpaperPicker>().Any()}");
-        if (Ctx.State?.Wallpapers.FirstOrDefault(w => w.Type != Cyvevio.Core.Package.WallpaperType.Still) is { } added) await Press(added.Title, 500);
+        if (Ctx.State?.Wallpapers.FirstOrDefault(w => w.Type != Cyvevio.Core.Package.WallpaperType.Image) is { } added) await Press(added.Title, 500);
         await Press(L.S("picker.done"), 1000);
         await Press(L.S("rotation.save"), 2000);
         Report("after save with a live item");

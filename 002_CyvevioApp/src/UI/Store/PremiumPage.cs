@@ -295,8 +295,8 @@ internal sealed class PremiumPage : StorePageBase
         Render(premium);
     }
 
-    private Rail CurrentRail(UiPremium? p) => _rail ?? p?.DefaultRail ?? Rail.Pix;
-    private string RailText(UiPremium? p, string key) => L.S(CurrentRail(p) == Rail.Stripe ? key + ".usd" : key);
+    private Rail CurrentRail(UiPremium? p) => _rail ?? p?.DefaultRail ?? Rail.Brl;
+    private string RailText(UiPremium? p, string key) => L.S(CurrentRail(p) == Rail.Usd ? key + ".usd" : key);
 
     private void Render(UiPremium? p)
     {
@@ -347,11 +347,11 @@ internal sealed class PremiumPage : StorePageBase
 
         // The payment rail: Stripe cards against Pix. The choice is remembered
         // for as long as the page lives.
-        var rails = SettingsKit.Link(L.S(rail == Rail.Stripe ? "paywall.rail.toBRL" : "paywall.rail.toUSD"), () =>
+        var rails = SettingsKit.Link(L.S(rail == Rail.Usd ? "paywall.rail.toBRL" : "paywall.rail.toUSD"), () =>
         {
             // The flip is based on the rail this card was built with. _rail stays null until the
             // first switch, and until then the state's default rail, or Pix, is used.
-            _rail = rail == Rail.Pix ? Rail.Stripe : Rail.Pix;
+            _rail = rail == Rail.Brl ? Rail.Usd : Rail.Brl;
             // A quote from the other rail must go, or Buy would charge it.
             Ctx.Actions.ClearPremiumMessage();
             Render(_last);
@@ -430,7 +430,7 @@ internal sealed class PremiumPage : StorePageBase
                                            0, 1, TextAlignment.Left));
         // Either a Stripe checkout URL or the Stripe rail selects the USD wording, so a Stripe
         // session is never described as Pix.
-        bool usd = p.PendingCheckoutUrl?.Contains("stripe.com", StringComparison.OrdinalIgnoreCase) == true || CurrentRail(p) == Rail.Stripe;
+        bool usd = p.PendingCheckoutUrl?.Contains("stripe.com", StringComparison.OrdinalIgnoreCase) == true || CurrentRail(p) == Rail.Usd;
         text.Children.Add(SettingsKit.Wrap(L.S(usd ? "win.paywall.waiting.body.usd" : "win.paywall.waiting.body"), 13, StoreTheme.Soft));
         Grid.SetColumn(text, 1);
         row.Children.Add(text);
@@ -512,7 +512,7 @@ internal sealed class PremiumPage : StorePageBase
     // the marketing page.
     internal static string CouponPrice(Rail rail, int percent)
     {
-        int full = rail == Rail.Stripe ? 899 : 2490;
+        int full = rail == Rail.Usd ? 899 : 2490;
         // Worked example: 899 cents at 15% is 899 * 85 / 100.0 = 764.15, which rounds to 764 and
         // shows as "US$ 7.64". Half-cent results round away from zero.
         int discounted = (int)Math.Round(full * (100 - percent) / 100.0, MidpointRounding.AwayFromZero);
@@ -521,7 +521,7 @@ internal sealed class PremiumPage : StorePageBase
         string cents = L.Language.StartsWith("pt", StringComparison.Ordinal) ? "," : ".";
         // The cents are always padded to two digits, so 700 shows as "7.00" (or "7,00"), never
         // "7.0".
-        return (rail == Rail.Stripe ? "US$ " : "R$ ") + $"{discounted / 100}{cents}{discounted % 100:00}";
+        return (rail == Rail.Usd ? "US$ " : "R$ ") + $"{discounted / 100}{cents}{discounted % 100:00}";
     }
 
     // The wall shows the catalogue's most-installed wallpapers, falling back

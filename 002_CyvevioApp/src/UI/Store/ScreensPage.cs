@@ -287,7 +287,7 @@ internal sealed class ScreensPage : StorePageBase
             var single = EntryInfo.Find(s, info.PictureId);
             // Customize is offered only for built-in wallpapers that are not user images or canvas
             // types.
-            if (single is { UserImage: false } && single.Type != WallpaperType.Canvas)
+            if (single is { UserImage: false } && single.Type != WallpaperType.Image)
                 actions.Children.Add(LibraryParts.CapsuleButton(L.S("store.customize"), () => Ctx.Router.Go(StoreRoute.Wallpaper(single.Id)), false, 38, 13));
             actions.Children.Add(LibraryParts.CapsuleButton(L.S("store.screens.more"), () => Ctx.Router.Go(StoreRoute.Library), true, 38, 13));
         }

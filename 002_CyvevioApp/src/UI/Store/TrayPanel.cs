@@ -252,7 +252,7 @@ internal sealed class TrayPanel : Grid, IUiSatellite
         var wall = s.Wallpapers.FirstOrDefault(x => x.Id == id) ?? s.Lineup?.FirstOrDefault(x => x.Id == id);
         // An id found in neither list still gets a card: the id itself stands in for the title,
         // and only a thumbnail handed over by the tray can fill the picture.
-        return (wall?.Title ?? id, wall == null ? Thumb(id, null) : Thumb(wall.Id, wall.Thumbnail), wall?.Type == Cyvevio.Core.Package.WallpaperType.Still);
+        return (wall?.Title ?? id, wall == null ? Thumb(id, null) : Thumb(wall.Id, wall.Thumbnail), wall?.Type == Cyvevio.Core.Package.WallpaperType.Image);
     }
 
     /// <summary>One row per screen: its thumbnail, its name, what it shows and whether that is live or still.</summary>

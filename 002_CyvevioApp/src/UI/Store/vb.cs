@@ -27,7 +27,7 @@ internal sealed record EntryInfo(
     bool UserImage,
     UiWallpaper? Wallpaper)
 {
-    public bool IsStill => Type == WallpaperType.StillImage;
+    public bool IsStill => Type == WallpaperType.Image;
 
     /// <summary>Resolves a wallpaper, lineup or still id.</summary>
     public static EntryInfo? Find(UiState? s, string id)
@@ -41,7 +41,7 @@ internal sealed record EntryInfo(
             return new EntryInfo(w.Id, w.Title, w.Type, w.Thumbnail, false, w);
         var i = s.Images?.FirstOrDefault(x => x.Id == id);
         if (i is not null)
-            return new EntryInfo(i.Id, i.Title, WallpaperType.StillImage, i.Path, true, null);
+            return new EntryInfo(i.Id, i.Title, WallpaperType.Image, i.Path, true, null);
         return null;
     }
     /// <summary>

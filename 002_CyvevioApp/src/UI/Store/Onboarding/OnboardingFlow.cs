@@ -701,7 +701,7 @@ internal sealed class OnboardingFlow : Grid, IUiSatellite
         t.TextAlignment = TextAlignment.Center;
         t.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = p?.Title ?? "", FontWeight = StoreFonts.Semibold, Foreground = StoreTheme.Brush(StoreTheme.Text) });
         // Labels are lowercased to sit mid-line after the title.
-        string kind = L.S(p is { Type: WallpaperType.Still } ? "store.detail.type.still" : "store.detail.type.live").ToLowerInvariant();
+        string kind = L.S(p is { Type: WallpaperType.Image } ? "store.detail.type.still" : "store.detail.type.live").ToLowerInvariant();
         string premium = L.S(IsPremiumPick(p) ? "badge.premium" : "badge.free").ToLowerInvariant();
         t.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = $" · {kind} · {premium}", Foreground = StoreTheme.Brush(StoreTheme.White(.65)) });
         return t;
@@ -1167,7 +1167,7 @@ internal sealed class OnboardingFlow : Grid, IUiSatellite
     PlainButton BuyButton(bool busy)
     {
         // The Checkout rail uses its own button text.
-        var usd = Premium?.DefaultRail == Cyvevio.Core.Licensing.Rail.Checkout;
+        var usd = Premium?.DefaultRail == Cyvevio.Core.Licensing.Rail.Usd;
         var content = new StackPanel
         {
             Orientation = Orientation.Horizontal, Spacing = 8,
