@@ -13,7 +13,7 @@ internal interface IUiActions
     /// <summary>
     /// device picks the screen the wallpaper goes to.
     /// </summary>
-    void Pick(string id, string device);
+    void Pick(string id, string? device = null);
     void RequestConfig(string id);
     void RequestPreview(string id, int width, int height);
     void SetConfig(string id, string key, ConfigValue value);

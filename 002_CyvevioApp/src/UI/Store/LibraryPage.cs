@@ -442,7 +442,7 @@ internal sealed class LibraryPage : StorePageBase
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         actions.Children.Add(pill);
         actions.Children.Add(LibraryParts.GlassCapsule(StoreIcon.Rotate, 2.2, L.S("store.library.newRotation"),
-            () => StoreRotation.Open(Ctx, null, [])));
+            () => StoreRotation.Open(Ctx, null, [], null)));
         actions.Children.Add(LibraryParts.GlassCapsule(StoreIcon.Plus, 2.4, L.S("store.library.import"),
             () => LibraryParts.Import(Ctx), help: L.S("tab.installed.import.help")));
 

@@ -434,7 +434,7 @@ internal sealed class MyImagesPage : StorePageBase
 
     private void OpenRotation()
     {
-        var draft = new RotationDraft(new Cyvevio.Core.Stills.Playlist { Items = _selection.ToArray() });
+        var draft = new RotationDraft(new Cyvevio.Core.Stills.Playlist { Items = _selection.ToArray() }, null);
         RotationSheet.Show(Ctx, draft, () => { if (_selecting) SetSelecting(false); });
     }
 
@@ -580,7 +580,7 @@ internal sealed class MyImagesPage : StorePageBase
                     Repaint();
                     break;
                 case "rotation":
-                    RotationSheet.Show(Ctx, new RotationDraft(new Cyvevio.Core.Stills.Playlist { Items = ids.Take(4).ToList() }));
+                    RotationSheet.Show(Ctx, new RotationDraft(new Cyvevio.Core.Stills.Playlist { Items = ids.Take(4).ToList() }, null));
                     break;
                 case "schedule":
                     ScheduleEditor.ShowDemo(Ctx);
@@ -589,7 +589,7 @@ internal sealed class MyImagesPage : StorePageBase
                     Drive();
                     break;
                 case "picker":
-                    RotationSheet.Show(Ctx, new RotationDraft(new Cyvevio.Core.Stills.Playlist { Items = ids.Take(4).ToList() }));
+                    RotationSheet.Show(Ctx, new RotationDraft(new Cyvevio.Core.Stills.Playlist { Items = ids.Take(4).ToList() }, null));
                     WallpaperPicker.Show(Ctx, L.S("rotation.add"), WallpaperPicker.RotationSections(s, Ctx), true,
                         ids.Take(4).ToList(), e => !s.Premium.IsPremium && (!e.IsStill || e.Locked), _ => { });
                     break;

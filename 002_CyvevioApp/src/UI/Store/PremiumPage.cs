@@ -315,7 +315,7 @@ internal sealed class PremiumPage : StorePageBase
         // or waiting views. That one card instance is reused across renders.
         if (p.IsPremium || p.AlphaOpen)
         {
-            _license ??= new LicenseCardView(Ctx);
+            _license ??= new LicenseCardView(Ctx, null);
             _license.Margin = new Thickness(0, 6, 0, 0);
             _state.Children.Add(_license);
             if (Ctx.State is { } s) _license.Update(s);

@@ -313,7 +313,7 @@ sealed class SettingsPage : StorePageBase
         if (s == SettingsSection.About)
             // The section about the app leads with its picture; the gold star is the
             // premium section's.
-            row.Children.Add(PremiumPage.AppIcon(28));
+            row.Children.Add(PremiumPage.AppIcon(28, 8));
         else
         {
             var (color, glyph) = Look(s);

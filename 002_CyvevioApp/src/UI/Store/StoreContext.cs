@@ -19,6 +19,8 @@ internal sealed class StoreContext
     public required IUiActions Actions { get; init; }
     public required StoreRouter Router { get; init; }
     public Dictionary<string, string?> Thumbnails { get; } = [];
+    /// <summary>Full-size preview stills delivered so far ("preview:&lt;id&gt;"), keyed by wallpaper id.</summary>
+    public Dictionary<string, string> Previews { get; } = [];
     public required Action<string> Log { get; init; }
     public required Window Window { get; init; }
 

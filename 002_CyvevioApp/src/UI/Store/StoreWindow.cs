@@ -102,7 +102,7 @@ internal sealed class StoreWindow : Window, IAppWindow
         {
             var shellContext = _shell.Context;
             var backdrop = new Grid { Background = StoreTheme.Brush(StoreTheme.Black(0.4)) };
-            backdrop.Children.Add(new TrayPanel(shellContext, height: 22)
+            backdrop.Children.Add(new TrayPanel(shellContext, radius: 22)
             {
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,

@@ -166,7 +166,7 @@ internal sealed class TrayPanel : Grid, IUiSatellite
         Action(0, s.Frozen ? "\uE768" : "\uE769", L.S(s.Frozen ? "store.menu.resume" : "store.menu.pause"), s.Frozen, () => _ctx.Actions.SetFrozen(!s.Frozen));
         // Tray is null when the actions do not implement ITrayActions; Next, update, feedback and
         // quit then do nothing.
-        Action(1, "\uE893", L.S("store.menu.next"), false, () => Tray?.Next());
+        Action(1, "\uE893", L.S("store.menu.next"), false, () => Tray?.Next(1));
         Action(2, "\uE8D6", L.S("store.settings.music"), s.ReactToMusic, () => _ctx.Actions.SetReactToMusic(!s.ReactToMusic));
         Action(3, "\uEB9F", L.S("store.menu.photos"), false, () => Open(StoreRoute.Images));
         _body.Children.Add(actions);

@@ -80,11 +80,15 @@ internal sealed class OnboardingFlow : Grid, IUiSatellite
     /// <summary>Where the tray icon is, for the ready step's arrow; null when it is not known.</summary>
     public Func<Rect?> TrayIconRect { get; set; }
 
-    public OnboardingFlow(StoreContext ctx, Dictionary<string, string> thumbs)
+    /// <param name="step">A step's name ("pick", "yours", "ready") opens the flow on that step, past
+    /// the intro, as the UI-only mode's "onboarding:&lt;step&gt;" page asks; anything else starts at
+    /// the intro.</param>
+    public OnboardingFlow(StoreContext ctx, string? step)
     {
         _ctx = ctx;
-        _thumbs = thumbs;
+        _thumbs = [];
         _stills = ctx.Previews;
+        if (Enum.TryParse(step, true, out Step start)) { _step = start; _showsIntro = false; }
         _sound = new OnboardingSound();
         // Kept above the other layers, which would otherwise paint over it.
         Canvas.SetZIndex(_corner, 2);
