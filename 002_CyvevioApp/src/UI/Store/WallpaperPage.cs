@@ -155,7 +155,7 @@ internal sealed partial class WallpaperPage : StorePageBase
         if (Ctx.State is { } s && Entry(s) is { } e && id == "preview:" + e.Id)
         {
             _previewPending = false;
-            EntryArt.Load(_preview, path);
+            EntryArt.Load(_preview, path, 0);
         }
     }
 
@@ -231,7 +231,7 @@ internal sealed partial class WallpaperPage : StorePageBase
             // A frame already cached from an earlier visit shows right away instead of waiting for
             // the next ask.
             if (Ctx.Thumbnails.TryGetValue("preview:" + entry.Id, out var p))
-                EntryArt.Load(_preview, p);
+                EntryArt.Load(_preview, p, 0);
         }
         else if (!_isRecord && s.Images is { } images
                  && images.FirstOrDefault(i => i.Id == _arg) is { } img)
@@ -651,7 +651,7 @@ internal sealed partial class WallpaperPage : StorePageBase
         circle.Children.Add(new Ellipse { Fill = StoreTheme.Material(StoreTheme.Black(0)) });
         circle.Children.Add(new Ellipse { Stroke = StoreTheme.Brush(StoreTheme.White(0.12)), StrokeThickness = 1 });
         circle.Children.Add(dots);
-        var more = new PlainButton(circle, null, L.S("win.store.more")) { VerticalAlignment = VerticalAlignment.Center, Flyout = LibraryParts.EntryMenu(Ctx, id, this, thumb: true) };
+        var more = new PlainButton(circle, null, L.S("win.store.more")) { VerticalAlignment = VerticalAlignment.Center, Flyout = LibraryParts.EntryMenu(Ctx, id, this) };
         return more;
     }
 
