@@ -89,6 +89,9 @@ internal sealed class OnboardingFlow : Grid, IUiSatellite
         _thumbs = [];
         _stills = ctx.Previews;
         if (Enum.TryParse(step, true, out Step start)) { _step = start; _showsIntro = false; }
+        // The engine is held from here until Finish lets it go; the sound starts as last set.
+        (_ctx.Actions as IOnboardingActions)?.OnboardingStarted();
+        _soundMuted = (_ctx.Actions as IOnboardingActions)?.SoundMuted ?? false;
         _sound = new OnboardingSound();
         // Kept above the other layers, which would otherwise paint over it.
         Canvas.SetZIndex(_corner, 2);
