@@ -225,6 +225,8 @@ internal sealed class StoreWindow : Window, IAppWindow
     {
         if (haveCode) PremiumPage.RequestCode();
         _shell.Router.Go(StoreRoute.Premium);
+        // What was refused is said in the banner over the page.
+        if (!string.IsNullOrEmpty(reason)) _shell.Context.Banner(reason);
     }
 
     public void RequestRelocalize() => Relocalize?.Invoke(this, true);
