@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Cyvevio.App.UI.Settings;
 using Cyvevio.Core.Catalog;
 using Cyvevio.Core.Package;
 
@@ -59,8 +58,8 @@ internal static class CatalogStore
     {
         WallpaperType.Video => MediumFilter.Video,
         WallpaperType.Web => MediumFilter.Web,
-        WallpaperType.Scene => MediumFilter.Scene,
-        _ => MediumFilter.Picture,
+        WallpaperType.Hlsl or WallpaperType.Metal => MediumFilter.Shader,
+        _ => MediumFilter.Image,
     };
 
     /// <summary>The one status label a card shows, at a glance: on the screen, a
@@ -78,7 +77,7 @@ internal static class CatalogStore
         {
             return (BadgeKind.Premium, null, null);
         }
-        return (item.Premium ? BadgeKind.Premium : BadgeKind.New, null, null);
+        return (item.Premium ? BadgeKind.Premium : BadgeKind.Free, null, null);
     }
 
     /// <summary>A dictionary word title-cased for a heading.</summary>
@@ -138,7 +137,7 @@ internal static class CatalogStore
         var byRecency = items.Select((item, i) => (item, i))
             .OrderByDescending(x => x.item.Created ?? DateTimeOffset.MinValue).ThenBy(x => x.i)
             .Select(x => x.item).ToList();
-        return order == CatalogSort.Popularity
+        return order == CatalogSort.Popular
             ? byRecency.Select((item, i) => (item, i)).OrderByDescending(x => x.item.Installs).ThenBy(x => x.i)
                 .Select(x => x.item).ToList()
             : byRecency;

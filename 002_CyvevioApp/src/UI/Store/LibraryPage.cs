@@ -1,3 +1,7 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+
 namespace Cyvevio.App.UI.Store;
 
 /// <summary>
@@ -438,7 +442,7 @@ internal sealed class LibraryPage : StorePageBase
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         actions.Children.Add(pill);
         actions.Children.Add(LibraryParts.GlassCapsule(StoreIcon.Rotate, 2.2, L.S("store.library.newRotation"),
-            () => StoreRotation.Open(Ctx, null, [])));
+            () => StoreRotation.Open(Ctx, null, [], null)));
         actions.Children.Add(LibraryParts.GlassCapsule(StoreIcon.Plus, 2.4, L.S("store.library.import"),
             () => LibraryParts.Import(Ctx), help: L.S("tab.installed.import.help")));
 
@@ -485,8 +489,8 @@ internal sealed class LibraryPage : StorePageBase
 
         var filtered = all.Where(w => _filter switch
         {
-            Filter.Live => w.Type != Cyvevio.Core.Package.WallpaperType.Still,
-            Filter.Still => w.Type == Cyvevio.Core.Package.WallpaperType.Still,
+            Filter.Live => w.Type != Cyvevio.Core.Package.WallpaperType.Image,
+            Filter.Still => w.Type == Cyvevio.Core.Package.WallpaperType.Image,
             _ => true
         }).ToList();
 

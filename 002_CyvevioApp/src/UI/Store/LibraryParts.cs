@@ -27,7 +27,7 @@ static class LibraryParts
     {
         Background = StoreTheme.Gold(), Padding = new Thickness(8, 3, 8, 3),
         VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left,
-        Child = StoreFonts.Label(L.S("badge.premium"), 10, StoreFonts.Bold, color: StoreTheme.GoldInk, charSpacing: 0.6, align: TextAlignment.Center),
+        Child = StoreFonts.Label(L.S("badge.premium"), 10, StoreFonts.Bold, color: StoreTheme.GoldInk, tracking: 0.6, align: TextAlignment.Center),
     });
 
     /// <summary>
@@ -38,7 +38,7 @@ static class LibraryParts
     {
         Background = StoreTheme.Brush(StoreTheme.WithAlpha(StoreTheme.Still, 0.15)), Padding = new Thickness(8, 3, 8, 3),
         VerticalAlignment = VerticalAlignment.Center,
-        Child = StoreFonts.Label(L.S("badge.free"), 10, StoreFonts.Bold, color: StoreTheme.Still, charSpacing: 0.6, align: TextAlignment.Center),
+        Child = StoreFonts.Label(L.S("badge.free"), 10, StoreFonts.Bold, color: StoreTheme.Still, tracking: 0.6, align: TextAlignment.Center),
     });
 
     /// <summary>Rounds the plate and the rim laid over it into capsules.</summary>
@@ -46,7 +46,7 @@ static class LibraryParts
     {
         // Rounds the plate before the rim is laid over it.
         Capsule.Round(plate);
-        var grow = Rim.Over(plate, rim);
+        var grow = Rim.Over(plate, rim, 0);
         // The rim is taken as the second child of the returned grid and needs its own rounding to
         // match the plate.
         Capsule.Round((Border)grow.Children[1]);
@@ -241,7 +241,7 @@ static class LibraryParts
             star.Click += (_, _) => ctx.Actions.ToggleStar(id);
             menu.Items.Add(star);
 
-            if (withRotate && w.Type == WallpaperType.Playlist)
+            if (withRotate && w.Type == WallpaperType.Image)
             {
                 var rotate = new MenuFlyoutItem { Text = L.S("store.rotateWith") };
                 // The rotation sheet opens with a new playlist of just this one wallpaper and no

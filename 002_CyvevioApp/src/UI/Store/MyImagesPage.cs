@@ -150,12 +150,12 @@ internal sealed class MyImagesPage : StorePageBase
                 _selection.AddRange((Ctx.State?.Images ?? Array.Empty<UiImage>()).Select(i => i.Id));
                 Repaint();
             }));
-            buttons.Children.Add(ImagesKit.BarButton(L.S("images.done"), () => SetSelecting(false), accent: true));
+            buttons.Children.Add(ImagesKit.BarButton(L.S("images.done"), () => SetSelecting(false), primary: true));
         }
         else
         {
-            buttons.Children.Add(ImagesKit.BarButton(ImagesKit.IconText(StoreIcon.Plus, L.S("images.add")), PickImages, accessibility: L.S("images.add")));
-            buttons.Children.Add(ImagesKit.BarButton(L.S("images.select"), () => SetSelecting(true), accent: true));
+            buttons.Children.Add(ImagesKit.BarButton(ImagesKit.IconText(StoreIcon.Plus, L.S("images.add"), 13, 2.4), PickImages, name: L.S("images.add")));
+            buttons.Children.Add(ImagesKit.BarButton(L.S("images.select"), () => SetSelecting(true), primary: true));
         }
         _headerButtons.Children.Add(buttons);
     }
@@ -398,7 +398,7 @@ internal sealed class MyImagesPage : StorePageBase
         if (_selection.Count > 1)
         {
             row.Children.Add(ImagesKit.BarButton(ImagesKit.IconText(StoreIcon.Rotate, L.S("images.action.rotate"), 15, 2.2, 13, true, StoreTheme.Ink),
-                OpenRotation, accent: true, accessibility: L.S("images.action.rotate")));
+                OpenRotation, primary: true, name: L.S("images.action.rotate")));
             if (s.Screens.Count > 1)
             {
                 row.Children.Add(ImagesKit.BarButton(L.S("images.action.spread"), () =>
@@ -413,7 +413,7 @@ internal sealed class MyImagesPage : StorePageBase
         }
         else
         {
-            row.Children.Add(ImagesKit.BarButton(L.S("images.action.use"), UseFirst, accent: true));
+            row.Children.Add(ImagesKit.BarButton(L.S("images.action.use"), UseFirst, primary: true));
         }
 
         var trash = new Grid { Width = 40, Height = 40 };
@@ -434,7 +434,7 @@ internal sealed class MyImagesPage : StorePageBase
 
     private void OpenRotation()
     {
-        var draft = new RotationDraft(new Cyvevio.Core.Stills.Playlist { Items = _selection.ToArray() });
+        var draft = new RotationDraft(new Cyvevio.Core.Stills.Playlist { Items = _selection.ToArray() }, null);
         RotationSheet.Show(Ctx, draft, () => { if (_selecting) SetSelecting(false); });
     }
 
@@ -463,7 +463,7 @@ internal sealed class MyImagesPage : StorePageBase
 
     private void RenderEmpty(UiState s)
     {
-        var photos = s.Catalog.Items.Where(i => i.Type == Cyvevio.Core.Package.WallpaperType.Still && i.ThumbUrl is not null).ToList();
+        var photos = s.Catalog.Items.Where(i => i.Type == Cyvevio.Core.Package.WallpaperType.Image && i.ThumbUrl is not null).ToList();
         // Still images with thumbnails are preferred. If there are fewer than three, any catalog
         // items with thumbnails are used, capped at three.
         var picks = (photos.Count >= 3 ? photos : s.Catalog.Items.Where(i => i.ThumbUrl is not null).ToList()).Take(3).ToList();
@@ -580,7 +580,7 @@ internal sealed class MyImagesPage : StorePageBase
                     Repaint();
                     break;
                 case "rotation":
-                    RotationSheet.Show(Ctx, new RotationDraft(new Cyvevio.Core.Stills.Playlist { Items = ids.Take(4).ToList() }));
+                    RotationSheet.Show(Ctx, new RotationDraft(new Cyvevio.Core.Stills.Playlist { Items = ids.Take(4).ToList() }, null));
                     break;
                 case "schedule":
                     ScheduleEditor.ShowDemo(Ctx);
@@ -589,7 +589,7 @@ internal sealed class MyImagesPage : StorePageBase
                     Drive();
                     break;
                 case "picker":
-                    RotationSheet.Show(Ctx, new RotationDraft(new Cyvevio.Core.Stills.Playlist { Items = ids.Take(4).ToList() }));
+                    RotationSheet.Show(Ctx, new RotationDraft(new Cyvevio.Core.Stills.Playlist { Items = ids.Take(4).ToList() }, null));
                     WallpaperPicker.Show(Ctx, L.S("rotation.add"), WallpaperPicker.RotationSections(s, Ctx), true,
                         ids.Take(4).ToList(), e => !s.Premium.IsPremium && (!e.IsStill || e.Locked), _ => { });
                     break;
@@ -637,7 +637,7 @@ internal sealed class MyImagesPage : StorePageBase
         await Press(L.S("rotation.editAction"), 1200);
         await Press(L.S("rotation.add"), 1200);
         Report($"picker open: {Overlays().OfType<WallpaperPicker>().Any()}");
-        if (Ctx.State?.Wallpapers.FirstOrDefault(w => w.Type != Cyvevio.Core.Package.WallpaperType.Still) is { } added) await Press(added.Title, 500);
+        if (Ctx.State?.Wallpapers.FirstOrDefault(w => w.Type != Cyvevio.Core.Package.WallpaperType.Image) is { } added) await Press(added.Title, 500);
         await Press(L.S("picker.done"), 1000);
         await Press(L.S("rotation.save"), 2000);
         Report("after save with a live item");

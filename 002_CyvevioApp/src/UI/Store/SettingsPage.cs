@@ -52,7 +52,7 @@ sealed class SettingsPage : StorePageBase
 
         // The sidebar scrolls on its own: at 150% a long list runs off the bottom.
         var title = StoreFonts.Label(L.S("settings.title"), 30, StoreFonts.Heavy,
-            StoreTheme.Text, kerning: -0.6, align: TextAlignment.Left);
+            StoreTheme.Text, tracking: -0.6, align: TextAlignment.Left);
         title.Margin = new Thickness(10, 0, 0, 14);
         _sidebar.Children.Add(title);
 
@@ -313,7 +313,7 @@ sealed class SettingsPage : StorePageBase
         if (s == SettingsSection.About)
             // The section about the app leads with its picture; the gold star is the
             // premium section's.
-            row.Children.Add(PremiumPage.AppIcon(28));
+            row.Children.Add(PremiumPage.AppIcon(28, 8));
         else
         {
             var (color, glyph) = Look(s);
@@ -390,7 +390,7 @@ sealed class SettingsPage : StorePageBase
         if (title is not null)
         {
             var heading = StoreFonts.Label(title.ToUpper(System.Globalization.CultureInfo.CurrentCulture), 12, StoreFonts.Bold,
-                StoreTheme.Muted, kerning: 1, align: TextAlignment.Left);
+                StoreTheme.Muted, tracking: 1, align: TextAlignment.Left);
             heading.Margin = new Thickness(4, 0, 0, 0);
             section.Children.Add(heading);
         }
@@ -983,7 +983,7 @@ sealed class SettingsPage : StorePageBase
                 StoreFonts.Label(count == 1 ? L.S("images.count.one") : L.F("images.count.many", count), 12, StoreFonts.Regular, StoreTheme.Soft, align: TextAlignment.Left)),
             Row(L.S("settings.storage.wipe"), L.S("settings.storage.wipe.help"),
                 SettingsKit.Panel(L.S("settings.storage.wipe"), () =>
-                    SettingsKit.Confirm(Ctx, L.S("settings.storage.wipe.confirm"), L.S("settings.storage.wipe.help"), L.S("settings.storage.wipe"), () => Ctx.Actions.RemoveDownloaded(), danger: true), height: 38))));
+                    SettingsKit.Confirm(Ctx, L.S("settings.storage.wipe.confirm"), L.S("settings.storage.wipe.help"), L.S("settings.storage.wipe"), () => Ctx.Actions.RemoveDownloaded(), destructive: true), height: 38))));
     }
 
     void About(UiState s)

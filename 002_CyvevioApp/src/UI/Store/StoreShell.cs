@@ -107,7 +107,7 @@ internal sealed class StoreShell : UserControl
 	/// one page.
 	/// </summary>
 	private static string Key(StoreRoute r) =>
-		r.Section is StoreSection.Editor or StoreSection.Share ? $"{r.Section}:{r.Arg}" : r.Section.ToString();
+		r.Section is StoreSection.Wallpaper or StoreSection.Record ? $"{r.Section}:{r.Arg}" : r.Section.ToString();
 
 	private void Show(StoreRoute route)
 	{
@@ -209,7 +209,7 @@ internal sealed class StoreShell : UserControl
 		var label = StoreFonts.Label(text, 13, StoreFonts.Regular, StoreTheme.Text, maxLines: 2, align: TextAlignment.Left);
 		label.VerticalAlignment = VerticalAlignment.Center;
 		row.Children.Add(label);
-		var close = new PlainButton(StoreIcons.View(StoreIcon.Close, 11, muted: StoreTheme.Muted), () => _bannerHost.Children.Clear())
+		var close = new PlainButton(StoreIcons.View(StoreIcon.Close, 11, color: StoreTheme.Muted), () => _bannerHost.Children.Clear())
 		{
 			VerticalAlignment = VerticalAlignment.Center
 		};

@@ -102,7 +102,7 @@ internal sealed class StoreWindow : Window, IAppWindow
         {
             var shellContext = _shell.Context;
             var backdrop = new Grid { Background = StoreTheme.Brush(StoreTheme.Black(0.4)) };
-            backdrop.Children.Add(new TrayPanel(shellContext, height: 22)
+            backdrop.Children.Add(new TrayPanel(shellContext, radius: 22)
             {
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -225,6 +225,8 @@ internal sealed class StoreWindow : Window, IAppWindow
     {
         if (haveCode) PremiumPage.RequestCode();
         _shell.Router.Go(StoreRoute.Premium);
+        // What was refused is said in the banner over the page.
+        if (!string.IsNullOrEmpty(reason)) _shell.Context.Banner(reason);
     }
 
     public void RequestRelocalize() => Relocalize?.Invoke(this, true);
@@ -332,7 +334,7 @@ internal sealed class StoreWindow : Window, IAppWindow
                     var grab_h = Math.Min(area.Height, height - y);
                     var grab = Grab(area.X, area.Y, grab_w, grab_h);
                     for (int gy = 0; gy < grab_h; gy++)
-                        Buffer.BlockCopy(grab, gy * grab_w * 4, pixels, ((y + gy) * width + x) * 4, grab_w * 4);
+                        System.Buffer.BlockCopy(grab, gy * grab_w * 4, pixels, ((y + gy) * width + x) * 4, grab_w * 4);
                 }
             // Screen grabs leave the alpha byte undefined, so every pixel is made opaque before
             // encoding.

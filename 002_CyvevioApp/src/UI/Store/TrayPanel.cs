@@ -166,7 +166,7 @@ internal sealed class TrayPanel : Grid, IUiSatellite
         Action(0, s.Frozen ? "\uE768" : "\uE769", L.S(s.Frozen ? "store.menu.resume" : "store.menu.pause"), s.Frozen, () => _ctx.Actions.SetFrozen(!s.Frozen));
         // Tray is null when the actions do not implement ITrayActions; Next, update, feedback and
         // quit then do nothing.
-        Action(1, "\uE893", L.S("store.menu.next"), false, () => Tray?.Next());
+        Action(1, "\uE893", L.S("store.menu.next"), false, () => Tray?.Next(1));
         Action(2, "\uE8D6", L.S("store.settings.music"), s.ReactToMusic, () => _ctx.Actions.SetReactToMusic(!s.ReactToMusic));
         Action(3, "\uEB9F", L.S("store.menu.photos"), false, () => Open(StoreRoute.Images));
         _body.Children.Add(actions);
@@ -252,7 +252,7 @@ internal sealed class TrayPanel : Grid, IUiSatellite
         var wall = s.Wallpapers.FirstOrDefault(x => x.Id == id) ?? s.Lineup?.FirstOrDefault(x => x.Id == id);
         // An id found in neither list still gets a card: the id itself stands in for the title,
         // and only a thumbnail handed over by the tray can fill the picture.
-        return (wall?.Title ?? id, wall == null ? Thumb(id, null) : Thumb(wall.Id, wall.Thumbnail), wall?.Type == Cyvevio.Core.Package.WallpaperType.Still);
+        return (wall?.Title ?? id, wall == null ? Thumb(id, null) : Thumb(wall.Id, wall.Thumbnail), wall?.Type == Cyvevio.Core.Package.WallpaperType.Image);
     }
 
     /// <summary>One row per screen: its thumbnail, its name, what it shows and whether that is live or still.</summary>
@@ -292,7 +292,7 @@ internal sealed class TrayPanel : Grid, IUiSatellite
         run = () => { _ctx.Log($"tray panel: {title}"); inner(); };
         var column = new StackPanel { Spacing = 4, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         column.Children.Add(new FontIcon { Glyph = glyph, FontSize = 15, Foreground = StoreTheme.Brush(StoreTheme.Text)!, HorizontalAlignment = HorizontalAlignment.Center });
-        var label = StoreFonts.Label(title, 11, StoreFonts.Regular, StoreTheme.Text, textAlignment: TextAlignment.Center);
+        var label = StoreFonts.Label(title, 11, StoreFonts.Regular, StoreTheme.Text, align: TextAlignment.Center);
         label.HorizontalAlignment = HorizontalAlignment.Center;
         column.Children.Add(label);
         var plate = new Border

@@ -155,7 +155,7 @@ internal sealed partial class WallpaperPage : StorePageBase
         if (Ctx.State is { } s && Entry(s) is { } e && id == "preview:" + e.Id)
         {
             _previewPending = false;
-            EntryArt.Load(_preview, path);
+            EntryArt.Load(_preview, path, 0);
         }
     }
 
@@ -231,7 +231,7 @@ internal sealed partial class WallpaperPage : StorePageBase
             // A frame already cached from an earlier visit shows right away instead of waiting for
             // the next ask.
             if (Ctx.Thumbnails.TryGetValue("preview:" + entry.Id, out var p))
-                EntryArt.Load(_preview, p);
+                EntryArt.Load(_preview, p, 0);
         }
         else if (!_isRecord && s.Images is { } images
                  && images.FirstOrDefault(i => i.Id == _arg) is { } img)
@@ -348,7 +348,7 @@ internal sealed partial class WallpaperPage : StorePageBase
             Background = material, Child = content
         };
         return StoreShadow.Wrap(Rim.Over(frame, StoreTheme.White(0.12), 24), StoreTheme.Black(0.35),
-            blur: 25, dx: 20, dy: 24);
+            radius: 25, x: 20, y: 24, cornerRadius: 24);
     }
 
     FrameworkElement Control(string id, Cyvevio.Core.Config.ConfigParameter p, System.Action changed)
@@ -378,7 +378,7 @@ internal sealed partial class WallpaperPage : StorePageBase
                 double v0 = current is Cyvevio.Core.Config.ConfigValue.Float f ? f.Value : fl.Default;
                 var head = new Grid();
                 head.Children.Add(label);
-                var shown = StoreFonts.Label(Format(v0, p.Step), 13, muted: LibraryParts.Secondary);
+                var shown = StoreFonts.Label(Format(v0, p.Step), 13, color: LibraryParts.Secondary);
                 shown.HorizontalAlignment = HorizontalAlignment.Right;
                 head.Children.Add(shown);
                 var slider = new ThinSlider(fl.Min, fl.Max, v0) { Margin = new Thickness(0, -6, 0, -6) };
@@ -625,7 +625,7 @@ internal sealed partial class WallpaperPage : StorePageBase
         bool starred = installed && entry.Starred;
         // At most five starred wallpapers; an already starred one can always be unstarred.
         bool full = !starred && s.Wallpapers.Count(w => w.Starred) >= 5;
-        var glyph = StoreIcons.View(starred ? StoreIcon.Liked : StoreIcon.Like, 19, 2,
+        var glyph = StoreIcons.View(starred ? StoreIcon.HeartFill : StoreIcon.Heart, 19, 2,
             starred ? StoreTheme.Rgb(255, 107, 128) : StoreTheme.Text);
         var core = LibraryParts.Centered(glyph);
         var circle = new Grid { Width = 42, Height = 42 };
@@ -651,7 +651,7 @@ internal sealed partial class WallpaperPage : StorePageBase
         circle.Children.Add(new Ellipse { Fill = StoreTheme.Material(StoreTheme.Black(0)) });
         circle.Children.Add(new Ellipse { Stroke = StoreTheme.Brush(StoreTheme.White(0.12)), StrokeThickness = 1 });
         circle.Children.Add(dots);
-        var more = new PlainButton(circle, null, L.S("win.store.more")) { VerticalAlignment = VerticalAlignment.Center, Flyout = LibraryParts.EntryMenu(Ctx, id, this, thumb: true) };
+        var more = new PlainButton(circle, null, L.S("win.store.more")) { VerticalAlignment = VerticalAlignment.Center, Flyout = LibraryParts.EntryMenu(Ctx, id, this) };
         return more;
     }
 
@@ -663,7 +663,7 @@ internal sealed partial class WallpaperPage : StorePageBase
         var label = current != null ? LibraryParts.ScreenName(s, current) : L.S("rotation.where.all");
         var text = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
         text.Children.Add(LibraryParts.Centered(StoreIcons.View(StoreIcon.Screens, 15, 1.8, StoreTheme.Text)));
-        text.Children.Add(StoreFonts.Label(label, 13, muted: StoreTheme.Text));
+        text.Children.Add(StoreFonts.Label(label, 13, color: StoreTheme.Text));
         var pill = new PlainButton(new Border
         {
             Height = 40, Padding = new Thickness(14, 0, 14, 0), CornerRadius = new CornerRadius(20),
@@ -758,7 +758,7 @@ internal sealed partial class WallpaperPage : StorePageBase
         {
             var cell = new StackPanel { Spacing = 2 };
             cell.Children.Add(StoreFonts.Label(items[i].Item1, 11, StoreFonts.Regular, StoreTheme.Muted));
-            cell.Children.Add(StoreFonts.Label(items[i].Item2, 13, muted: StoreTheme.Text));
+            cell.Children.Add(StoreFonts.Label(items[i].Item2, 13, color: StoreTheme.Text));
             // Four items fill a two by two grid: index / 2 is the row and index % 2 the column.
             Grid.SetRow(cell, i / 2);
             Grid.SetColumn(cell, i % 2);

@@ -13,7 +13,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
-using Cyvevio.App.Premium;
+using static Cyvevio.App.Premium;
 using Cyvevio.Core.Package;
 
 namespace Cyvevio.App.UI.Store.Onboarding;
@@ -55,7 +55,7 @@ internal sealed class OnboardingFlow : Grid, IUiSatellite
     bool? _wasPremium;
     readonly Dictionary<string, string> _stills;
     readonly HashSet<string> _stillsAsked = [];
-    DispatcherQueueTimer _settleTimer;
+    Microsoft.UI.Dispatching.DispatcherQueueTimer _settleTimer;
     /// <summary>What is currently on the backdrop, kept across redraws so the picture fades.</summary>
     Grid _media;
     string _mediaKey;           // style|pick: redraw only when one of them changes
@@ -80,11 +80,18 @@ internal sealed class OnboardingFlow : Grid, IUiSatellite
     /// <summary>Where the tray icon is, for the ready step's arrow; null when it is not known.</summary>
     public Func<Rect?> TrayIconRect { get; set; }
 
-    public OnboardingFlow(StoreContext ctx, Dictionary<string, string> thumbs)
+    /// <param name="step">A step's name ("pick", "yours", "ready") opens the flow on that step, past
+    /// the intro, as the UI-only mode's "onboarding:&lt;step&gt;" page asks; anything else starts at
+    /// the intro.</param>
+    public OnboardingFlow(StoreContext ctx, string? step)
     {
         _ctx = ctx;
-        _thumbs = thumbs;
+        _thumbs = [];
         _stills = ctx.Previews;
+        if (Enum.TryParse(step, true, out Step start)) { _step = start; _showsIntro = false; }
+        // The engine is held from here until Finish lets it go; the sound starts as last set.
+        (_ctx.Actions as IOnboardingActions)?.OnboardingStarted();
+        _soundMuted = (_ctx.Actions as IOnboardingActions)?.SoundMuted ?? false;
         _sound = new OnboardingSound();
         // Kept above the other layers, which would otherwise paint over it.
         Canvas.SetZIndex(_corner, 2);
@@ -701,7 +708,7 @@ internal sealed class OnboardingFlow : Grid, IUiSatellite
         t.TextAlignment = TextAlignment.Center;
         t.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = p?.Title ?? "", FontWeight = StoreFonts.Semibold, Foreground = StoreTheme.Brush(StoreTheme.Text) });
         // Labels are lowercased to sit mid-line after the title.
-        string kind = L.S(p is { Type: WallpaperType.Still } ? "store.detail.type.still" : "store.detail.type.live").ToLowerInvariant();
+        string kind = L.S(p is { Type: WallpaperType.Image } ? "store.detail.type.still" : "store.detail.type.live").ToLowerInvariant();
         string premium = L.S(IsPremiumPick(p) ? "badge.premium" : "badge.free").ToLowerInvariant();
         t.Inlines.Add(new Microsoft.UI.Xaml.Documents.Run { Text = $" · {kind} · {premium}", Foreground = StoreTheme.Brush(StoreTheme.White(.65)) });
         return t;
@@ -1167,7 +1174,7 @@ internal sealed class OnboardingFlow : Grid, IUiSatellite
     PlainButton BuyButton(bool busy)
     {
         // The Checkout rail uses its own button text.
-        var usd = Premium?.DefaultRail == Cyvevio.Core.Licensing.Rail.Checkout;
+        var usd = Premium?.DefaultRail == Cyvevio.Core.Licensing.Rail.Usd;
         var content = new StackPanel
         {
             Orientation = Orientation.Horizontal, Spacing = 8,
