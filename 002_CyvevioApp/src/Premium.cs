@@ -1,6 +1,7 @@
 using Cyvevio.Core.Catalog;
 using Cyvevio.Core.Licensing;
 using Cyvevio.Core.Package;
+using Cyvevio.Core.Stills;
 using Cyvevio.Platform.Security;
 
 namespace Cyvevio.App;
@@ -68,12 +69,11 @@ internal sealed class Premium : IDisposable
     }
 
     /// <summary>
-    /// A bundled wallpaper is paid unless it is on the free list, and anything not bundled is
-    /// free. A rotation (playlist) is paid through its items: RotationRules keeps live and paid
-    /// items out of a free user's playlists, and stills alone need no Premium.
+    /// Rotations are always paid; a bundled wallpaper is paid unless it is on the free list, and
+    /// anything not bundled is free.
     /// </summary>
     public static bool IsPremiumWallpaper(WallpaperEntry e, IReadOnlySet<string> bundledIds) =>
-        bundledIds.Contains(e.Id) && !FreeBuiltIns.Contains(e.Id);
+        Playlist.IsPlaylist(e.Id) || (bundledIds.Contains(e.Id) && !FreeBuiltIns.Contains(e.Id));
 
     private void Recompute()
     {
