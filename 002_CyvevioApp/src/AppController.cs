@@ -988,7 +988,7 @@ internal sealed class AppController
             WallpaperSchedule.MinutesOfDay(DateTime.Now));
         // _lastScheduleId keeps a wallpaper from being re-picked every 30 seconds, so a manual
         // change within a slot holds until the slot changes.
-        if (id is null || id == _lastScheduleId || _library.Find(id) is not { } entry)
+        if (id is null || id == _lastScheduleId || Entry(id) is not { } entry)
         {
             return;
         }
