@@ -26,7 +26,9 @@ public static class SystemWallpaper
 
         uint GetMonitorDevicePathCount();
 
-        RECT GetMonitorRECT([MarshalAs(UnmanagedType.LPWStr)] string monitorId);
+        /// <summary>S_OK for an attached monitor; S_FALSE for one the shell knows but isn't attached now.</summary>
+        [PreserveSig]
+        int GetMonitorRECT([MarshalAs(UnmanagedType.LPWStr)] string monitorId, out RECT displayRect);
     }
 
     [ComImport, Guid("C2CF3110-460E-4FC1-B9D0-8A1C0C9CC4BD")]
@@ -68,9 +70,7 @@ public static class SystemWallpaper
         for (uint i = 0; i < count; i++)
         {
             string id = shell.GetMonitorDevicePathAt(i);
-            RECT r;
-            try { r = shell.GetMonitorRECT(id); }
-            catch (COMException) { continue; }
+            if (shell.GetMonitorRECT(id, out RECT r) != 0) continue;
             result.Add(new Monitor(id, r.left, r.top, r.right - r.left, r.bottom - r.top));
         }
         return result;
