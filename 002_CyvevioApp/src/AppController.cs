@@ -468,7 +468,7 @@ internal sealed class AppController
         {
             _log($"catalog: {ex}");
             CatalogLoaded = true;
-            SetCatalog(_catalog with { Loading = false, Installing = null });
+            SetCatalog(_catalog with { Loading = false, Installing = null, Error = L.Error(ex) });
         }
     }
 

@@ -1,7 +1,6 @@
 using Cyvevio.Core.Catalog;
 using Cyvevio.Core.Licensing;
 using Cyvevio.Core.Package;
-using Cyvevio.Core.Stills;
 using Cyvevio.Platform.Security;
 
 namespace Cyvevio.App;
@@ -69,11 +68,10 @@ internal sealed class Premium : IDisposable
     }
 
     /// <summary>
-    /// Rotations are always paid; a bundled wallpaper is paid unless it is on the free list, and
-    /// anything not bundled is free.
+    /// A bundled wallpaper is paid unless it is on the free list, and anything not bundled is free.
     /// </summary>
     public static bool IsPremiumWallpaper(WallpaperEntry e, IReadOnlySet<string> bundledIds) =>
-        Playlist.IsPlaylist(e.Id) || (bundledIds.Contains(e.Id) && !FreeBuiltIns.Contains(e.Id));
+        bundledIds.Contains(e.Id) && !FreeBuiltIns.Contains(e.Id);
 
     private void Recompute()
     {

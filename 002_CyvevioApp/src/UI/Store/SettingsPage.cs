@@ -646,7 +646,7 @@ sealed class SettingsPage : StorePageBase
         var current = s.Screens.FirstOrDefault()?.Shows;
         var use = SettingsKit.Panel(L.S("win.lockscreen.use"), () => { if (current is not null) Ctx.Actions.UseOnLockScreen(current); }, true, height: 38);
         use.IsEnabled = current is not null;
-        Add(Group(L.S(""),
+        Add(Group(L.S("store.settings.lockScreen"),
             Row(L.S("win.lockscreen.use"), L.S("win.lockscreen.use.help"), use)));
         // The screen saver is a supporter feature: without a licence the switch shows
         // off, beside a gold pill.
