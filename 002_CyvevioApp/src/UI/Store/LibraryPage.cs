@@ -213,16 +213,12 @@ internal sealed class LibraryPage : StorePageBase
         {
             // Premium is re-read from the live context at flip time, because the captured state
             // may be older than the panel. IsOn is set only on success, so a declined flip leaves
-            // the switch unchanged and opens the paywall instead.
+            // the switch unchanged; the action itself then opens the paywall naming its feature.
             if (Ctx.State?.Premium.IsPremium ?? false)
             {
                 toggle.IsOn = on;
-                set(on);
             }
-            else
-            {
-                Ctx.Actions.RequestPaywall(L.S("paywall.feature.rotation"));
-            }
+            set(on);
         };
         Grid.SetColumn(toggle.View, 2);
         head.Children.Add(toggle.View);

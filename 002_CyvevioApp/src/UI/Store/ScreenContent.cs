@@ -25,9 +25,10 @@ internal sealed record ScreenContent(string Title, string Detail, bool IsStill, 
         if (shows is not null && s.Playlists?.FirstOrDefault(p => p.WallpaperId == shows) is { } playlist)
         {
             var items = playlist.Playlist.Items;
-            // Position is clamped so a stale index past the end still lands on the last item; an
-            // empty playlist has no current picture.
-            var current = items.Count == 0 ? null : items[Math.Clamp(playlist.Position, 0, items.Count - 1)];
+            // The item this screen shows; when that is not known ShowingId gives the playlist's own
+            // id, which has no current picture.
+            var shown = ImagesKit.ShowingId(s, screen);
+            var current = shown == shows ? null : shown;
             var picture = current is null
                 ? null
                 : s.Images?.FirstOrDefault(i => i.Id == current)?.Path ?? Thumb(current);

@@ -649,10 +649,11 @@ sealed class SettingsPage : StorePageBase
         Add(Group(L.S("store.settings.lockScreen"),
             Row(L.S("win.lockscreen.use"), L.S("win.lockscreen.use.help"), use)));
         // The screen saver is a supporter feature: without a licence the switch shows
-        // off, beside a gold pill.
+        // off, beside a gold pill. Its declined flip only opens the paywall, so the page is
+        // built anew on the next update to draw the switch off again.
         bool premium = s.Premium.IsPremium;
         bool saver = s.ScreenSaver && premium;
-        UIElement toggle = SettingsKit.Switch(saver, v => Ctx.Actions.SetScreenSaver(v, s.ScreenSaverMinutes > 0 ? s.ScreenSaverMinutes : 5));
+        UIElement toggle = SettingsKit.Switch(saver, v => { if (!premium) _signature = null; Ctx.Actions.SetScreenSaver(v, s.ScreenSaverMinutes > 0 ? s.ScreenSaverMinutes : 5); });
         if (!premium)
         {
             var locked = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
@@ -743,7 +744,7 @@ sealed class SettingsPage : StorePageBase
             : null;
         Add(Group(L.S("settings.rotation"),
             Row(L.S("settings.rotation.toggle"), s.Screens.Count > 1 ? L.S("settings.rotation.note") : null,
-                SettingsKit.Switch(rotating, on => Ctx.Actions.SetRotation(on, s.RotationMinutes > 0 ? s.RotationMinutes : 30))),
+                SettingsKit.Switch(rotating, on => { if (!premium) _signature = null; Ctx.Actions.SetRotation(on, s.RotationMinutes > 0 ? s.RotationMinutes : 30); })),
             rotationInterval, favorites));
 
         bool scheduling = s.ScheduleEnabled && premium;
@@ -751,7 +752,7 @@ sealed class SettingsPage : StorePageBase
         {
             Row(L.S("settings.schedule.toggle"),
                 s.ScheduleEnabled ? L.S(s.Schedule.Count == 0 ? "settings.schedule.empty" : "settings.schedule.populated") : null,
-                SettingsKit.Switch(scheduling, on => Ctx.Actions.SetSchedule(on, s.Schedule))),
+                SettingsKit.Switch(scheduling, on => { if (!premium) _signature = null; Ctx.Actions.SetSchedule(on, s.Schedule); })),
         };
         if (scheduling)
         {

@@ -229,17 +229,19 @@ internal sealed class TrayPanel : Grid, IUiSatellite
     }
 
     /// <summary>What a screen shows, as a title + thumbnail + whether it is a still.</summary>
-    private (string Title, string Thumbnail, bool Still) Content(UiState s, string id)
+    private (string Title, string Thumbnail, bool Still) Content(UiState s, UiScreen screen)
     {
+        var id = screen.Shows;
         if (id == null) return ("", null, false);
         if (Cyvevio.Core.Stills.Playlist.IsPlaylist(id))
         {
             var p = s.Playlists?.FirstOrDefault(x => x.WallpaperId == id);
             if (p != null)
             {
-                // Position is used only while it lies inside the item list; an empty rotation or a
-                // stale position falls back to the first item, or null when there are none.
-                var current = p.Count > 0 && p.Position < p.Playlist.Items.Count ? p.Playlist.Items[p.Position] : p.Playlist.Items.FirstOrDefault();
+                // The item this screen shows; when that is not known ShowingId gives the playlist's
+                // own id, which has no current picture.
+                var shown = ImagesKit.ShowingId(s, screen);
+                var current = shown == id ? null : shown;
                 var path = current == null
                     ? null
                     : s.Images?.FirstOrDefault(i => i.Id == current)?.Path
@@ -258,7 +260,7 @@ internal sealed class TrayPanel : Grid, IUiSatellite
     /// <summary>One row per screen: its thumbnail, its name, what it shows and whether that is live or still.</summary>
     private Border ScreenRow(UiState s, UiScreen screen, bool first)
     {
-        var (title, thumb, still) = Content(s, screen.Shows);
+        var (title, thumb, still) = Content(s, screen);
         var row = new Grid { ColumnSpacing = 12 };
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
