@@ -126,9 +126,7 @@ public class PackageArchiveTests
         using var staged = new TempDir();
         var e = Assert.Throws<PackageException>(() => Zip.ExtractTo(zip(), staged.Path));
         Assert.True(code == e.Code, $"{why}: {e.Code}");
-        // The in-memory reader (built-ins) refuses the same archives, except the whole-archive
-        // total, which only the writer to disk counts.
-        if (why != "over 1 GB in all")
-            Assert.Equal(code, Assert.Throws<PackageException>(() => Zip.Extract(zip())).Code);
+        // The in-memory reader (built-ins) refuses the same archives.
+        Assert.Equal(code, Assert.Throws<PackageException>(() => Zip.Extract(zip())).Code);
     }
 }

@@ -25,8 +25,15 @@ public static class ZipArchive
     public static Dictionary<string, byte[]> Extract(ReadOnlySpan<byte> zip)
     {
         var result = new Dictionary<string, byte[]>(StringComparer.Ordinal);
+        long total = 0;
         foreach (var entry in Entries(zip))
         {
+            total += entry.UncompSize;
+            if (total > MaxTotalSize)
+            {
+                throw PackageException.TooLarge();
+            }
+
             // Entries already checked that DataStart + CompSize lies within the buffer.
             var data = zip.Slice(entry.DataStart, entry.CompSize);
             // A later entry with the same name overwrites an earlier one.
