@@ -84,7 +84,7 @@ internal static class ScreenSaverSetup
         // A ".scr" that is locked, for example while the saver runs, is left as it is, and the
         // refresh stops there.
         try { File.Delete(ScrPath); }
-        catch (IOException) { return; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return; }
         if (!CreateHardLinkW(ScrPath, exe, 0))
             File.Copy(exe, ScrPath, true);
     }
