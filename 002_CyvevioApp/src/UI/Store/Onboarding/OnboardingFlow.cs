@@ -1532,9 +1532,9 @@ internal sealed class OnboardingFlow : Grid, IUiSatellite
     // card's real edge at any window size.
     void ReadyArrow(Canvas canvas, double cardW, double cardH)
     {
-        // The card's column is at most 1280 wide and centred: a 1600 wide window gives a 160 left
-        // margin.
-        double col = Math.Min(ActualWidth, 1280);
+        // The card is centred across the whole window, so its column is the window's full width
+        // and the margin is zero.
+        double col = ActualWidth;
         double leftMargin = Math.Max(0, (ActualWidth - col) / 2);
 
         Point target;
