@@ -73,8 +73,8 @@ internal sealed class OnboardingSound
         var p = player ?? _player;
         if (p is null)
             return;
-        // Only one fade runs at a time; a new ramp cancels the previous one and starts from the
-        // current volume, so repeated calls never jump.
+        // Only one fade runs at a time on the current player; a new ramp cancels the previous one
+        // and starts from the current volume, so repeated calls never jump.
         _fade?.Stop();
         var q = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
         if (q is null)
@@ -89,7 +89,9 @@ internal sealed class OnboardingSound
         // 30 ticks per second; 1.2 s gives 36 steps, and a zero duration still takes one step.
         var steps = Math.Max(1, (int)(seconds * 30));
         var i = 0;
-        var t = _fade = q.CreateTimer();
+        var t = q.CreateTimer();
+        if (player is null)
+            _fade = t;
         t.Interval = TimeSpan.FromMilliseconds(33);
         t.Tick += (_, _) =>
         {
