@@ -32,6 +32,7 @@ internal sealed class ShelfStrip : Grid
     private readonly double _step;
     private double _offset;
     private int _first;
+    private Storyboard? _board;
 
     public double Spacing { get => _row.Spacing; set => _row.Spacing = value; }
 
@@ -104,6 +105,7 @@ internal sealed class ShelfStrip : Grid
         _offset = Math.Clamp(to, 0, MaxOffset);
         if (!animate)
         {
+            _board?.Stop();
             _move.X = -_offset;
             return;
         }
@@ -113,6 +115,7 @@ internal sealed class ShelfStrip : Grid
         Storyboard.SetTargetProperty(slide, nameof(TranslateTransform.X));
         var board = new Storyboard();
         board.Children.Add(slide);
+        _board = board;
         board.Begin();
     }
 
