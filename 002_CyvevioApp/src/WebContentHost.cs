@@ -226,7 +226,7 @@ internal sealed class WebContentHost : Content
 			Log($"web: {Wallpaper.Manifest.Id} on {t.Device} via {adapter?.Name ?? "WebView2's own GPU pick"} ({started.ElapsedMilliseconds} ms)");
 		}
 		catch (Exception e) { Log($"web: couldn't start {Wallpaper.Manifest.Id} on {t.Device}: {e.Message}"); }
-		finally { _creating.Remove(t.Device); }
+		finally { if (generation == _generation) _creating.Remove(t.Device); }
 	}
 
 	// ---- Pointer --------------------------------------------------------
