@@ -62,7 +62,7 @@ public sealed class WebWallpaper : IDisposable
     {
         // A null LUID and a zero LUID share the same cache slot, and so the same browser.
         var key = adapterLuid ?? 0;
-        if (_environments.TryGetValue(key, out var existing)) return existing;
+        if (_environments.TryGetValue(key, out var existing) && !existing.IsFaulted && !existing.IsCanceled) return existing;
 
         var args = "--force-webrtc-ip-handling-policy=disable_non_proxied_udp "
                  + "--disable-features=WebRtcHideLocalIpsWithMdns";
@@ -368,9 +368,9 @@ public sealed class WebWallpaper : IDisposable
         // and each one would otherwise cost an ExecuteScriptAsync round trip.
         if (_paused && !_frozen) return;
         _frozen = false;
+        if (!_paused) _web.ExecuteScriptAsync("window.__lwMedia&&window.__lwMedia(true)");
         _paused = true;
         PushPacing();
-        _web.ExecuteScriptAsync("window.__lwMedia&&window.__lwMedia(true)");
         CancelHide();
         // Each pause gets its own token, so a later Resume, Freeze or Pause cancels only the hide
         // still pending and never a finished one.
