@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Runtime.ExceptionServices;
 
 using Windows.Win32;
 using Windows.Win32.Foundation;
@@ -62,9 +63,12 @@ public sealed class LoopSynchronizationContext : SynchronizationContext, IDispos
         }
 
         using var done = new ManualResetEventSlim();
-        // The event is set in finally so a throwing callback still releases the waiting thread.
-        Post(o => { try { d(o); } finally { done.Set(); } }, state);
+        ExceptionDispatchInfo? error = null;
+        // The event is set in finally so a throwing callback still releases the waiting thread,
+        // and the exception is rethrown on the calling thread.
+        Post(o => { try { d(o); } catch (Exception ex) { error = ExceptionDispatchInfo.Capture(ex); } finally { done.Set(); } }, state);
         done.Wait();
+        error?.Throw();
     }
 
     /// <summary>
