@@ -1,5 +1,5 @@
 // STAND-IN, not the maker's licence backend: it knows no order, licence or coupon, so it refuses
-// every call LicenseClient (001_CyvevioCore/src/Licensing/LicenseClient.cs) and the premium bundle
+// every call LicenseClient (CyvevioCore/src/Licensing/LicenseClient.cs) and the premium bundle
 // download make, with the statuses the client reads as refusals. It never hands out a licence
 // token, so nothing that talks to it can pass the licence check.
 using System.Text.Json.Nodes;

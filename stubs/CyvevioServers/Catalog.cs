@@ -1,6 +1,6 @@
 // STAND-IN, not the maker's catalog: a small PocketBase-style catalog over a data folder
 // (records.json, rotation.json and the files they name) that answers the requests CatalogClient
-// (001_CyvevioCore/src/Catalog/Client.cs) sends. Every answer is computed from the folder, the
+// (CyvevioCore/src/Catalog/Client.cs) sends. Every answer is computed from the folder, the
 // request and the downloads counted since start.
 using System.Collections.Concurrent;
 using System.Globalization;
