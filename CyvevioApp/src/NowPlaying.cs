@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Threading.Tasks;
-using WinRTGlobalSystemMediaTransportControlsName = Windows.Media.Control.GlobalSystemMediaTransportControlsSessionManager;
+using WinRTGlobalSystemMediaTransportControlsSessionManager = Windows.Media.Control.GlobalSystemMediaTransportControlsSessionManager;
 using WinRTPlaybackStatus = Windows.Media.Control.GlobalSystemMediaTransportControlsSessionPlaybackStatus;
 using WinRTStreams = Windows.Storage.Streams;
 
@@ -18,7 +18,7 @@ namespace Cyvevio.App;
 internal sealed class NowPlaying(Action<string> log)
 {
 	readonly Action<string> _log = log;
-	WinRTGlobalSystemMediaTransportControlsName? _manager;
+	WinRTGlobalSystemMediaTransportControlsSessionManager? _manager;
 	Task? _pending;
 	DateTime _next;
 	string? _lastTrack;     // the track last reported
@@ -49,7 +49,7 @@ internal sealed class NowPlaying(Action<string> log)
 		{
 			// The manager is requested once and reused; a failed request leaves it null, so the
 			// next poll tries again.
-			_manager ??= await WinRTGlobalSystemMediaTransportControlsName.RequestAsync();
+			_manager ??= await WinRTGlobalSystemMediaTransportControlsSessionManager.RequestAsync();
 			var session = _manager.GetCurrentSession();
 			if (session == null)
 			{

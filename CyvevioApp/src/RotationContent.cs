@@ -52,14 +52,14 @@ internal sealed class RotationContent : Content
     private void Arrange(bool refresh)
     {
         var stillScreens = new List<int>();
-        var liveByDevice = new Dictionary<string, List<int>>();
+        var liveByItem = new Dictionary<string, List<int>>();
         for (var s = 0; s < _screens.Count; s++)
         {
             if (_source.ItemAt(s) is not { } item) continue;
             // A screen showing a still goes to the shared image content; a live item groups its
             // screens under one engine.
             if (_source.StillOf(item) is not null) stillScreens.Add(s);
-            else if (!_failed.Contains(item)) (liveByDevice.TryGetValue(item, out var l) ? l : liveByDevice[item] = []).Add(s);
+            else if (!_failed.Contains(item)) (liveByItem.TryGetValue(item, out var l) ? l : liveByItem[item] = []).Add(s);
         }
 
         // Detach the shared images when the set of screens showing stills changes.
@@ -69,10 +69,10 @@ internal sealed class RotationContent : Content
         if (_stills is not null && stillKey != _stillKey) _stills.Attach([]);
 
         // Drop live children whose item left a screen, or whose set changed.
-        foreach (var (device, child) in _live.ToList())
+        foreach (var (item, child) in _live.ToList())
         {
             // An engine whose item no longer shows on any screen is disposed outright.
-            if (!liveByDevice.TryGetValue(device, out var idx)) { child.Content.Dispose(); _live.Remove(device); continue; }
+            if (!liveByItem.TryGetValue(item, out var idx)) { child.Content.Dispose(); _live.Remove(item); continue; }
             // A changed screen set detaches the engine but keeps it, so it can be attached again
             // below without restarting.
             if (child.Key != Key(idx)) { child.Content.Attach([]); child.Key = ""; }
@@ -103,21 +103,21 @@ internal sealed class RotationContent : Content
             else if (refresh) _stills.Refresh();
         }
 
-        foreach (var (device, idx) in liveByDevice)
+        foreach (var (item, idx) in liveByItem)
         {
-            if (!_live.TryGetValue(device, out var child))
+            if (!_live.TryGetValue(item, out var child))
             {
                 try
                 {
-                    var placed = _source.PlaceLive(device);
-                    _live[device] = child = new Child(Create(Gpu, placed.Wallpaper, placed.Config, Log, Services));
-                    Log($"rotation {Wallpaper.Manifest.Id}: {device} ({placed.Wallpaper.Manifest.Type}) on screen {string.Join(",", idx)}");
+                    var placed = _source.PlaceLive(item);
+                    _live[item] = child = new Child(Create(Gpu, placed.Wallpaper, placed.Config, Log, Services));
+                    Log($"rotation {Wallpaper.Manifest.Id}: {item} ({placed.Wallpaper.Manifest.Type}) on screen {string.Join(",", idx)}");
                 }
                 catch (Exception e)
                 {
                     // The failure is remembered so a broken item is not retried on each arrange.
-                    _failed.Add(device);
-                    Log($"rotation {Wallpaper.Manifest.Id}: couldn't start {device}: {e.Message}");
+                    _failed.Add(item);
+                    Log($"rotation {Wallpaper.Manifest.Id}: couldn't start {item}: {e.Message}");
                     continue;
                 }
             }

@@ -24,12 +24,12 @@ internal static class ScreenSaver
     /// link and detects the saver by it.</summary>
     public static (char Mode, nint Parent)? Parse(string[] args)
     {
-        var savedScreenSaver = Path.GetExtension(Environment.ProcessPath ?? "")
+        var runningAsScr = Path.GetExtension(Environment.ProcessPath ?? "")
             .Equals(".scr", StringComparison.OrdinalIgnoreCase);
         var arg = args.FirstOrDefault()?.Trim().ToLowerInvariant();
         // No arguments and not running as the ".scr" means this is not a saver launch at all, so
         // the caller gets null.
-        if (arg == null) return savedScreenSaver ? ('c', 0) : null;
+        if (arg == null) return runningAsScr ? ('c', 0) : null;
         // Only the first argument is checked; "/s", "-S" and "/p" all match after lower-casing,
         // and a lone "/" or an unknown letter gives null.
         if (arg.Length < 2 || (arg[0] != '/' && arg[0] != '-') ||

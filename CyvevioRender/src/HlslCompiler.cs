@@ -7,7 +7,6 @@ using Vortice.D3DCompiler;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.Direct3D11.Shader;
-using VS = Vortice.D3DCompiler.Compiler;
 
 namespace Cyvevio.Render;
 
@@ -38,7 +37,7 @@ public static class HlslCompiler
         }
 
         var flags = ShaderFlags.OptimizationLevel3;
-        var result = VS.Compile(bytes, null, null, Entry, sourceName, Profile, flags,
+        var result = Compiler.Compile(bytes, null, null, Entry, sourceName, Profile, flags,
             out var blob, out var errors);
         var log = Text(errors);
         errors?.Dispose();

@@ -44,8 +44,8 @@ public static class Png
         // The fixed 8-byte PNG signature.
         f.Write([137, 80, 78, 71, 13, 10, 26, 10]);
         var ihdr = new byte[13];
-        BE(ihdr, 0, (uint)width);
-        BE(ihdr, 4, (uint)height);
+        WriteBigEndian(ihdr, 0, (uint)width);
+        WriteBigEndian(ihdr, 4, (uint)height);
         // Bit depth 8; compression, filter and interlace bytes stay 0.
         ihdr[8] = 8;
         ihdr[9] = 2; // RGB
@@ -57,7 +57,7 @@ public static class Png
     private static void Chunk(Stream s, string type, byte[] data)
     {
         var hdr = new byte[8];
-        BE(hdr, 0, (uint)data.Length);
+        WriteBigEndian(hdr, 0, (uint)data.Length);
         Encoding.ASCII.GetBytes(type, 0, 4, hdr, 4);
         s.Write(hdr);
         s.Write(data);
@@ -66,11 +66,11 @@ public static class Png
         Array.Copy(hdr, 4, crcIn, 0, 4);
         Array.Copy(data, 0, crcIn, 4, data.Length);
         var crc = new byte[4];
-        BE(crc, 0, ZipArchive.Crc32(crcIn));
+        WriteBigEndian(crc, 0, ZipArchive.Crc32(crcIn));
         s.Write(crc);
     }
 
-    private static void BE(byte[] b, int o, uint v)
+    private static void WriteBigEndian(byte[] b, int o, uint v)
     {
         BinaryPrimitives.WriteUInt32BigEndian(b.AsSpan(o), v);
     }

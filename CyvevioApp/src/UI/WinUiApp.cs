@@ -164,13 +164,13 @@ internal sealed class UiHost
     {
         try
         {
-            var rect = oldWindow.Window;
+            var old = oldWindow.Window;
             var fresh = NewWindow();
             // Carries the old window's position and size over to the rebuilt one.
             fresh.Window.AppWindow.MoveAndResize(new Windows.Graphics.RectInt32(
-                rect.AppWindow.Position.X, rect.AppWindow.Position.Y,
-                rect.AppWindow.Size.Width, rect.AppWindow.Size.Height));
-            if (rect.AppWindow.Presenter is Microsoft.UI.Windowing.OverlappedPresenter o
+                old.AppWindow.Position.X, old.AppWindow.Position.Y,
+                old.AppWindow.Size.Width, old.AppWindow.Size.Height));
+            if (old.AppWindow.Presenter is Microsoft.UI.Windowing.OverlappedPresenter o
                 && o.State == Microsoft.UI.Windowing.OverlappedPresenterState.Maximized
                 && fresh.Window.AppWindow.Presenter is Microsoft.UI.Windowing.OverlappedPresenter op)
                 op.Maximize();
@@ -178,7 +178,7 @@ internal sealed class UiHost
             if (onSettings) fresh.ShowSettings();
             // Swapped before the old window closes so queued Post actions target the new window.
             _window = fresh;
-            if (rect.AppWindow.IsVisible) fresh.Reveal();
+            if (old.AppWindow.IsVisible) fresh.Reveal();
             // Closed last, so the app never has zero windows open during the swap.
             oldWindow.CloseForGood();
         }

@@ -146,8 +146,8 @@ public sealed class AudioAnalyzer
 
         // Atividade: 1 enquanto houver som; 2 s em silêncio zera a envoltória.
         if (_out.Levels.W > 0.01f) _lastLoud = now;
-        var target2 = now - _lastLoud < 2 ? 1f : 0f;
-        _out.Active += (target2 - _out.Active) * MathF.Min(1, dt * 2); // tau 0,5 s
+        var activeTarget = now - _lastLoud < 2 ? 1f : 0f;
+        _out.Active += (activeTarget - _out.Active) * MathF.Min(1, dt * 2); // tau 0,5 s
 
         // Histórico de 64 linhas a 32 Hz (2 s de janela).
         _historyClock += d;

@@ -135,10 +135,10 @@ static class ImagesKit
             primary ? StoreTheme.Ink : StoreTheme.Text);
 
         // The content is centred on the plate.
-        if (body is FrameworkElement fe0)
+        if (body is FrameworkElement element)
         {
-            fe0.VerticalAlignment = VerticalAlignment.Center;
-            fe0.HorizontalAlignment = HorizontalAlignment.Center;
+            element.VerticalAlignment = VerticalAlignment.Center;
+            element.HorizontalAlignment = HorizontalAlignment.Center;
         }
 
         var plate = new Border

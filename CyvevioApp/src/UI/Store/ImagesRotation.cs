@@ -33,8 +33,8 @@ internal static class RotationCards
             row.Children.Add(disc);
 
             StackPanel text = new() { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
-            bool mixed = p.Playlist.Items.All(Cyvevio.Core.Stills.UserImageStore.IsUserImage);
-            text.Children.Add(StoreFonts.Label(L.F(mixed ? "rotation.status" : "rotation.status.mixed", p.Playlist.Items.Count), 15, StoreFonts.Semibold, StoreTheme.Text));
+            bool allPhotos = p.Playlist.Items.All(Cyvevio.Core.Stills.UserImageStore.IsUserImage);
+            text.Children.Add(StoreFonts.Label(L.F(allPhotos ? "rotation.status" : "rotation.status.mixed", p.Playlist.Items.Count), 15, StoreFonts.Semibold, StoreTheme.Text));
             // With no scheduled change, the launch text stands in for a countdown.
             string next = p.NextChange is { } due ? L.F("rotation.status.next", StoreFormat.Duration(due)) : L.S("rotation.status.launch");
             string places = string.Join(", ", screens.Select(sc => sc.Name));
@@ -44,16 +44,16 @@ internal static class RotationCards
             Grid.SetColumn(text, 1);
             row.Children.Add(text);
 
-            PlainButton next2 = ImagesKit.BarButton(L.S("rotation.next"), () => ctx.Actions.AdvancePlaylist(p.Id), false, 40);
+            PlainButton nextButton = ImagesKit.BarButton(L.S("rotation.next"), () => ctx.Actions.AdvancePlaylist(p.Id), false, 40);
             // The edit draft gets null screens when the rotation covers every screen, and the
             // exact device list otherwise, so a partial rotation keeps its screens when reopened.
             PlainButton edit = ImagesKit.BarButton(L.S("rotation.editAction"), () => RotationSheet.Show(ctx, new RotationDraft(p.Playlist,
                 screens.Count == s.Screens.Count ? null : screens.Select(sc => sc.Device).ToList())), false, 40);
             PlainButton stop = ImagesKit.BarButton(L.S("rotation.stop"), () => ctx.Actions.StopPlaylist(p.Id), false, 40);
-            Grid.SetColumn(next2, 2);
+            Grid.SetColumn(nextButton, 2);
             Grid.SetColumn(edit, 3);
             Grid.SetColumn(stop, 4);
-            row.Children.Add(next2);
+            row.Children.Add(nextButton);
             row.Children.Add(edit);
             row.Children.Add(stop);
 

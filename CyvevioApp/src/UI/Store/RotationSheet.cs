@@ -454,8 +454,8 @@ internal sealed class RotationSheet : Grid
 
       // The status note, when there is one, is the first child and sits in the stretching first
       // column; it is centred against the taller buttons.
-      if (actions.Children.FirstOrDefault () is FrameworkElement spacer)
-      { spacer.VerticalAlignment = VerticalAlignment.Center; }
+      if (actions.Children.FirstOrDefault () is FrameworkElement note)
+      { note.VerticalAlignment = VerticalAlignment.Center; }
 
       PlainButton cancel = ImagesKit.Chip (L.S ("rotation.cancel"), on: false, Close,
                                             height: 48, radius: 22, padding: 13, enabled: true);

@@ -273,14 +273,14 @@ internal sealed class ScreensPage : StorePageBase
         grid.Children.Add(rack);
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
-        if (info.Playlist is { } plh)
+        if (info.Playlist is { } rotation)
         {
-            actions.Children.Add(LibraryParts.CapsuleButton(L.S("rotation.next"), () => Ctx.Actions.AdvancePlaylist(plh.Id), false, 38, 13));
-            actions.Children.Add(LibraryParts.CapsuleButton(L.S("rotation.stop"), () => Ctx.Actions.StopPlaylist(plh.Id), false, 38, 13));
+            actions.Children.Add(LibraryParts.CapsuleButton(L.S("rotation.next"), () => Ctx.Actions.AdvancePlaylist(rotation.Id), false, 38, 13));
+            actions.Children.Add(LibraryParts.CapsuleButton(L.S("rotation.stop"), () => Ctx.Actions.StopPlaylist(rotation.Id), false, 38, 13));
             // Lists every screen on this rotation. Passing null when all screens are on it lets
             // the editor treat it as applying to every screen.
-            var on = s.Screens.Where(x => x.Shows == plh.WallpaperId).Select(x => x.Device).ToList();
-            actions.Children.Add(LibraryParts.CapsuleButton(L.S("rotation.editAction"), () => StoreRotation.Open(Ctx, plh.Playlist, plh.Playlist.Items, on.Count == s.Screens.Count ? null : on), true, 38, 13));
+            var on = s.Screens.Where(x => x.Shows == rotation.WallpaperId).Select(x => x.Device).ToList();
+            actions.Children.Add(LibraryParts.CapsuleButton(L.S("rotation.editAction"), () => StoreRotation.Open(Ctx, rotation.Playlist, rotation.Playlist.Items, on.Count == s.Screens.Count ? null : on), true, 38, 13));
         }
         else
         {

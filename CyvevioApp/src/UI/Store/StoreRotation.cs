@@ -13,7 +13,7 @@ static class StoreRotation
     {
         // The items passed in always replace the playlist's items; an existing playlist keeps its
         // other settings through the copy.
-        var existing2 = existing is null ? new Playlist { Items = [.. items] } : existing with { Items = [.. items] };
-        RotationSheet.Show(ctx, new RotationDraft(existing2, screens));
+        var playlist = existing is null ? new Playlist { Items = [.. items] } : existing with { Items = [.. items] };
+        RotationSheet.Show(ctx, new RotationDraft(playlist, screens));
     }
 }

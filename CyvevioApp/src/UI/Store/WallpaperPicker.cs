@@ -35,9 +35,9 @@ sealed class WallpaperPicker : Grid
         IReadOnlyList<string> chosen, Func<StoreEntry, bool> premium,
         Action<IReadOnlyList<string>> onDone)
     {
-        var be = new WallpaperPicker(ctx, title, sections, multiple, chosen, premium, onDone);
-        ctx.ShowOverlay(be);
-        return be;
+        var picker = new WallpaperPicker(ctx, title, sections, multiple, chosen, premium, onDone);
+        ctx.ShowOverlay(picker);
+        return picker;
     }
 
     /// <summary>
@@ -158,10 +158,10 @@ sealed class WallpaperPicker : Grid
         Grid.SetRow(rule, 1); body.Children.Add(rule);
         Grid.SetRow(scroll, 2); body.Children.Add(scroll);
 
-        var croot = new Grid { CornerRadius = new(26) };
-        croot.Background = Material(Rgba(24, 26, 31, 0.90));
-        croot.Children.Add(body);
-        var rim = Rim.Over(croot, White(0.12), 26, 1);
+        var card = new Grid { CornerRadius = new(26) };
+        card.Background = Material(Rgba(24, 26, 31, 0.90));
+        card.Children.Add(body);
+        var rim = Rim.Over(card, White(0.12), 26, 1);
         rim.HorizontalAlignment = HorizontalAlignment.Stretch;
         rim.VerticalAlignment = VerticalAlignment.Stretch;
         // The shadow wraps the rim, which wraps the rounded card, so the shadow and the 1-pixel

@@ -1411,23 +1411,23 @@ internal sealed class OnboardingFlow : Grid, IUiSatellite
 
     void ReadyStage()
     {
-        var cardC = new StackPanel { Spacing = 14, HorizontalAlignment = HorizontalAlignment.Center };
+        var cardContent = new StackPanel { Spacing = 14, HorizontalAlignment = HorizontalAlignment.Center };
         var icon = MiniPrism();
         icon.HorizontalAlignment = HorizontalAlignment.Center;
-        cardC.Children.Add(icon);
+        cardContent.Children.Add(icon);
         var title = StoreFonts.Label(L.S("onboarding.ready.title"), 40, StoreFonts.Bold, StoreTheme.Text, -1, align: TextAlignment.Center);
         title.HorizontalAlignment = HorizontalAlignment.Center;
         title.Margin = new Thickness(0, 4, 0, 0);
-        cardC.Children.Add(title);
+        cardContent.Children.Add(title);
         var lead = StoreFonts.Label(
             L.S("onboarding.ready.lead"),
             16, StoreFonts.Regular, Body, maxLines: 4, align: TextAlignment.Center);
         lead.MaxWidth = 460;
         lead.HorizontalAlignment = HorizontalAlignment.Center;
-        cardC.Children.Add(lead);
+        cardContent.Children.Add(lead);
         // The premium line shows only to premium users while AlphaOpen is false.
         if ((Premium?.IsPremium ?? false) && !Premium.AlphaOpen)
-            cardC.Children.Add(Shadowed(StoreFonts.Label(L.S("onboarding.ready.premium"), 13, StoreFonts.Semibold, StoreTheme.Premium, align: TextAlignment.Center)));
+            cardContent.Children.Add(Shadowed(StoreFonts.Label(L.S("onboarding.ready.premium"), 13, StoreFonts.Semibold, StoreTheme.Premium, align: TextAlignment.Center)));
 
         // Open first and biggest, close beside it.
         var choice = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 10, 0, 0) };
@@ -1435,7 +1435,7 @@ internal sealed class OnboardingFlow : Grid, IUiSatellite
         Default(main);
         choice.Children.Add(main);
         choice.Children.Add(GlassButton(L.S("onboarding.ready.close"), () => Finish(false), height: 50, padding: 22, fontSize: 15));
-        cardC.Children.Add(choice);
+        cardContent.Children.Add(choice);
 
         // Only the quiet line is a link: it opens the lock screen settings.
         var learn = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center, TextAlignment = TextAlignment.Center };
@@ -1443,14 +1443,14 @@ internal sealed class OnboardingFlow : Grid, IUiSatellite
         learn.Foreground = StoreTheme.Brush(Dim);
         learn.Inlines.Add(new Microsoft.UI.Xaml.Documents.Underline { Inlines = { new Microsoft.UI.Xaml.Documents.Run { Text = L.S("onboarding.ready.lock") } } });
         // The link ends the flow with the main window opening on the lock screen settings.
-        cardC.Children.Add(new PlainButton(learn, () => Finish(true, StoreRoute.Settings(SettingsSection.LockScreen))) { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 4, 0, 0) });
+        cardContent.Children.Add(new PlainButton(learn, () => Finish(true, StoreRoute.Settings(SettingsSection.LockScreen))) { HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 4, 0, 0) });
         var hint = StoreFonts.Label(L.S("win.onboarding.ready.hint"), 12, StoreFonts.Regular, StoreTheme.White(.5), align: TextAlignment.Center, maxLines: 3);
         hint.MaxWidth = 480;
         hint.HorizontalAlignment = HorizontalAlignment.Center;
-        cardC.Children.Add(hint);
+        cardContent.Children.Add(hint);
 
         // The arrow's canvas goes in before the card, so the arrow lands behind it.
-        var card = GlassCard(cardC, 30, StoreTheme.Rgb(14, 15, 19), .62, .14, .55, 45, 30,
+        var card = GlassCard(cardContent, 30, StoreTheme.Rgb(14, 15, 19), .62, .14, .55, 45, 30,
             new Thickness(40, 36, 40, 36));
         card.Width = 600;
         card.HorizontalAlignment = HorizontalAlignment.Center;
