@@ -1673,9 +1673,8 @@ internal sealed class AppController
                         ?? failed.Select(e => e.Detail).FirstOrDefault(d => d == "hevc");
             if (codec is not null)
             {
-                var ask = Dialogs.Ask(L.S("images.error.title"),
-                    lines + "\n\n" + L.S("win.images.openStore"));
-                if (ask)
+                if (Dialogs.Ask(L.S("images.error.title"),
+                    lines + "\n\n" + L.S("win.images.openStore")))
                 {
                     OpenStore(new Render.ImageCodecMissingException(codec, codec).StoreUri);
                 }

@@ -52,7 +52,7 @@ internal abstract class Content : IDisposable
 
     public static Content Create(Gpu gpu, LoadedWallpaper w, IReadOnlyDictionary<string, ConfigValue> config, Action<string> log, Services services)
     {
-        var content = (Content)(w.Manifest.Type switch
+        var content = w.Manifest.Type switch
         {
             WallpaperType.Video => new VideoContent(gpu, w, log, services),
             WallpaperType.Web => new WebContentHost(gpu, w, log, services),
@@ -61,7 +61,7 @@ internal abstract class Content : IDisposable
                 ? new RotationContent(gpu, w, log, services, (IRotationSource)w.Stills!)
                 : new ImageContent(gpu, w, log, services)),
             _ => throw PackageException.MadeForMac(),
-        });
+        };
         // Config is applied before the content is returned, so a caller never sees it with unset
         // values.
         content.ApplyConfig(config);

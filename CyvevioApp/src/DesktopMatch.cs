@@ -159,10 +159,9 @@ internal sealed class DesktopMatch(AppController app, Thumbnails thumbs, Action<
 			// One slot per discovered monitor, not per catalogue id: two monitors can show the
 			// same entry, and their stills would overwrite each other.
 			string key = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(monitor.Id)))[..12];
-			string folder = Folder;
             // The ticks suffix gives each still a new path, so Windows doesn't reuse a cached
             // image from an older file of the same name.
-            var path = Path.Combine(folder, $"{key}-{DateTime.UtcNow.Ticks}.png");
+            var path = Path.Combine(Folder, $"{key}-{DateTime.UtcNow.Ticks}.png");
 			thumbs.Still(entry, monitor.Width, monitor.Height, path, S.Configs.GetValueOrDefault(entry.Id), done =>
 			{
 				try

@@ -162,7 +162,7 @@ internal sealed class ImageContent : Content
                 {
                     // Only the first fading slot passes a wake interval, so one present paces the
                     // loop rather than each screen waiting in turn.
-                    var wake = first ? (uint)ShaderContent.Interval(turn.Screen.Monitor.RefreshHz, Math.Max(1, turn.Fps)) : 0u;
+                    var wake = first ? ShaderContent.Interval(turn.Screen.Monitor.RefreshHz, Math.Max(1, turn.Fps)) : 0u;
                     first = false;
                     slot.Renderer.PresentStill(slot.Shown, slot.Next, (float)amount, wake);
                     frame = true;

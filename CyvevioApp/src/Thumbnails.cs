@@ -221,8 +221,7 @@ sealed class Thumbnails
                 // The 2.5 second settle counts from job start, so a page slower than that to
                 // create is captured as soon as it is ready.
                 if (job.Clock.Elapsed < WebSettle) return;
-                var wallpaper = page.Result;
-                job.Capture = Cyvevio.Platform.Desktop.DesktopThread.Shared.Run(wallpaper.CaptureAsync);
+                job.Capture = Cyvevio.Platform.Desktop.DesktopThread.Shared.Run(page.Result.CaptureAsync);
             }
             else
             {

@@ -183,8 +183,8 @@ public sealed class Gpu : IDisposable
                 var desc = adapter.Description1;
                 // Software adapters are skipped, so a screen driven only by one stays unresolved
                 // and reports "no adapter output" in the placement text.
-                if (((AdapterFlags)desc.Flags & AdapterFlags.Software) != 0) continue;
-                for (uint o = 0; ((IDXGIAdapter)adapter).EnumOutputs(o, out var output).Success; o++)
+                if ((desc.Flags & AdapterFlags.Software) != 0) continue;
+                for (uint o = 0; adapter.EnumOutputs(o, out var output).Success; o++)
                     using (output) drivers[output.Description.DeviceName] = (LuidOf(adapter), desc.Description);
             }
         }

@@ -36,8 +36,7 @@ public static class HlslCompiler
             throw new ShaderRejectedException("Shader rejected: the source is larger than 512 KB.");
         }
 
-        var flags = ShaderFlags.OptimizationLevel3;
-        var result = Compiler.Compile(bytes, null, null, Entry, sourceName, Profile, flags,
+        var result = Compiler.Compile(bytes, null, null, Entry, sourceName, Profile, ShaderFlags.OptimizationLevel3,
             out var blob, out var errors);
         var log = Text(errors);
         errors?.Dispose();

@@ -149,7 +149,7 @@ public sealed class WebWallpaper : IDisposable
         // A fresh profile per view, so each view keeps its own storage.
         options.ProfileName = "w" + Guid.NewGuid().ToString("N")[..12];
 
-        var controller = await env.CreateCoreWebView2ControllerAsync((nint)parent, options);
+        var controller = await env.CreateCoreWebView2ControllerAsync(parent, options);
         var controllerMs = clock.ElapsedMilliseconds;
         // A new view replaces any parked one; close it now rather than keep both alive.
         _parked?.CloseParked();
@@ -475,10 +475,9 @@ public sealed class WebWallpaper : IDisposable
     static void Park(WebWallpaper w)
     {
         // Only one view is parked at a time.
-        var previous = _parked;
         // Closing the previous parked view first keeps at most one hidden browser view alive at
         // any time.
-        if (previous is not null) previous.CloseParked();
+        _parked?.CloseParked();
         _parked = w;
 
         try

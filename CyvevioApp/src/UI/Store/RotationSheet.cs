@@ -358,9 +358,8 @@ internal sealed class RotationSheet : Grid
 
       inner.Background = StoreTheme.Brush (Microsoft.UI.Colors.Transparent);
 
-      PlainButton button = new (inner, OpenPicker, L.S ("rotation.add"))
+      return new PlainButton (inner, OpenPicker, L.S ("rotation.add"))
       { VerticalAlignment = VerticalAlignment.Center };
-      return button;
    }
 
    private void OpenPicker ()

@@ -148,7 +148,7 @@ internal sealed class ScreensPage : StorePageBase
         var info = Describe(s, screen);
         // A tile with no picture id gets a plain card fill instead of a thumbnail.
         var picture = info.PictureId is null
-            ? (UIElement)new Grid { Background = StoreTheme.Brush(StoreTheme.CardRaised) }
+            ? new Grid { Background = StoreTheme.Brush(StoreTheme.CardRaised) }
             : _art.Picture(info.PictureId, 960);
 
         var frame = new Grid { Width = 480 * k, Height = 270 * k, CornerRadius = new CornerRadius(14) };

@@ -58,8 +58,7 @@ sealed class SettingsPage : StorePageBase
 
         var searchIcon = StoreIcons.View(StoreIcon.Search, 14, 2, Small);
         searchIcon.VerticalAlignment = VerticalAlignment.Center;
-        var field = SettingsKit.GlassField(L.S("store.settings.search"), 36, 13, 12, searchIcon);
-        (var glass, _search) = field;
+        (var glass, _search) = SettingsKit.GlassField(L.S("store.settings.search"), 36, 13, 12, searchIcon);
         _clear = new PlainButton(ClearGlyph(), () => _search.Text = "", L.S("store.settings.search.clear"))
         { HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center,
           Margin = new Thickness(0, 0, 10, 0), Visibility = Visibility.Collapsed };
@@ -222,7 +221,7 @@ sealed class SettingsPage : StorePageBase
                 ("win.menu.logs", null),
             ],
         };
-        return [.. rows.Select(k => ((string, string?))(L.S(k.Name), k.Detail is null ? null : L.S(k.Detail)))];
+        return [.. rows.Select(k => (L.S(k.Name), k.Detail is null ? null : L.S(k.Detail)))];
     }
 
     /// <summary>The text a section answers to: its own name, and everything on it.</summary>

@@ -651,8 +651,7 @@ internal sealed partial class WallpaperPage : StorePageBase
         circle.Children.Add(new Ellipse { Fill = StoreTheme.Material(StoreTheme.Black(0)) });
         circle.Children.Add(new Ellipse { Stroke = StoreTheme.Brush(StoreTheme.White(0.12)), StrokeThickness = 1 });
         circle.Children.Add(dots);
-        var more = new PlainButton(circle, null, L.S("win.store.more")) { VerticalAlignment = VerticalAlignment.Center, Flyout = LibraryParts.EntryMenu(Ctx, id, this) };
-        return more;
+        return new PlainButton(circle, null, L.S("win.store.more")) { VerticalAlignment = VerticalAlignment.Center, Flyout = LibraryParts.EntryMenu(Ctx, id, this) };
     }
 
     // Where the choice lands. "All my screens" is the whole set, normalized

@@ -53,7 +53,7 @@ internal sealed class OnboardingWindow : Window
         Title = L.S("menu.app");
         _hwnd = WindowNative.GetWindowHandle(this);
         var ctx = new StoreContext { Actions = actions, Router = new StoreRouter(), Log = log, Window = this, State = state };
-        foreach (var (id, path) in thumbnails ?? (IReadOnlyDictionary<string, string>)new Dictionary<string, string>())
+        foreach (var (id, path) in thumbnails ?? new Dictionary<string, string>())
             ctx.Thumbnails[id] = path;
 
         _flow = new OnboardingFlow(ctx, step) { TrayIconRect = TrayIconInFlow };

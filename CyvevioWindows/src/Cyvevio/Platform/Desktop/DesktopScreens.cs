@@ -140,8 +140,8 @@ public sealed class DesktopScreens : IDisposable
 
     static LRESULT? WallpaperProc(HWND h, uint msg, WPARAM w, LPARAM l) => msg switch
     {
-        (uint)PInvoke.WM_ERASEBKGND => new LRESULT(1),
-        (uint)PInvoke.WM_NCHITTEST => new LRESULT(-1),  // HTTRANSPARENT
+        PInvoke.WM_ERASEBKGND => new LRESULT(1),
+        PInvoke.WM_NCHITTEST => new LRESULT(-1),  // HTTRANSPARENT
         _ => null,
     };
 

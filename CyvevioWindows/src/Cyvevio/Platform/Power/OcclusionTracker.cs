@@ -138,7 +138,7 @@ public sealed class OcclusionTracker : IDisposable
         }
 
         // -20 is GWL_EXSTYLE.
-        long ex = Native.GetWindowLongPtr((HWND)h, -20);
+        long ex = Native.GetWindowLongPtr(h, -20);
 
         // A transparent window passes every geometry test but hides nothing,
         // so it never counts.
