@@ -131,7 +131,7 @@ internal static class ScreenSaver
         {
             while (PInvoke.PeekMessage(out var msg, HWND.Null, 0, 0, PEEK_MESSAGE_REMOVE_TYPE.PM_REMOVE))
             {
-                if (msg.message == 0x0012) exiting = true;   // WM_QUIT: back to the session
+                if (msg.message == PInvoke.WM_QUIT) exiting = true;   // back to the session
                 // The message ranges cover the keyboard messages (0x0100 to 0x0109) and the mouse
                 // messages (0x0201 to 0x020E); only the "/s" mode stops on them, while the preview
                 // keeps running under the user's input.

@@ -3,6 +3,7 @@ using System.Linq;
 
 using System.Runtime.InteropServices;
 using System.Text;
+using Cyvevio.Core.Shader;
 using Vortice.D3DCompiler;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
@@ -85,7 +86,7 @@ public static class HlslCompiler
             switch (input.Type)
             {
                 case ShaderInputType.ConstantBuffer when input.BindPoint == 0:
-                    if (cbSizes.GetValueOrDefault(input.Name) > 240)
+                    if (cbSizes.GetValueOrDefault(input.Name) > ShaderUniforms.ByteSize)
                     {
                         throw new ShaderRejectedException(
                             "Shader rejected: the uniforms at register(b0) are larger than 240 bytes.");
@@ -99,7 +100,7 @@ public static class HlslCompiler
                             "Shader reads audio (register(b1)) but the manifest doesn't declare \"capabilities\": { \"audioReactive\": true }.");
                     }
 
-                    if (cbSizes.GetValueOrDefault(input.Name) > 192)
+                    if (cbSizes.GetValueOrDefault(input.Name) > AudioUniforms.ByteSize)
                     {
                         throw new ShaderRejectedException(
                             "Shader rejected: the audio uniforms at register(b1) are larger than 192 bytes.");

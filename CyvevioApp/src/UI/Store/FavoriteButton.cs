@@ -19,7 +19,7 @@ internal static class FavoriteButton
         bool starred = localId != null && s.Wallpapers.Any(w => w.Id == localId && w.Starred);
         // At most five favourites: with five starred, only hearts already on stay active so they
         // can be cleared.
-        bool room = s.Wallpapers.Count(w => w.Starred) < 5;
+        bool room = s.Wallpapers.Count(w => w.Starred) < AppController.MaxStars;
         var circle = new Grid { Width = size, Height = size };
         circle.Children.Add(new Ellipse { Fill = StoreTheme.Material(StoreTheme.GlassFill) });
         circle.Children.Add(new Ellipse { Stroke = StoreTheme.Brush(StoreTheme.White(0.12)), StrokeThickness = 1 });

@@ -480,7 +480,7 @@ internal sealed class LibraryPage : StorePageBase
         if (_installedSubtitle is not null)
         {
             // The second argument is the pin limit, matching the limit of 5 used below.
-            _installedSubtitle.Text = L.F("store.library.installed.subtitle", all.Count, 5);
+            _installedSubtitle.Text = L.F("store.library.installed.subtitle", all.Count, AppController.MaxStars);
         }
 
         var filtered = all.Where(w => _filter switch
@@ -520,7 +520,7 @@ internal sealed class LibraryPage : StorePageBase
         {
             // Pinning is allowed while fewer than five are starred. At five, only already-starred
             // cards can still be toggled.
-            grid.Children.Add(EntryCard(w, showing.Contains(w.Id), starredCount < 5));
+            grid.Children.Add(EntryCard(w, showing.Contains(w.Id), starredCount < AppController.MaxStars));
         }
 
         _gridHost.Children.Add(grid);
@@ -560,7 +560,7 @@ internal sealed class LibraryPage : StorePageBase
         // The tooltip tells the user why the button is disabled when the limit is reached.
         var starButton = new PlainButton(starBg, () => Ctx.Actions.ToggleStar(w.Id),
             w.Starred ? L.S("win.action.unpin")
-            : atLimit ? L.F("win.menuFull", 5)
+            : atLimit ? L.F("win.menuFull", AppController.MaxStars)
             : L.S("win.action.pin"))
         {
             HorizontalAlignment = HorizontalAlignment.Left,

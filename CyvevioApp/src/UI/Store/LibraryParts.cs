@@ -235,9 +235,9 @@ static class LibraryParts
             }
 
             // At most five pinned; unpinning is always allowed.
-            var locked = !w.Starred && state.Wallpapers.Count(x => x.Starred) >= 5;
+            var locked = !w.Starred && state.Wallpapers.Count(x => x.Starred) >= AppController.MaxStars;
             // When full, the item shows the limit of 5 and is disabled, rather than being hidden.
-            var star = new MenuFlyoutItem { Text = w.Starred ? L.S("win.action.unpin") : locked ? L.F("win.menuFull", 5) : L.S("win.action.pin"), IsEnabled = !locked };
+            var star = new MenuFlyoutItem { Text = w.Starred ? L.S("win.action.unpin") : locked ? L.F("win.menuFull", AppController.MaxStars) : L.S("win.action.pin"), IsEnabled = !locked };
             star.Click += (_, _) => ctx.Actions.ToggleStar(id);
             menu.Items.Add(star);
 

@@ -123,7 +123,7 @@ internal sealed class StoreWindow : Window, IAppWindow
         if (w <= 0 || h <= 0) return;
         // Zoom fits a 1280x800 design into the client and keeps the smaller ratio, e.g. 1152x720
         // gives 0.9. During shots it is fixed at 1, so the image is at true size.
-        var zoom = UiDev.Shot is null ? Math.Clamp(Math.Min(w / 1280.0, h / 800.0), MinZoom, MaxZoom) : 1;
+        var zoom = UiDev.Shot is null ? Math.Clamp(Math.Min(w / StoreTheme.WindowWidth, h / StoreTheme.WindowHeight), MinZoom, MaxZoom) : 1;
         // The shell gets the unzoomed size so that the Viewbox scales it back to exactly fill the
         // client.
         _shell.Width = w / zoom;
@@ -162,8 +162,8 @@ internal sealed class StoreWindow : Window, IAppWindow
             int chromeH = size.Height - AppWindow.ClientSize.Height;
             // The minimum client area is the 1040x680 layout at MinZoom plus the frame, capped to
             // the work area so small screens can still fit the window.
-            presenter.PreferredMinimumWidth = (int)Math.Min(MinZoom * 1040 * scale + chromeW, area.Width);
-            presenter.PreferredMinimumHeight = (int)Math.Min(MinZoom * 680 * scale + chromeH, area.Height);
+            presenter.PreferredMinimumWidth = (int)Math.Min(MinZoom * StoreTheme.MinWidth * scale + chromeW, area.Width);
+            presenter.PreferredMinimumHeight = (int)Math.Min(MinZoom * StoreTheme.MinHeight * scale + chromeH, area.Height);
         }
     }
 

@@ -63,7 +63,7 @@ internal sealed class TopBar : Grid
                                        (StoreTheme.WithAlpha(StoreTheme.Background, 0.0), 1.0));
         Children.Add(_fade);
 
-        Grid row = new() { Margin = new Thickness(64, 22, 64, 0), Height = 84 };
+        Grid row = new() { Margin = new Thickness(StoreTheme.ContentMargin, StoreTheme.BarDrop, StoreTheme.ContentMargin, 0), Height = StoreTheme.BarHeight };
         _brand = Brand();
         row.Children.Add(_brand);
         row.Children.Add(_right);

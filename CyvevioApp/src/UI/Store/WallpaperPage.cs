@@ -624,15 +624,15 @@ internal sealed partial class WallpaperPage : StorePageBase
         bool installed = entry != null && s.Wallpapers.Any(w => w.Id == entry.Id);
         bool starred = installed && entry.Starred;
         // At most five starred wallpapers; an already starred one can always be unstarred.
-        bool full = !starred && s.Wallpapers.Count(w => w.Starred) >= 5;
+        bool full = !starred && s.Wallpapers.Count(w => w.Starred) >= AppController.MaxStars;
         var glyph = StoreIcons.View(starred ? StoreIcon.HeartFill : StoreIcon.Heart, 19, 2,
             starred ? StoreTheme.Rgb(255, 107, 128) : StoreTheme.Text);
         var core = LibraryParts.Centered(glyph);
         var circle = new Grid { Width = 42, Height = 42 };
-        circle.Children.Add(new Ellipse { Fill = StoreTheme.Material(StoreTheme.Rgba(28, 30, 36, 0.55)) });
+        circle.Children.Add(new Ellipse { Fill = StoreTheme.Material(StoreTheme.GlassFill) });
         circle.Children.Add(new Ellipse { Stroke = StoreTheme.Brush(StoreTheme.White(0.12)), StrokeThickness = 1 });
         circle.Children.Add(core);
-        var tip = starred ? L.S("win.action.unpin") : full ? L.F("win.menuFull", 5) : L.S("store.favorite");
+        var tip = starred ? L.S("win.action.unpin") : full ? L.F("win.menuFull", AppController.MaxStars) : L.S("store.favorite");
         // Only installed wallpapers can be starred; the button is disabled otherwise as well.
         var btn = new PlainButton(circle, () => { if (installed) Ctx.Actions.ToggleStar(entry.Id); }, tip) { VerticalAlignment = VerticalAlignment.Center };
         btn.IsEnabled = installed && (starred || !full);

@@ -120,7 +120,7 @@ public sealed class DesktopHost
         Native.SetWindowLongPtr(child, -16, unchecked((nint)0x56000000));
 
         // clear WS_EX_TOOLWINDOW
-        long ex = Native.GetWindowLongPtr(child, -20) & ~0x00000080L;
+        long ex = Native.GetWindowLongPtr(child, -20) & ~(long)WINDOW_EX_STYLE.WS_EX_TOOLWINDOW;
         Native.SetWindowLongPtr(child, -20, (nint)ex);
         PInvoke.SetParent(child, Parent);
 
