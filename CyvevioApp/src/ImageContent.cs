@@ -8,7 +8,7 @@ namespace Cyvevio.App;
 
 // A single wallpaper shows one image. A still collection shows, per screen, one of its
 // images at a time — each screen with its own renderer, so a second display doesn't repeat
-// the first (`visual.md` § Monitors).
+// the first.
 internal sealed record StillItem(string Key, string Name, string? Path, Func<byte[]>? Bytes);
 
 /// <summary>

@@ -12,8 +12,7 @@ namespace Cyvevio.App;
 
 internal static partial class L
 {
-    // The UI's language: follows the system but doesn't track it live (`i18n.md` § Agent
-    // elections). "en" or "pt-BR".
+    // The UI's language: follows the system but doesn't track it live. "en" or "pt-BR".
     public static string Language { get; private set; } = Resolve(null);
 
     /// <summary>
@@ -47,8 +46,7 @@ internal static partial class L
     /// </summary>
     public static string S(string key) => Table.GetValueOrDefault(key) ?? MacTable.GetValueOrDefault(key) ?? Fallback.GetValueOrDefault(key) ?? MacFallback.GetValueOrDefault(key) ?? key;
 
-    // `%@` and `%d` only, in order, wherever the sentence puts them (`i18n.md` § Text being
-    // replaced by the wallpaper: "positional arguments only").
+    // `%@` and `%d` only, in order, wherever the sentence puts them: positional arguments only.
     public static string F(string key, params object[] args)
     {
         var s = S(key);

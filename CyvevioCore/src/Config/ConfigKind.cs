@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace Cyvevio.Core.Config;
 
-/// <summary>The type discriminator of a preset parameter (config/spec.md type system table). Each kind
+/// <summary>The type discriminator of a preset parameter. Each kind
 /// carries its own metadata fields; invalid combinations are unrepresentable by construction.</summary>
 public abstract record ConfigKind
 {

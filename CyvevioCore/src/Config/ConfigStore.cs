@@ -6,7 +6,7 @@ using Cyvevio.Core.Shader;
 
 namespace Cyvevio.Core.Config;
 
-/// <summary>Pure parameter-state logic (config/spec.md): declaration-order defaults, persisted-value
+/// <summary>Pure parameter-state logic: declaration-order defaults, persisted-value
 /// merge with silent per-key fallback for stale/different-type/out-of-range values, raw serialization,
 /// and show-if visibility. No I/O — persistence is the host's job.</summary>
 public static class ConfigStore

@@ -32,7 +32,7 @@ public abstract record ConfigValue
         _ => "",
     };
 
-    /// <summary>Typed defaults in schema order (config/spec.md INV-CONFIG-1 — consumers never re-derive).</summary>
+    /// <summary>Typed defaults in schema order (consumers never re-derive).</summary>
     public static IReadOnlyDictionary<string, ConfigValue> Defaults(IEnumerable<ConfigParameter> schema)
         => System.Linq.Enumerable.ToDictionary(schema, p => p.Key, p => p.DefaultValue);
 }

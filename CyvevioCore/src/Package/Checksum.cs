@@ -8,7 +8,7 @@ namespace Cyvevio.Core.Package;
 /// The PKG's content checksum: "sha256-" + hex(sha256 over each orderable file
 /// path UTF-8 bytes, a 0x00 terminator, then that file's bytes), files sorted
 /// by the UTF-8 byte comparison of their relative "/"-joined paths — no
-/// culture, no case folding (planning/contracts/pkg-format.md §3).
+/// culture, no case folding.
 /// Streaming: 1 MiB chunks, never a whole file in memory.
 /// </summary>
 public static class Checksum

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace Cyvevio.Core.Package;
 
 /// <summary>
-/// One item of the manifest's <c>"config"</c> array (format.md §4.5), as written. Only the key and
+/// One item of the manifest's <c>"config"</c> array, as written. Only the key and
 /// type are required, so <see cref="Manifest.ConfigSchema"/> can skip an entry it can't use
 /// instead of the whole manifest failing.
 /// </summary>

@@ -5,15 +5,15 @@ using Cyvevio.Core.Config;
 namespace Cyvevio.Core.Package;
 
 /// <summary>
-/// The validated <c>manifest.json</c> payload (format.md §4). "Validated" means
+/// The validated <c>manifest.json</c> payload. "Validated" means
 /// project-enforced beyond the schema, which can't express those rules.
 /// </summary>
 public sealed record Manifest
 {
-  /// <summary>Schema version (1). Anything else is <see cref="PackageError.UnsupportedSchema"/>.</summary>
+  /// <summary>Schema version (1). Anything else is <see cref="PackageErrorCode.UnsupportedSchema"/>.</summary>
   [JsonPropertyName("schemaVersion")] public required int SchemaVersion { get; init; }
 
-  /// <summary>Stable bundle id (format.md §4.1).</summary>
+  /// <summary>Stable bundle id.</summary>
   [JsonPropertyName("id")] public required string Id { get; init; }
 
   /// <summary>Semver string.</summary>
@@ -40,7 +40,7 @@ public sealed record Manifest
   [JsonPropertyName("checksum")] public string? Checksum { get; init; }
 
   /// <summary>
-  /// Order-preserving config-parameter escape hatch (format.md §4.5).
+  /// Order-preserving config-parameter escape hatch.
   /// </summary>
   [JsonPropertyName("config")] public IReadOnlyList<ConfigEntry>? Config { get; init; }
 
@@ -79,7 +79,7 @@ public sealed record Manifest
   }
 
   /// <summary>
-  /// Validates project-enforced rules the serialized format can't express (format.md §4).
+  /// Validates project-enforced rules the serialized format can't express.
   /// </summary>
   /// <exception cref="PackageException">An unsupported schema version or an empty required field.</exception>
   public void Validate()
@@ -107,7 +107,7 @@ public sealed record Manifest
       // A missing label falls back to the key.
       var label = e.Label ?? e.Key;
       // The wire's `enum` is accepted as the legacy alias for `choice`, normalized into the one
-      // canonical authored case (format.md §4.5.2 step 1).
+      // canonical authored case.
       ConfigKind? kind = e.Type switch
       {
         "float" or "int" => new ConfigKind.Float(e.Min ?? 0, e.Max ?? 1, e.Default?.Double ?? e.Min ?? 0),
@@ -204,7 +204,7 @@ public sealed record Capabilities
 
   /// <summary>
   /// Key of the bundle's own bool config parameter that gates local absolute cursor coordinates
-  /// (format.md §4.5.1; advisory). Validated by <see cref="Manifest.PointerKey"/>
+  /// (advisory). Validated by <see cref="Manifest.PointerKey"/>
   /// to refer to a bool config key defined on this manifest.
   /// </summary>
   [JsonPropertyName("pointer")] public string? Pointer { get; init; }

@@ -14,7 +14,7 @@ public enum PackageErrorCode
     /// <summary>Starts like a ZIP but the central directory won't parse.</summary>
     CorruptArchive,
 
-    /// <summary>Exceeds <see cref="Archive.MaxArchiveSize"/>.</summary>
+    /// <summary>Exceeds <see cref="ZipArchive.MaxTotalSize"/>.</summary>
     TooLarge,
 
     /// <summary>Traversal/absolute/NUL/control, or an encoding that hid one.</summary>

@@ -38,7 +38,7 @@ internal static class FavoriteButton
         if (localId == null || (!starred && !room))
         {
             // Store-only or full rejects the tap, which reads as broken
-            // (tokens.md: decorative state renders disabled, not hidden).
+            // (decorative state renders disabled, not hidden).
             button.IsEnabled = false;
             circle.Opacity = 0.45;
         }

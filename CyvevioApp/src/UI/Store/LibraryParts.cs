@@ -12,7 +12,7 @@ namespace Cyvevio.App.UI.Store;
 
 /// <summary>
 /// Small reusable pieces of the library (card badges, hover chrome, the rotation row, tiles,
-/// context menus). Kept apart from Library.cs so the page reads as a page.
+/// context menus). Kept apart from LibraryPage.cs so the page reads as a page.
 /// </summary>
 static class LibraryParts
 {
