@@ -25,15 +25,8 @@ public static class ZipArchive
     public static Dictionary<string, byte[]> Extract(ReadOnlySpan<byte> zip)
     {
         var result = new Dictionary<string, byte[]>(StringComparer.Ordinal);
-        long total = 0;
         foreach (var entry in Entries(zip))
         {
-            total += entry.UncompSize;
-            if (total > MaxTotalSize)
-            {
-                throw PackageException.TooLarge();
-            }
-
             // Entries already checked that DataStart + CompSize lies within the buffer.
             var data = zip.Slice(entry.DataStart, entry.CompSize);
             // A later entry with the same name overwrites an earlier one.
@@ -51,17 +44,8 @@ public static class ZipArchive
     {
         var root = Path.GetFullPath(directory);
         var written = new List<string>();
-        long total = 0;
         foreach (var entry in Entries(zip))
         {
-            // The total is checked before any bytes of the entry are written, using the size the
-            // central directory declares.
-            total += entry.UncompSize;
-            if (total > MaxTotalSize)
-            {
-                throw PackageException.TooLarge();
-            }
-
             // The resolved path must stay strictly under root; the trailing separator stops a
             // sibling such as "root2" from passing the prefix test.
             var destination = Path.GetFullPath(Path.Combine(root, entry.Name));
@@ -118,6 +102,7 @@ public static class ZipArchive
 
         // --- Central directory ---
         var entries = new List<EntryInfo>(entryCount);
+        long total = 0;
         // pos is long so that adding header and name lengths cannot overflow before the bounds
         // check.
         long pos = (long)cdOffset;
@@ -166,11 +151,19 @@ public static class ZipArchive
                 }
 
                 entries.Add(new EntryInfo(name, method, dataStart, (int)compSize, (int)uncompSize));
+                total += uncompSize;
             }
 
             // Directory entries are skipped but still advance pos by their full header, name,
             // extra and comment length.
             pos += 46 + nameLen + extraLen + commentLen;
+        }
+
+        // The total is checked before any entry is extracted, using the sizes the central
+        // directory declares.
+        if (total > MaxTotalSize)
+        {
+            throw PackageException.TooLarge();
         }
 
         return entries;
