@@ -1532,21 +1532,16 @@ internal sealed class OnboardingFlow : Grid, IUiSatellite
     // card's real edge at any window size.
     void ReadyArrow(Canvas canvas, double cardW, double cardH)
     {
-        // The card is centred across the whole window, so its column is the window's full width
-        // and the margin is zero.
-        double col = ActualWidth;
-        double leftMargin = Math.Max(0, (ActualWidth - col) / 2);
-
         Point target;
-        // The tray rect is shifted by the same margin; its Y is clamped to the window's height and
-        // the arrow stops 10 above.
+        // The tray rect's Y is clamped to the window's height and the arrow stops 10 above.
         if (TrayIconRect?.Invoke() is { } tr)
-            target = new Point(tr.X + tr.Width / 2 - leftMargin, Math.Min(ActualHeight, tr.Y) - 10);
+            target = new Point(tr.X + tr.Width / 2, Math.Min(ActualHeight, tr.Y) - 10);
         else
-            target = new Point(ActualWidth - 140 - leftMargin, ActualHeight - 12);
+            target = new Point(ActualWidth - 140, ActualHeight - 12);
 
-        // Starts just right of the card, a little below its middle, and never past the target.
-        var origin = new Point(Math.Min(col / 2 + cardW / 2 + 10, target.X - 16), ActualHeight / 2 + cardH * .1);
+        // The card is centred across the whole window. Starts just right of the card, a little
+        // below its middle, and never past the target.
+        var origin = new Point(Math.Min(ActualWidth / 2 + cardW / 2 + 10, target.X - 16), ActualHeight / 2 + cardH * .1);
 
         var fig = new Microsoft.UI.Xaml.Media.PathFigure { StartPoint = origin };
         fig.Segments.Add(new Microsoft.UI.Xaml.Media.BezierSegment
