@@ -57,8 +57,8 @@ internal static class RotationCards
             row.Children.Add(edit);
             row.Children.Add(stop);
 
-            cards.Add(Rim.Over(new Border { Padding = new Thickness(12), CornerRadius = new CornerRadius(18), Background = StoreTheme.Brush(StoreTheme.Card), Child = row },
-                StoreTheme.White(0.06), 18));
+            cards.Add(Rim.Over(new Border { Padding = new Thickness(12), CornerRadius = new CornerRadius(StoreTheme.CardRadius), Background = StoreTheme.Brush(StoreTheme.Card), Child = row },
+                StoreTheme.White(0.06), StoreTheme.CardRadius));
         }
         return cards;
     }

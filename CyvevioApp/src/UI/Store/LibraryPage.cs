@@ -387,10 +387,10 @@ internal sealed class LibraryPage : StorePageBase
         return Rim.Over(new Border
         {
             Padding = new Thickness(12),
-            CornerRadius = new CornerRadius(18),
+            CornerRadius = new CornerRadius(StoreTheme.CardRadius),
             Background = StoreTheme.Brush(StoreTheme.Card),
             Child = row
-        }, StoreTheme.White(0.06), 18);
+        }, StoreTheme.White(0.06), StoreTheme.CardRadius);
     }
 
     // --- Installed header + grid -------------------------------------------

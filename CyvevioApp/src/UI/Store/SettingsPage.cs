@@ -411,8 +411,8 @@ sealed class SettingsPage : StorePageBase
                 stack.Children.Add(row);
         }
 
-        section.Children.Add(Rim.Over(new Border { CornerRadius = new CornerRadius(18), Background = StoreTheme.Brush(StoreTheme.Card), Child = stack },
-            StoreTheme.White(0.06), 18));
+        section.Children.Add(Rim.Over(new Border { CornerRadius = new CornerRadius(StoreTheme.CardRadius), Background = StoreTheme.Brush(StoreTheme.Card), Child = stack },
+            StoreTheme.White(0.06), StoreTheme.CardRadius));
         return section;
     }
 
@@ -557,8 +557,8 @@ sealed class SettingsPage : StorePageBase
             };
             stat.Children.Add(track);
         }
-        var box = Rim.Over(new Border { Padding = new Thickness(18), CornerRadius = new CornerRadius(18),
-            Background = StoreTheme.Brush(StoreTheme.Card), Child = stat }, StoreTheme.White(0.06), 18);
+        var box = Rim.Over(new Border { Padding = new Thickness(18), CornerRadius = new CornerRadius(StoreTheme.CardRadius),
+            Background = StoreTheme.Brush(StoreTheme.Card), Child = stat }, StoreTheme.White(0.06), StoreTheme.CardRadius);
         box.VerticalAlignment = VerticalAlignment.Stretch;
         return (box, value, foot, barValue);
     }
