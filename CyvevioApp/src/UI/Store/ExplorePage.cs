@@ -95,7 +95,7 @@ internal sealed class ExplorePage : StorePageBase
         _headerArt.RenderTransformOrigin = new Windows.Foundation.Point(0.5, 0.5);
         _headerArt.Clip = _artClip;
 
-        var content = new StackPanel { Spacing = 12, Padding = new Thickness(64, 122, 64, 48) };
+        var content = new StackPanel { Spacing = 12, Padding = new Thickness(StoreTheme.ContentMargin, 122, StoreTheme.ContentMargin, 48) };
         content.Children.Add(Header());
 
         _typeChips.ColumnDefinitions.Add(new() { Width = GridLength.Auto });

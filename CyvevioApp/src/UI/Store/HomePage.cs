@@ -43,12 +43,12 @@ namespace Cyvevio.App.UI.Store
             RenderTransform = new ScaleTransform { ScaleX = 1.04, ScaleY = 1.04 },
         };
 
-        private readonly Grid _copyHost = new() { Width = 520, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, Margin = new(64, 232, 0, 0) };
-        private readonly StackPanel _rail = new() { Orientation = Orientation.Horizontal, Spacing = 12, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom, Margin = new(64, 0, 0, 46) };
+        private readonly Grid _copyHost = new() { Width = 520, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, Margin = new(StoreTheme.ContentMargin, 232, 0, 0) };
+        private readonly StackPanel _rail = new() { Orientation = Orientation.Horizontal, Spacing = 12, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom, Margin = new(StoreTheme.ContentMargin, 0, 0, 46) };
         private readonly Grid _heroShade;
         private readonly Grid _placeholder = new();
         private readonly StackPanel _shelves = new() { Spacing = 30, Margin = new(0, 8, 0, 48) };
-        private readonly Grid _onScreenHost = new() { Margin = new(64, 0, 64, 0) };
+        private readonly Grid _onScreenHost = new() { Margin = new(StoreTheme.ContentMargin, 0, StoreTheme.ContentMargin, 0) };
         private readonly StackPanel _catalogShelves = new() { Spacing = 30 };
 
         private List<(UiCatalogItem item, FeaturedCollection? collection)> _heroes = new();
@@ -431,7 +431,7 @@ namespace Cyvevio.App.UI.Store
 
             // The skeleton uses the same margins and sizes as the real copy and rail, so the
             // layout does not jump when the heroes arrive.
-            var copy = new StackPanel { Spacing = 14, Margin = new(64, 232, 0, 0), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
+            var copy = new StackPanel { Spacing = 14, Margin = new(StoreTheme.ContentMargin, 232, 0, 0), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
             copy.Children.Add(Sized(new Skeleton(6), 110, 11));
             copy.Children.Add(Sized(new Skeleton(12), 420, 58));
             var lines = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -443,7 +443,7 @@ namespace Cyvevio.App.UI.Store
             copy.Children.Add(buttons);
             _placeholder.Children.Add(copy);
 
-            var rail = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom, Margin = new(64, 0, 0, 46) };
+            var rail = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Bottom, Margin = new(StoreTheme.ContentMargin, 0, 0, 46) };
             rail.Children.Add(Sized(new Skeleton(14), 184, 114));
             for (var i = 0; i < 6; i++) rail.Children.Add(Sized(new Skeleton(14), 138, 86));
             foreach (FrameworkElement child in rail.Children) child.VerticalAlignment = VerticalAlignment.Bottom;
@@ -497,7 +497,7 @@ namespace Cyvevio.App.UI.Store
             arrows.Children.Add(Arrow(StoreIcon.Back, () => strip.Page(-3)));
             arrows.Children.Add(Arrow(StoreIcon.Forward, () => strip.Page(3)));
             var header = ShelfHeader.Make(title, subtitle, arrows);
-            header.Margin = new(64, 0, 64, 0);
+            header.Margin = new(StoreTheme.ContentMargin, 0, StoreTheme.ContentMargin, 0);
 
             var stack = new StackPanel { Spacing = 14 };
             stack.Children.Add(header);
@@ -523,7 +523,7 @@ namespace Cyvevio.App.UI.Store
         private FrameworkElement TopShelf(UiState s, List<UiCatalogItem> items)
         {
             var header = ShelfHeader.Make(L.S("store.home.top"), L.S("store.home.top.subtitle"));
-            header.Margin = new(64, 0, 64, 0);
+            header.Margin = new(StoreTheme.ContentMargin, 0, StoreTheme.ContentMargin, 0);
             var strip = new ShelfStrip(0, 14) { Spacing = 26 };
             for (var i = 0; i < items.Count; i++)
             {

@@ -56,7 +56,7 @@ internal sealed class LibraryPage : StorePageBase
         _installed.Children.Add(_gridHost);
         _column.Children.Add(_installed);
 
-        _column.Margin = new Thickness(64, 122, 64, 48);
+        _column.Margin = new Thickness(StoreTheme.ContentMargin, 122, StoreTheme.ContentMargin, 48);
         var scroll = new ScrollViewer
         {
             Content = _column,

@@ -40,7 +40,7 @@ internal sealed class MyImagesPage : StorePageBase
         _emptyHost = new Grid();
 
         _scroll = new ScrollViewer { HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Hidden };
-        _content = new StackPanel { Spacing = 18, Margin = new Thickness(64, 122, 64, 48) };
+        _content = new StackPanel { Spacing = 18, Margin = new Thickness(StoreTheme.ContentMargin, 122, StoreTheme.ContentMargin, 48) };
         _scroll.Content = _content;
         TrackScroll(_scroll);
 
@@ -166,7 +166,7 @@ internal sealed class MyImagesPage : StorePageBase
         _selection.Clear();
         // The extra bottom margin while selecting keeps the last row scrollable above the floating
         // bar.
-        _content.Margin = new Thickness(64, 122, 64, on ? 120 : 48);
+        _content.Margin = new Thickness(StoreTheme.ContentMargin, 122, StoreTheme.ContentMargin, on ? 120 : 48);
         BuildHeaderButtons();
         Repaint();
     }

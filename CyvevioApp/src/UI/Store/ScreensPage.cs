@@ -32,11 +32,11 @@ internal sealed class ScreensPage : StorePageBase
     public ScreensPage(StoreContext ctx, StoreRoute route) : base(ctx, route)
     {
         _displays = new Grid { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Top };
-        _panelHost = new Grid { VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(64, 0, 64, 40) };
+        _panelHost = new Grid { VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(StoreTheme.ContentMargin, 0, StoreTheme.ContentMargin, 40) };
         RequestedTheme = ElementTheme.Dark;
         _art=new EntryArt(ctx);
 
-        var head = new StackPanel { Margin = new Thickness(64, 126, 0, 0), HorizontalAlignment = HorizontalAlignment.Left,
+        var head = new StackPanel { Margin = new Thickness(StoreTheme.ContentMargin, 126, 0, 0), HorizontalAlignment = HorizontalAlignment.Left,
             VerticalAlignment = VerticalAlignment.Top, Spacing = 6 };
         head.Children.Add(StoreFonts.Label(L.S("store.screens.heading"), 34,
             StoreFonts.Heavy, StoreTheme.Text, -0.8));

@@ -46,7 +46,7 @@ sealed class SettingsPage : StorePageBase
     {
         _section = ReopenOn ?? route.SettingsSection;
 
-        var layout = new Grid { Margin = new Thickness(64, 122, 64, 0), ColumnSpacing = 40 };
+        var layout = new Grid { Margin = new Thickness(StoreTheme.ContentMargin, 122, StoreTheme.ContentMargin, 0), ColumnSpacing = StoreTheme.Gutter };
         layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(236) });
         layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 

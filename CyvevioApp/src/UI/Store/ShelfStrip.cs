@@ -44,7 +44,7 @@ internal sealed class ShelfStrip : Grid
         _step = step;
         // The 64 side padding keeps the first and last cards off the clipped edges; vertical
         // padding leaves room for shadow bleed.
-        _row.Padding = new Microsoft.UI.Xaml.Thickness(64, padding, 64, padding);
+        _row.Padding = new Microsoft.UI.Xaml.Thickness(StoreTheme.ContentMargin, padding, StoreTheme.ContentMargin, padding);
         // Negative margin cancels the vertical padding so the strip takes no extra layout space.
         Margin = new Microsoft.UI.Xaml.Thickness(0, -padding, 0, -padding);
         _row.RenderTransform = _move;

@@ -1244,7 +1244,7 @@ internal sealed class OnboardingFlow : Grid, IUiSatellite
         _stage.Children.Add(head);
 
         // Three equal columns, one card each.
-        var row = new Grid { ColumnSpacing = 20, Margin = new Thickness(64, 232 + bonus, 64, 0), VerticalAlignment = VerticalAlignment.Top };
+        var row = new Grid { ColumnSpacing = 20, Margin = new Thickness(StoreTheme.ContentMargin, 232 + bonus, StoreTheme.ContentMargin, 0), VerticalAlignment = VerticalAlignment.Top };
         for (int i = 0; i < 3; i++) row.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
         var yours = new UIElement[] { YoursCard(L.S("onboarding.yours.screens.title"), L.S("onboarding.yours.screens.body"), ScreensArt()),
             YoursCard(L.S("onboarding.yours.photos.title"), L.S("onboarding.yours.photos.body"), PhotosArt()),
