@@ -215,7 +215,7 @@ static class ImagesKit
         var knob = new Ellipse { Width = 20, Height = 20, Fill = StoreTheme.Brush(Colors.White), Margin = new Thickness(2), VerticalAlignment = VerticalAlignment.Center };
         void paint()
         {
-            track.Background = StoreTheme.Brush(state ? StoreTheme.Rgb(52, 199, 89) : StoreTheme.White(0.18));
+            track.Background = StoreTheme.Brush(state ? SettingsKit.SwitchOn : StoreTheme.White(0.18));
             knob.HorizontalAlignment = state ? HorizontalAlignment.Right : HorizontalAlignment.Left;
         }
         var face = new Grid { Width = 40, Height = 24 };

@@ -46,7 +46,7 @@ sealed class PillSwitch
     private void Set(bool on, bool animate)
     {
         _on = on;
-        _track.Background = StoreTheme.Brush(on ? StoreTheme.Rgb(52, 199, 89) : StoreTheme.White(0.18));
+        _track.Background = StoreTheme.Brush(on ? SettingsKit.SwitchOn : StoreTheme.White(0.18));
         AutomationProperties.SetItemStatus(View, on ? "1" : "0");
         // The track is 40 wide with a 20 knob and 2 margin each side, so the knob travels 40 − 20
         // − 2×2 = 16.
