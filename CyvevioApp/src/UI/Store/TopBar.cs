@@ -255,6 +255,9 @@ internal sealed class TopBar : Grid
         Storyboard.SetTargetProperty(width, "Width");
         storyboard.Children.Add(moveX);
         storyboard.Children.Add(width);
+        // A held end value would override the jumps of later placements, so once the slide ends
+        // its values become the pill's own and the storyboard lets go.
+        storyboard.Completed += (_, _) => { _pillMove.X = x; _pill.Width = width.To!.Value; storyboard.Stop(); };
         storyboard.Begin();
     }
 
