@@ -268,7 +268,7 @@ internal sealed class UiBridge : IUiActions, Store.ITrayActions, Store.Onboardin
             var bounds = target?.Monitor.Bounds;
             var (w, h) = ((int)(bounds?.Width ?? 1920), (int)(bounds?.Height ?? 1080));
 
-            _thumbs.Still(entry, w, h, LockScreenImage.NewPath(id), _app.Settings.Configs.GetValueOrDefault(id),
+            _thumbs.Still(entry, w, h, LockScreenImage.NewPath(id), _app.Settings.Configs.GetValueOrDefault(entry.Id),
                 async path =>
                 {
                     try
