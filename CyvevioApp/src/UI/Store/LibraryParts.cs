@@ -241,7 +241,7 @@ static class LibraryParts
             star.Click += (_, _) => ctx.Actions.ToggleStar(id);
             menu.Items.Add(star);
 
-            if (withRotate && w.Type == WallpaperType.Image)
+            if (withRotate && !Cyvevio.Core.Stills.Playlist.IsPlaylist(w.Id))
             {
                 var rotate = new MenuFlyoutItem { Text = L.S("store.rotateWith") };
                 // The rotation sheet opens with a new playlist of just this one wallpaper and no
