@@ -103,8 +103,8 @@ internal sealed class StoreShell : UserControl
 	public IEnumerable<FrameworkElement> BarControls => _bar.Interactive;
 
 	/// <summary>
-	/// Editor and Share pages are cached per argument, e.g. "Editor:42"; every other section keeps
-	/// one page.
+	/// Wallpaper and Record pages are cached per argument, e.g. "Wallpaper:42"; every other section
+	/// keeps one page.
 	/// </summary>
 	private static string Key(StoreRoute r) =>
 		r.Section is StoreSection.Wallpaper or StoreSection.Record ? $"{r.Section}:{r.Arg}" : r.Section.ToString();
@@ -115,7 +115,7 @@ internal sealed class StoreShell : UserControl
 		if (!_pages.TryGetValue(key, out var page))
 		{
 			// Only per-argument pages carry a ':' in their key, so building any page evicts every
-			// cached Editor or Share page and at most one id-specific page is ever kept. The new
+			// cached Wallpaper or Record page and at most one id-specific page is ever kept. The new
 			// page is added after the sweep so it survives.
 			page = Build(route);
 			// Per-id pages are dropped whenever a new page is built.
