@@ -5,7 +5,6 @@ using Windows.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using Cyvevio.Core.Package;
 using Cyvevio.Platform.Shell;
 
 namespace Cyvevio.App.UI.Store;
